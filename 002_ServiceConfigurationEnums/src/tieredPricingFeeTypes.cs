@@ -1,0 +1,8 @@
+namespace Service.Configuration.Enums
+{
+    public enum tieredPricingFeeTypes
+    {
+        Percentage,
+        Fixed
+    }
+}

@@ -1,0 +1,6 @@
+namespace Service.Configuration.Enums {
+    public enum usatApiTypes {
+        Production,
+        Sandbox
+    }
+}

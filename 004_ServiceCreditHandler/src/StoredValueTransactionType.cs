@@ -1,0 +1,15 @@
+using System.Xml.Serialization;
+
+namespace Service.CreditHandler
+{
+    public enum StoredValueTransactionType
+    {
+        LOGIN = 1,
+        REGISTER = 2,
+        SHOPPING = 3,
+        PINRESET = 4,
+        UPDATINGINFO = 5,
+        EXISTINGACCOUNT = 6,
+        ADDINGEXISTINGACCOUNT = 7
+    }
+}
