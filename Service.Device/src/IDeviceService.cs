@@ -1,0 +1,8 @@
+namespace Service.Device
+{
+    public interface IDeviceService
+    {
+        T GetDevice<T>();
+        long GetTeamViewerId();
+    }
+}
