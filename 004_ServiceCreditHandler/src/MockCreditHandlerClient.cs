@@ -38,6 +38,7 @@ namespace Service.CreditHandler
             creditHandlerService.SaveToDB(transaction);
             Task.Delay(500).Wait();
             transaction.Status = outputStatus;
+            creditHandlerService.SaveToDB(transaction);
         }
 
         public void GetCardDataType(CardData cardData)

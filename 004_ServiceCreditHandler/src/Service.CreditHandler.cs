@@ -547,7 +547,7 @@ namespace Service.CreditHandler
             bool enableGiftCards = configurationService.GetValue(SettingNames.CREDITHANDLER_OFFLINESALES, false);
             bool enableCreditCards = configurationService.GetValue(SettingNames.CREDITHANDLER_OFFLINECREDITCARDSALES, false);
 
-            if (!transaction.CardSwipes.Where(x=>x.CardType == CardType.StoredValue).Any())
+            if (!transaction.CardSwipes.Where(x=>x.CardType == CardType.CreditCard).Any())
             {
                 if (transaction.TransactionType == TransactionType.PURCHASE & enableGiftCards)
                 {

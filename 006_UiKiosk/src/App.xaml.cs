@@ -5,6 +5,7 @@ using DataModel.Repositories;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using Service.Configuration;
+using Service.CreditHandler;
 using Service.Device;
 using Service.TemperatureMonitor;
 using Service.UCBMonitor;
@@ -36,10 +37,17 @@ namespace Ui.Kiosk
             services.AddSingleton<IUcbMonitorService>(x => x.GetRequiredService<UcbMonitorService>());
             services.AddSingleton<TemperatureMonitorService>();
             services.AddSingleton<ITemperatureMonitorService>(x => x.GetRequiredService<TemperatureMonitorService>());
+            services.AddSingleton<CreditHandlerService>();
+            services.AddSingleton<ICreditHandlerService>(x => x.GetRequiredService<CreditHandlerService>());
             Services = services.BuildServiceProvider();
+
+            // the mock client until the clients behind CreditHandlerClient.Factory come into the build
+            var creditHandlerService = Services.GetRequiredService<ICreditHandlerService>();
+            creditHandlerService.SetCreditHandlerClient(new MockCreditHandlerClient(Services.GetRequiredService<IDeviceService>().GetDevice<IMagneticStripeReader>(), creditHandlerService));
 
             Services.GetRequiredService<UcbMonitorService>().Start();
             Services.GetRequiredService<ITemperatureMonitorService>().Start();
+            creditHandlerService.Start();
 
             new MainWindow().Show();
         }

@@ -13,6 +13,10 @@ namespace DataModel
 
         public DbSet<Product> Products { get; set; }
         public DbSet<Setting> Settings { get; set; }
+        public DbSet<Transaction> Transactions { get; set; }
+        public DbSet<Sale> Sales { get; set; }
+        public DbSet<Reload> Reloads { get; set; }
+        public DbSet<Balance> Balances { get; set; }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {

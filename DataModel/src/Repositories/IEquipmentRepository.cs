@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace DataModel.Repositories
@@ -14,6 +15,19 @@ namespace DataModel.Repositories
         void SetTempLockByAreas(List<string> areas, bool locked);
         bool IsTempProbeLocked(List<string> areas);
         void ResetTempLocks();
+        #endregion
+
+        #region Transactions, Sales, Reloads and Balances
+        void UpsertBalance(Balance balance);
+        Balance GetBalanceByHash(string hash);
+        List<Transaction> MarkAbandonedTransactions(DateTime olderThan);
+        List<Transaction> GetOfflineCCReloads();
+        List<Transaction> GetOfflineReloads();
+        List<Transaction> GetOfflineSales();
+        Transaction GetReloadTransaction(int id);
+        int UpsertTransaction(Transaction transaction);
+        void UpsertSale(Sale sale);
+        void UpsertReload(Reload reload);
         #endregion
     }
 }
