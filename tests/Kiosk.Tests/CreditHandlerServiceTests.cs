@@ -83,16 +83,7 @@ namespace Kiosk.Tests
 
         private KioskContext Db() => new KioskContext(Path.Combine(kiosk.Folder, "kiosk.db"));
 
-        private static void Until(Func<bool> condition)
-        {
-            var end = DateTime.Now.AddSeconds(10);
-            while (DateTime.Now < end)
-            {
-                try { if (condition()) return; } catch (InvalidOperationException) { }   // the service's lists are not locked
-                Thread.Sleep(20);
-            }
-            Assert.True(condition(), "timed out");
-        }
+        private static void Until(Func<bool> condition) => Assert.True(TestKiosk.Eventually(condition, 10), "timed out");
 
         [Fact]
         public void SubmitTransaction_SavesPurchaseThenItsFinalStatusRedacted_AndSalesAndReloadsAreStored()

@@ -51,8 +51,9 @@ namespace Kiosk.Tests
         public static bool Eventually(Func<bool> condition, int seconds = 5)
         {
             var until = DateTime.Now.AddSeconds(seconds);
-            while (!condition() && DateTime.Now < until)
+            while (DateTime.Now < until)
             {
+                try { if (condition()) return true; } catch (InvalidOperationException) { }   // the services' lists are not locked
                 System.Threading.Thread.Sleep(20);
             }
             return condition();
