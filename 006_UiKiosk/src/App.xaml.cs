@@ -7,6 +7,9 @@ using NLog;
 using Service.Configuration;
 using Service.CreditHandler;
 using Service.Device;
+using Service.Language;
+using Service.Session;
+using Service.ShoppingCart;
 using Service.TemperatureMonitor;
 using Service.UCBMonitor;
 using Service.UcbMonitor;
@@ -39,6 +42,11 @@ namespace Ui.Kiosk
             services.AddSingleton<ITemperatureMonitorService>(x => x.GetRequiredService<TemperatureMonitorService>());
             services.AddSingleton<CreditHandlerService>();
             services.AddSingleton<ICreditHandlerService>(x => x.GetRequiredService<CreditHandlerService>());
+            services.AddSingleton<IShoppingCartService, ShoppingCartService>();
+            services.AddSingleton<ISessionService, SessionService>();
+            services.AddTransient<IShoppingActivity, ShoppingActivity>();
+            services.AddTransient<ICheckoutActivity, CheckoutActivity>();
+            services.AddSingleton<ILanguageService>(new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json")));
             Services = services.BuildServiceProvider();
 
             // the mock client until the clients behind CreditHandlerClient.Factory come into the build

@@ -1,0 +1,7 @@
+namespace Service.Language
+{
+    public interface ILanguageService
+    {
+        string GetValue(string key);
+    }
+}

@@ -1,0 +1,9 @@
+using Service.CreditHandler;
+
+namespace Service.Session
+{
+    public interface ICheckoutActivity
+    {
+        TransactionData Checkout(TransactionData storedValueLogin);
+    }
+}

@@ -1,0 +1,9 @@
+using DataModel;
+
+namespace Service.Session
+{
+    public interface IShoppingActivity
+    {
+        void AddItem(Product product, int? quantity);
+    }
+}
