@@ -8,5 +8,10 @@ namespace Service.Device
         public CardType CardType { get; set; }
         public string Track2 { get; set; }
         public string Track2Masked { get; set; }
+        public string KeyTransmissionBlock { get; set; }
+        public string KeySerialNumber { get; set; }
+        public string EmvTags { get; set; }
+        public bool Contactless { get; set; }
+        public FallBackStatus Fallback { get; set; }
     }
 }

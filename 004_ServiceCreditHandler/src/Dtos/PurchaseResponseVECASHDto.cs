@@ -1,0 +1,10 @@
+namespace Service.CreditHandler
+{
+    public class PurchaseResponseVECASHDto
+    {
+        public System.Guid id { get; set; }
+        public string accountToken { get; set; }
+        public double currentBalance { get; set; }
+        public decimal totalAmount { get; set; }
+    }
+}
