@@ -23,6 +23,10 @@ namespace Stubs
         /// </summary>
         public string BaseUrl { get; private set; }
 
+        public HeartlandPortico Portico { get; } = HeartlandPortico.Load();
+        public USConnect USConnect { get; } = USConnect.Load();
+        public VeCash VeCash { get; } = VeCash.Load();
+
         public static void Main(string[] args)
         {
             using (var server = new StubServer())
@@ -42,6 +46,9 @@ namespace Stubs
             app = builder.Build();
             // each stand-in is a property of this class holding its state, and answers under its own path:
             // Heartland.Map(app.MapGroup("/portico"));
+            Portico.Map(app.MapGroup("/portico"));
+            USConnect.Map(app.MapGroup("/usconnect"));
+            VeCash.Map(app.MapGroup("/vecash"));
 
             app.Start();
             var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();

@@ -239,7 +239,7 @@ namespace Service.CreditHandler
         {
             try
             {
-                HttpRequestMessage request = GetClientRequest(HttpMethod.Get, $"Accounts/{transaction.GetStoredValueCardNumber()}/AccountHolder");
+                HttpRequestMessage request = GetClientRequest(HttpMethod.Get, $"/Accounts/{transaction.GetStoredValueCardNumber()}/AccountHolder");
                 Task<HttpResponseMessage> response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
                 response.Wait();
 
@@ -504,10 +504,9 @@ namespace Service.CreditHandler
                                 TransactionType = TransactionType.StoredValuePurchase,
                                 ReloadAmount = transaction.ReloadAmount,
                                 Offline = transaction.Offline,
-                                Id = transaction.Id,
                             };
 
-                            creditHandlerService.SaveToDB(transaction.ReloadTransaction);
+                            transaction.ReloadTransaction.Id = creditHandlerService.SaveToDB(transaction.ReloadTransaction);
 
                             transaction.ReloadTransactionId = transaction.ReloadTransaction.Id;
                             transaction.Sale = transaction.ReloadTransaction.Sale;
