@@ -1,10 +1,15 @@
+using Service.Device.Helpers;
+
 namespace Service.Device
 {
     /// <summary>
-    /// The Castles payment terminal; its other members come in with the Castles clients
+    /// The Castles payment terminal
     /// </summary>
     public interface ICastlesTerminal
     {
+        string SerialNumber { get; set; }
         int PendingTransactions { get; }
+        void SubmitCommand(SerialCommand command);
+        void AddRunnerCommand(string name, RunnerCommand command);
     }
 }

@@ -39,6 +39,7 @@ namespace Service.CreditHandler.Commands.Swipe
         public override void Initialize()
         {
             responseMode = false;
+            IsAciConnected = false;
             base.Initialize();
         }
 
