@@ -8,6 +8,13 @@ namespace Service.CreditHandler
     public class AccountInfo
     {
         public string AccountId { get; set; }
+        public string AccountHolderId { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string PhoneNumber { get; set; }
+        public string PinNumber { get; set; }
+        public bool isSMSChecked { get; set; }
+        public bool isEmailChecked { get; set; }
         public decimal Balance { get; set; }
         public Dictionary<string, string> Attributes { get; set; }
         public string Email { get; set; }

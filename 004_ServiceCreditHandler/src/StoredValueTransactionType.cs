@@ -10,6 +10,15 @@ namespace Service.CreditHandler
         PINRESET = 4,
         UPDATINGINFO = 5,
         EXISTINGACCOUNT = 6,
-        ADDINGEXISTINGACCOUNT = 7
+        ADDINGEXISTINGACCOUNT = 7,
+
+        // the UI's names; the two checkout logins are switched on apart
+        Login = LOGIN,
+        Register = REGISTER,
+        RecoverPin = PINRESET,
+        Update = UPDATINGINFO,
+        Invalid = EXISTINGACCOUNT,
+        LoginWithCheckout = 8,
+        CheckoutWithLogin = 9
     }
 }

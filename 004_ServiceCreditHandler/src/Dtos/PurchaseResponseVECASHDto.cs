@@ -6,5 +6,6 @@ namespace Service.CreditHandler
         public string accountToken { get; set; }
         public double currentBalance { get; set; }
         public decimal totalAmount { get; set; }
+        public VECashAccountDetailsDto accountHolder { get; set; }
     }
 }
