@@ -25,7 +25,7 @@ namespace Stubs
 
         public HeartlandPortico Portico { get; } = HeartlandPortico.Load();
         public USConnect USConnect { get; } = USConnect.Load();
-        public VeCash VeCash { get; } = VeCash.Load();
+        public VeCashAccounts VeCash { get; } = VeCashAccounts.Load();
 
         public static void Main(string[] args)
         {

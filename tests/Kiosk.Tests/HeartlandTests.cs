@@ -18,7 +18,7 @@ namespace Kiosk.Tests
     [Collection("CreditHandlerService")]
     public sealed class HeartlandTests : IDisposable
     {
-        private const string VISA = "4012002000060016", MC = "5473500000000014", UC = "62772200000001", VE = "VEC0000000001";
+        private const string VISA = "4012002000060016", MC = "5473500000000014", UC = "62772200000001", VE = "VE0000000001";
         private readonly Stubs.StubServer stubs = new Stubs.StubServer();
         private readonly TestKiosk kiosk;
         private readonly CreditHandlerService service;
@@ -34,8 +34,8 @@ namespace Kiosk.Tests
                 (SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTURI, stubs.BaseUrl + "/usconnect/"),
                 (SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTTOKEN, stubs.USConnect.Token),
                 (SettingNames.CREDITHANDLER_CASHCARD_URI, stubs.BaseUrl + "/vecash"),
-                (SettingNames.STOREDVALUECARD_WEBTOKEN, stubs.VeCash.Token),
-                (SettingNames.CREDITHANDLER_CASHCARD_PREFIX, "VEC"));
+                (SettingNames.STOREDVALUECARD_WEBTOKEN, stubs.VeCash.WebTokens.First()),
+                (SettingNames.CREDITHANDLER_CASHCARD_PREFIX, "VE"));
             service = new CreditHandlerService(kiosk.Devices, kiosk.Configuration, kiosk.Repository);
             heartland = new Heartland(kiosk.Configuration, service);
             service.SetCreditHandlerClient(heartland);
@@ -145,11 +145,11 @@ namespace Kiosk.Tests
             Assert.False(heartland.HasAccountManagement());
 
             var details = Run(new TransactionData { TransactionType = TransactionType.StoredValueAccountDetails, Barcode = VE });
-            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 30M), (details.Status, details.StoredValueInfo.Balance));
+            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 20M), (details.Status, details.StoredValueInfo.Balance));
             var purchase = Run(Purchase(12M, VE));
-            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 18M, VE), (purchase.Status, purchase.StoredValueInfo.Balance, purchase.BadgeNum));
+            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 8M, VE), (purchase.Status, purchase.StoredValueInfo.Balance, purchase.BadgeNum));
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Run(Purchase(20M, VE)).Status);
-            Assert.Equal(18M, stubs.VeCash.Accounts[VE].CurrentBalance);
+            Assert.Equal(8M, stubs.VeCash.Holders[0].Accounts[0].CurrentBalance);
         }
 
         [Fact]
