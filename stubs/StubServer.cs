@@ -23,6 +23,9 @@ namespace Stubs
         /// </summary>
         public string BaseUrl { get; private set; }
 
+        public OneCard OneCard { get; } = OneCard.Load();
+        public NayaxLynx NayaxLynx { get; } = NayaxLynx.Load();
+
         public static void Main(string[] args)
         {
             using (var server = new StubServer())
@@ -42,6 +45,8 @@ namespace Stubs
             app = builder.Build();
             // each stand-in is a property of this class holding its state, and answers under its own path:
             // Heartland.Map(app.MapGroup("/portico"));
+            OneCard.Map(app.MapGroup("/onecard"));
+            NayaxLynx.Map(app.MapGroup("/nayaxlynx"));
 
             app.Start();
             var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();

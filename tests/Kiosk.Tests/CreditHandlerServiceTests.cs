@@ -16,6 +16,7 @@ namespace Kiosk.Tests
     /// <summary>
     /// CreditHandlerService joined as App joins it. One class: the service's cancellation source is static.
     /// </summary>
+    [Collection("CreditHandlerService")]
     public sealed class CreditHandlerServiceTests : IDisposable
     {
         private TestKiosk kiosk;
