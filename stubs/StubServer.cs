@@ -26,6 +26,8 @@ namespace Stubs
         public HeartlandPortico Portico { get; } = HeartlandPortico.Load();
         public USConnect USConnect { get; } = USConnect.Load();
         public VeCashAccounts VeCash { get; } = VeCashAccounts.Load();
+        public OneCard OneCard { get; } = OneCard.Load();
+        public NayaxLynx NayaxLynx { get; } = NayaxLynx.Load();
 
         public static void Main(string[] args)
         {
@@ -49,6 +51,8 @@ namespace Stubs
             Portico.Map(app.MapGroup("/portico"));
             USConnect.Map(app.MapGroup("/usconnect"));
             VeCash.Map(app.MapGroup("/vecash"));
+            OneCard.Map(app.MapGroup("/onecard"));
+            NayaxLynx.Map(app.MapGroup("/nayaxlynx"));
 
             app.Start();
             var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
