@@ -8,7 +8,9 @@ namespace Service.Device
     public interface ICastlesTerminal
     {
         string SerialNumber { get; set; }
-        int PendingTransactions { get; }
+        int PendingTransactions { get; set; }
+        bool Offline { get; set; }
+        string IpAddress { get; set; }
         void SubmitCommand(SerialCommand command);
         void AddRunnerCommand(string name, RunnerCommand command);
     }

@@ -27,6 +27,8 @@ namespace Service.Device
         public bool Offline { get; set; }
         public string IpAddress { get; set; } = string.Empty;
         public int PendingTransactions { get; set; }
+        // what the terminal reports in its heartbeat; Offline, PendingTransactions and IpAddress hold what the client last read of it
+        public (bool Offline, int PendingTransactions, string IpAddress) Heartbeat { get; set; } = (false, 0, string.Empty);
         public bool AciConnected { get; set; } = true;
         public decimal MaxAmount { get; set; } = 50M;
         public int MaxVends { get; set; } = 10;
@@ -89,7 +91,7 @@ namespace Service.Device
         {
             if (request == null)   // a listening command: the heartbeat
             {
-                return new List<byte[]> { GcFrame('5', Record('1', Offline ? "0" : "1") + Record('2', PendingTransactions.ToString()) + Record('4', IpAddress)) };
+                return new List<byte[]> { GcFrame('5', Record('1', Heartbeat.Offline ? "0" : "1") + Record('2', Heartbeat.PendingTransactions.ToString()) + Record('4', Heartbeat.IpAddress)) };
             }
             if (request.Length <= 12 || request[1] != 0x02 || request[2] != 0x03)
             {
