@@ -329,11 +329,10 @@ namespace Service.CreditHandler
                                 },
                                 TransactionType = DataModel.TransactionType.Sale,
                                 ReloadAmount = transaction.ReloadAmount,
-                                Offline = transaction.Offline,
-                                Id = transaction.Id
+                                Offline = transaction.Offline
                             };
 
-                            creditHandlerService.SaveToDB(transaction.ReloadTransaction);
+                            transaction.ReloadTransaction.Id = creditHandlerService.SaveToDB(transaction.ReloadTransaction);
 
                             transaction.ReloadTransactionId = transaction.ReloadTransaction.Id;
 

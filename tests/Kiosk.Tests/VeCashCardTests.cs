@@ -36,7 +36,8 @@ namespace Kiosk.Tests
             stubs.VeCash.WebTokens.Add(demo ? "demo-token" : "web-token");   // each client must send its own
             kiosk = new TestKiosk((SettingNames.CREDITHANDLER_CASHCARD_URI, stubs.BaseUrl + "/vecash"), (SettingNames.NAME, "kiosk-1"),
                 (SettingNames.STOREDVALUECARD_WEBTOKEN, "web-token"), (SettingNames.DEMO_STOREDVALUECARD_WEBTOKEN, "demo-token"),
-                (SettingNames.CREDITHANDLER_CASHCARD_PREFIX, "VE"));
+                (SettingNames.CREDITHANDLER_CASHCARD_PREFIX, "VE"), (SettingNames.CREDITHANDLER_HEARTLAND_URI, stubs.BaseUrl + "/portico"),
+                (SettingNames.CREDITHANDLER_HEARTLAND_USERNAME, stubs.Portico.UserName), (SettingNames.CREDITHANDLER_HEARTLAND_PASSWORD, stubs.Portico.Password));
             service = new CreditHandlerService(kiosk.Devices, kiosk.Configuration, kiosk.Repository);
             var veCashCard = new VeCashCard(service, new Heartland(kiosk.Configuration, service), kiosk.Configuration);
             ICreditHandlerClient client = demo ? new Demo(service, kiosk.Configuration, veCashCard) : veCashCard;
@@ -159,13 +160,10 @@ namespace Kiosk.Tests
             Assert.Equal(SUCCESS, Run(Purchase(null, 0M)).Status);   // a card sale of nothing asks no one
 
             Assert.Equal((SUCCESS, 11M), (Run(Reload("VE2001", TransactionMethod.Cash, 5M)).Status, account.CurrentBalance));
-            var payment = Purchase(null, 3M);   // the card sale, approved, as the service links it to its reload
-            payment.Status = SUCCESS;
-            payment.Id = service.SaveToDB(payment);
-            var byCard = Reload("VE2001", TransactionMethod.Card, 3M);
-            byCard.ReloadTransaction = payment;
-            byCard.ReloadTransactionId = payment.Id;
-            Assert.Equal((SUCCESS, 14M, 14M), (Run(byCard).Status, byCard.StoredValueInfo.Balance, account.CurrentBalance));
+            var byCard = Reload("VE2001", TransactionMethod.Card, 3M);   // the card sale through Heartland first
+            byCard.CardSwipes.Add(new CardData { CardType = CardType.Contactless, Track2 = ";4012002000060016=2512101?", Track2Masked = ";401200******0016=2512?" });
+            Assert.Equal((SUCCESS, SUCCESS, 14M), (Run(byCard).Status, byCard.ReloadTransaction.Status, account.CurrentBalance));
+            Assert.NotEqual(byCard.Id, byCard.ReloadTransactionId);
 
             client.webToken = "expired";
             Assert.True(Run(Inquiry("VE2001")).Status == FAILURE && client.is400Error);
