@@ -26,6 +26,7 @@ namespace Stubs
         public HeartlandPortico Portico { get; } = HeartlandPortico.Load();
         public USConnect USConnect { get; } = USConnect.Load();
         public VeCash VeCash { get; } = VeCash.Load();
+        public EPortConnect EPortConnect { get; } = EPortConnect.Load();
 
         public static void Main(string[] args)
         {
@@ -49,6 +50,7 @@ namespace Stubs
             Portico.Map(app.MapGroup("/portico"));
             USConnect.Map(app.MapGroup("/usconnect"));
             VeCash.Map(app.MapGroup("/vecash"));
+            EPortConnect.Map(app.MapGroup("/eportconnect"));
 
             app.Start();
             var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using Service.Data.Enums;
+using DataModel;
 using Service.CreditHandler.EPortConnect;
 
 namespace Service.CreditHandler

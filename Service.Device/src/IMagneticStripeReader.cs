@@ -5,5 +5,8 @@ namespace Service.Device
     /// </summary>
     public interface IMagneticStripeReader
     {
+        string GetManufacturer();
+        string GetSerialNumber();
+        string GetMfgSerialNumber();
     }
 }
