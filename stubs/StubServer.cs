@@ -28,6 +28,7 @@ namespace Stubs
         public VeCashAccounts VeCash { get; } = VeCashAccounts.Load();
         public OneCard OneCard { get; } = OneCard.Load();
         public NayaxLynx NayaxLynx { get; } = NayaxLynx.Load();
+        public EPortConnect EPortConnect { get; } = EPortConnect.Load();
 
         public static void Main(string[] args)
         {
@@ -53,6 +54,7 @@ namespace Stubs
             VeCash.Map(app.MapGroup("/vecash"));
             OneCard.Map(app.MapGroup("/onecard"));
             NayaxLynx.Map(app.MapGroup("/nayaxlynx"));
+            EPortConnect.Map(app.MapGroup("/eportconnect"));
 
             app.Start();
             var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
