@@ -49,9 +49,8 @@ namespace Ui.Kiosk
             services.AddSingleton<ILanguageService>(new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json")));
             Services = services.BuildServiceProvider();
 
-            // the mock client until the clients behind CreditHandlerClient.Factory come into the build
             var creditHandlerService = Services.GetRequiredService<ICreditHandlerService>();
-            creditHandlerService.SetCreditHandlerClient(new MockCreditHandlerClient(Services.GetRequiredService<IDeviceService>().GetDevice<IMagneticStripeReader>(), creditHandlerService));
+            creditHandlerService.SetCreditHandlerClient(CreditHandlerClient.Factory(Services.GetRequiredService<IDeviceService>(), creditHandlerService, Services.GetRequiredService<IConfigurationService>()));
 
             Services.GetRequiredService<UcbMonitorService>().Start();
             Services.GetRequiredService<ITemperatureMonitorService>().Start();

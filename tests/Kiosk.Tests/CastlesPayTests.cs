@@ -15,7 +15,7 @@ namespace Kiosk.Tests
     [Collection("CreditHandlerService")]
     public sealed class CastlesPayTests : IDisposable
     {
-        private readonly TestKiosk kiosk = new TestKiosk((SettingNames.DEVICES_ATTACHED, "UPT1000"));
+        private readonly TestKiosk kiosk = new TestKiosk((SettingNames.DEVICES_ATTACHED, "UPT1000"), (SettingNames.CREDITHANDLER_CLIENT, "CastlesPay"));
         private readonly CreditHandlerService service;
         private readonly UPT1000 terminal;
         private readonly CastlesPay castlesPay;
@@ -24,7 +24,7 @@ namespace Kiosk.Tests
         {
             service = new CreditHandlerService(kiosk.Devices, kiosk.Configuration, kiosk.Repository);
             terminal = (UPT1000)kiosk.Devices.GetDevice<ICastlesTerminal>();
-            castlesPay = new CastlesPay(kiosk.Devices.GetDevice<ICastlesTerminal>(), service, new Heartland(kiosk.Configuration, service), kiosk.Configuration);
+            castlesPay = (CastlesPay)CreditHandlerClient.Factory(kiosk.Devices, service, kiosk.Configuration);
             service.SetCreditHandlerClient(castlesPay);
             service.Start();
         }
