@@ -23,6 +23,8 @@ namespace Stubs
         /// </summary>
         public string BaseUrl { get; private set; }
 
+        public KioskMiddleware Middleware { get; } = new KioskMiddleware();
+
         public static void Main(string[] args)
         {
             using (var server = new StubServer())
@@ -42,6 +44,7 @@ namespace Stubs
             app = builder.Build();
             // each stand-in is a property of this class holding its state, and answers under its own path:
             // Heartland.Map(app.MapGroup("/portico"));
+            Middleware.Map(app.MapGroup("/middleware"));
 
             app.Start();
             var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();

@@ -4,5 +4,6 @@ namespace Service.CreditHandler
 {
     public class CastlesPay
     {
+        public void RebootTerminal() { }
     }
 }

@@ -369,6 +369,7 @@ namespace Service.Middleware
                 UpdateProducts();
                 UpdatePlanograms();
                 UpdateDisplayograms();
+                UpdateProductImages();
 
                 ProductUpdate?.Invoke(this, EventArgs.Empty);
                 LastProductUpdate = DateTime.Now;
@@ -643,6 +644,7 @@ namespace Service.Middleware
                                 {
                                     localImage.DataFileId = Guid.NewGuid().ToString();
                                     repository.UpsertDataFile(new DataFile { Data = dataFile.Data, Id = localImage.DataFileId });
+                                    if (!updatedImages.Contains(localImage)) { localImage.LastUpdated = importImage.LastUpdated; updatedImages.Add(localImage); }
                                 }
                                 else
                                 {

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using DataModel.Repositories;
 using Microsoft.Extensions.DependencyInjection;
@@ -7,6 +9,7 @@ using NLog;
 using Service.Configuration;
 using Service.CreditHandler;
 using Service.Device;
+using Service.Middleware;
 using Service.TemperatureMonitor;
 using Service.UCBMonitor;
 using Service.UcbMonitor;
@@ -19,6 +22,8 @@ namespace Ui.Kiosk
     public partial class App : Application
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        private const int EQUIPMENT_TYPE_ID = 1;   // the kiosk's equipment type at the back office
 
         public new static App Current => (App)Application.Current;
 
@@ -39,6 +44,8 @@ namespace Ui.Kiosk
             services.AddSingleton<ITemperatureMonitorService>(x => x.GetRequiredService<TemperatureMonitorService>());
             services.AddSingleton<CreditHandlerService>();
             services.AddSingleton<ICreditHandlerService>(x => x.GetRequiredService<CreditHandlerService>());
+            services.AddSingleton<IMiddlewareService>(x => new MiddlewareService(x.GetRequiredService<IDeviceService>(), x.GetRequiredService<ITemperatureMonitorService>(),
+                x.GetRequiredService<ICreditHandlerService>(), x.GetRequiredService<IConfigurationService>(), x.GetRequiredService<IEquipmentRepository>(), EQUIPMENT_TYPE_ID) { httpClient = new HttpClient() });
             Services = services.BuildServiceProvider();
 
             // the mock client until the clients behind CreditHandlerClient.Factory come into the build
@@ -48,6 +55,12 @@ namespace Ui.Kiosk
             Services.GetRequiredService<UcbMonitorService>().Start();
             Services.GetRequiredService<ITemperatureMonitorService>().Start();
             creditHandlerService.Start();
+
+            // the back office asks for a restart of the machine (Reboot) or of the program (SoftReboot, as after provisioning)
+            var middlewareService = Services.GetRequiredService<IMiddlewareService>();
+            middlewareService.Reboot += (s, e) => Process.Start("shutdown", "/r /t 0");
+            middlewareService.SoftReboot += (s, e) => Dispatcher.Invoke(() => { Process.Start(Environment.ProcessPath); Shutdown(); });
+            middlewareService.Start();
 
             new MainWindow().Show();
         }

@@ -17,6 +17,17 @@ namespace DataModel
         public DbSet<Sale> Sales { get; set; }
         public DbSet<Reload> Reloads { get; set; }
         public DbSet<Balance> Balances { get; set; }
+        public DbSet<Bill> Bills { get; set; }
+        public DbSet<PlanogramSlot> PlanogramSlots { get; set; }
+        public DbSet<Displayogram> Displayograms { get; set; }
+        public DbSet<DisplayogramSelection> DisplayogramSelections { get; set; }
+        public DbSet<ProductImage> ProductImages { get; set; }
+        public DbSet<DataFile> DataFiles { get; set; }
+        public DbSet<Message> Messages { get; set; }
+        public DbSet<Advertisement> Advertisements { get; set; }
+        public DbSet<Promotion> Promotions { get; set; }
+        public DbSet<PromotionProduct> PromotionProducts { get; set; }
+        public DbSet<Stats> Stats { get; set; }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {

@@ -12,5 +12,6 @@ namespace DataModel
         public decimal ReloadAmount { get; set; }
         public PaymentTypes PaymentTypeId { get; set; }
         public string PaymentTransactionId { get; set; }
+        public bool Sent { get; set; }
     }
 }

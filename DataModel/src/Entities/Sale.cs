@@ -17,6 +17,7 @@ namespace DataModel
         public bool TieredPricing { get; set; }
         public PaymentTypes PaymentTypeId { get; set; }
         public decimal GrandTotal { get; set; }
+        public bool Sent { get; set; }
         public List<SaleItem> SaleItems { get; set; } = new List<SaleItem>();
     }
 }

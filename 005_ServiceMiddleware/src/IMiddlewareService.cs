@@ -1,0 +1,13 @@
+using System;
+
+namespace Service.Middleware
+{
+    public interface IMiddlewareService
+    {
+        event EventHandler ProductUpdate;
+        event EventHandler Reboot;
+        event EventHandler SoftReboot;
+
+        void Start();
+    }
+}

@@ -1,0 +1,8 @@
+namespace DataModel
+{
+    public enum ImageTypes
+    {
+        Thumbnail,
+        Full
+    }
+}

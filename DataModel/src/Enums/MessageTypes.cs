@@ -1,0 +1,7 @@
+namespace DataModel
+{
+    public enum MessageTypes
+    {
+        Error
+    }
+}
