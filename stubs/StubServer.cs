@@ -29,6 +29,7 @@ namespace Stubs
         public OneCard OneCard { get; } = OneCard.Load();
         public NayaxLynx NayaxLynx { get; } = NayaxLynx.Load();
         public EPortConnect EPortConnect { get; } = EPortConnect.Load();
+        public KioskMiddleware Middleware { get; } = new KioskMiddleware();
 
         public static void Main(string[] args)
         {
@@ -55,6 +56,7 @@ namespace Stubs
             OneCard.Map(app.MapGroup("/onecard"));
             NayaxLynx.Map(app.MapGroup("/nayaxlynx"));
             EPortConnect.Map(app.MapGroup("/eportconnect"));
+            Middleware.Map(app.MapGroup("/middleware"));
 
             app.Start();
             var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();

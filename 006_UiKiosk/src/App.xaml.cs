@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using DataModel.Repositories;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,6 +12,7 @@ using Service.Device;
 using Service.Language;
 using Service.Session;
 using Service.ShoppingCart;
+using Service.Middleware;
 using Service.TemperatureMonitor;
 using Service.UCBMonitor;
 using Service.UcbMonitor;
@@ -22,6 +25,8 @@ namespace Ui.Kiosk
     public partial class App : Application
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        private const int EQUIPMENT_TYPE_ID = 1;   // the kiosk's equipment type at the back office
 
         public new static App Current => (App)Application.Current;
 
@@ -47,6 +52,8 @@ namespace Ui.Kiosk
             services.AddTransient<IShoppingActivity, ShoppingActivity>();
             services.AddTransient<ICheckoutActivity, CheckoutActivity>();
             services.AddSingleton<ILanguageService>(new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json")));
+            services.AddSingleton<IMiddlewareService>(x => new MiddlewareService(x.GetRequiredService<IDeviceService>(), x.GetRequiredService<ITemperatureMonitorService>(),
+                x.GetRequiredService<ICreditHandlerService>(), x.GetRequiredService<IConfigurationService>(), x.GetRequiredService<IEquipmentRepository>(), EQUIPMENT_TYPE_ID) { httpClient = new HttpClient() });
             Services = services.BuildServiceProvider();
 
             var creditHandlerService = Services.GetRequiredService<ICreditHandlerService>();
@@ -55,6 +62,12 @@ namespace Ui.Kiosk
             Services.GetRequiredService<UcbMonitorService>().Start();
             Services.GetRequiredService<ITemperatureMonitorService>().Start();
             creditHandlerService.Start();
+
+            // the back office asks for a restart of the machine (Reboot) or of the program (SoftReboot, as after provisioning)
+            var middlewareService = Services.GetRequiredService<IMiddlewareService>();
+            middlewareService.Reboot += (s, e) => Process.Start("shutdown", "/r /t 0");
+            middlewareService.SoftReboot += (s, e) => Dispatcher.Invoke(() => { Process.Start(Environment.ProcessPath); Shutdown(); });
+            middlewareService.Start();
 
             new MainWindow().Show();
         }
