@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Windows;
+using System.Windows.Media;
 using DataModel.Repositories;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
@@ -16,6 +17,7 @@ using Service.Middleware;
 using Service.TemperatureMonitor;
 using Service.UCBMonitor;
 using Service.UcbMonitor;
+using Ui.Common;
 
 namespace Ui.Kiosk
 {
@@ -31,6 +33,8 @@ namespace Ui.Kiosk
         public new static App Current => (App)Application.Current;
 
         public IServiceProvider Services { get; private set; }
+
+        public MediaPlayer MediaPlayer { get; } = new MediaPlayer();
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -54,6 +58,29 @@ namespace Ui.Kiosk
             services.AddSingleton<ILanguageService>(new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json")));
             services.AddSingleton<IMiddlewareService>(x => new MiddlewareService(x.GetRequiredService<IDeviceService>(), x.GetRequiredService<ITemperatureMonitorService>(),
                 x.GetRequiredService<ICreditHandlerService>(), x.GetRequiredService<IConfigurationService>(), x.GetRequiredService<IEquipmentRepository>(), EQUIPMENT_TYPE_ID) { httpClient = new HttpClient() });
+            // the view models: the ones other screens hand state to are one each
+            services.AddSingleton<KeyboardViewModel>();
+            services.AddSingleton<WelcomeMessageViewModel>();
+            services.AddSingleton<ProductSearchViewModel>();
+            services.AddSingleton<ShowSnapshotViewModel>();
+            services.AddSingleton<ReceiptEmailSentSuccessfullyViewModel>();
+            services.AddSingleton<ReceiptEmailValidationFailedViewModel>();
+            services.AddSingleton<StoredValueManageProcessingViewModel>();
+            services.AddSingleton<LogInAccountViewModel>();
+            services.AddSingleton<NewAccountRegistrationViewModel>();
+            services.AddSingleton<UserAccountViewModel>();
+            services.AddSingleton<StoredValueExistingAccountViewModel>();
+            services.AddSingleton<CheckoutProcessingStoredValueViewModel>();
+            services.AddSingleton<DialogMessageViewModel>();
+            services.AddTransient<CameraViewModel>();
+            services.AddTransient<AdminConfigurationViewModel>();
+            services.AddTransient<AdminLogInViewModel>();
+            services.AddTransient<AdminLogOutViewModel>();
+            services.AddTransient<AdminMainMenuViewModel>();
+            services.AddTransient<AdminDeviceTestsViewModel>();
+            services.AddTransient<AdminSendTestsReportViewModel>();
+            services.AddTransient<CashCheckoutViewModel>();
+            services.AddTransient<CheckoutFailureInsufficientFundsViewModel>();
             Services = services.BuildServiceProvider();
 
             var creditHandlerService = Services.GetRequiredService<ICreditHandlerService>();

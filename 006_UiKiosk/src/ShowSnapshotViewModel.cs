@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using DataModel.Entities;
 
 namespace Ui.Kiosk
 {

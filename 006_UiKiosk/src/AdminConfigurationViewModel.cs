@@ -1,0 +1,6 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Ui.Common
+{
+    public class AdminConfigurationViewModel : ObservableObject { }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Ui.Kiosk
+{
+    public partial class UserAccountControl : UserControl
+    {
+        public UserAccountControl()
+        {
+            InitializeComponent();
+        }
+    }
+}

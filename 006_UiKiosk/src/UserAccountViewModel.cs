@@ -1,0 +1,9 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Ui.Kiosk
+{
+    public class UserAccountViewModel : ObservableObject
+    {
+        public bool isFirstCheckIn;
+    }
+}
