@@ -51,6 +51,9 @@ namespace Kiosk.Tests
 
             castlesPay.RebootTerminal();
             Until(() => terminal.Reboots == 1);
+            // the middleware's ResetTerminal command
+            new Service.Middleware.MiddlewareService(kiosk.Devices, null, service, kiosk.Configuration, kiosk.Repository, 1).RebootTerminal();
+            Until(() => terminal.Reboots == 2);
         }
 
         [Theory]
