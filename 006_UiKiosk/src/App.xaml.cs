@@ -46,6 +46,7 @@ namespace Ui.Kiosk
             services.AddSingleton<ISessionService, SessionService>();
             services.AddTransient<IShoppingActivity, ShoppingActivity>();
             services.AddTransient<ICheckoutActivity, CheckoutActivity>();
+            services.AddTransient<IStoredValueActivity, StoredValueActivity>();
             services.AddSingleton<ILanguageService>(new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json")));
             Services = services.BuildServiceProvider();
 
