@@ -11,18 +11,9 @@ using Xunit;
 namespace Kiosk.Tests
 {
     /// <summary>
-    /// Tests that start a CreditHandlerService run apart from all others: its cancellation source is static
-    /// </summary>
-    [CollectionDefinition(Name, DisableParallelization = true)]
-    public class StartedCreditHandler
-    {
-        public const string Name = "credit handler started";
-    }
-
-    /// <summary>
     /// The VeCashCard and Demo clients joined to CreditHandlerService as App joins them, against the VE Cash stand-in
     /// </summary>
-    [Collection(StartedCreditHandler.Name)]
+    [Collection("CreditHandlerService")]
     public sealed class VeCashCardTests : IDisposable
     {
         private const CreditHandlerTransactionStatus SUCCESS = CreditHandlerTransactionStatus.SUCCESS, FAILURE = CreditHandlerTransactionStatus.FAILURE;
