@@ -55,6 +55,7 @@ namespace Ui.Kiosk
             services.AddSingleton<ISessionService, SessionService>();
             services.AddTransient<IShoppingActivity, ShoppingActivity>();
             services.AddTransient<ICheckoutActivity, CheckoutActivity>();
+            services.AddTransient<IStoredValueActivity, StoredValueActivity>();
             services.AddSingleton<ILanguageService>(new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json")));
             services.AddSingleton<IMiddlewareService>(x => new MiddlewareService(x.GetRequiredService<IDeviceService>(), x.GetRequiredService<ITemperatureMonitorService>(),
                 x.GetRequiredService<ICreditHandlerService>(), x.GetRequiredService<IConfigurationService>(), x.GetRequiredService<IEquipmentRepository>(), EQUIPMENT_TYPE_ID) { httpClient = new HttpClient() });
