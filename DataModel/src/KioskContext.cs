@@ -1,3 +1,4 @@
+using DataModel.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace DataModel

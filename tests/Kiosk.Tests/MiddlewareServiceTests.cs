@@ -161,7 +161,7 @@ namespace Kiosk.Tests
             {
                 using (var db = Db())
                 {
-                    db.Bills.AddRange(denominations.Select(x => new Bill { Denomination = x }));
+                    db.Bills.AddRange(denominations.Select(x => new DataModel.Entities.Bill { Denomination = x }));
                     db.SaveChanges();
                 }
                 service.PostCollection();   // the cash box emptied

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 
-namespace DataModel
+namespace DataModel.Entities
 {
     /// <summary>
     /// A bill or coin in the cash box; collected when its CollectionDate is set, posted once the back office has it

@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 
-namespace DataModel
+namespace DataModel.Entities
 {
     public class Setting
     {

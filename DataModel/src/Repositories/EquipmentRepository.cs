@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
+using DataModel.Entities;
 using Newtonsoft.Json.Linq;
 
 namespace DataModel.Repositories
