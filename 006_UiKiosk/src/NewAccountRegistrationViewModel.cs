@@ -8,7 +8,8 @@ namespace Ui.Kiosk
     public class NewAccountRegistrationViewModel : ObservableObject
     {
         public ICommand RegisterCommand { get; }
-        public string BarcodeNumber { get; set; }
+        private string barcodeNumber;
+        public string BarcodeNumber { get { return barcodeNumber; } set { SetProperty(ref barcodeNumber, value); } }
         public string Email { get; set; }
         public string PhoneNumber { get; set; }
         public string PinNumber { get; set; }
