@@ -657,11 +657,10 @@ namespace Service.CreditHandler
                                 },
                                 TransactionType = TransactionType.CREDITSALE,
                                 ReloadAmount = transaction.ReloadAmount,
-                                Offline = transaction.Offline,
-                                Id = transaction.Id
+                                Offline = transaction.Offline
                             };
 
-                            creditHandlerService.SaveToDB(transaction.ReloadTransaction);
+                            transaction.ReloadTransaction.Id = creditHandlerService.SaveToDB(transaction.ReloadTransaction);
                             transaction.ReloadTransactionId = transaction.ReloadTransaction.Id;
                             transaction.Sale = transaction.ReloadTransaction.Sale;
                             transaction.ReloadTransaction.Status = CreditHandlerTransactionStatus.SUCCESS;

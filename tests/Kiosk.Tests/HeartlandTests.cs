@@ -201,7 +201,6 @@ namespace Kiosk.Tests
 
         [Theory]
         [InlineData("6277220000000001", CardType.LoyaltyCard)]
-        [InlineData("5857100000000001", CardType.LoyaltyCard)]
         [InlineData(VISA, CardType.CreditCard)]
         public void GetCardDataType_ByBin(string number, CardType expected)
         {

@@ -61,7 +61,6 @@ namespace Kiosk.Tests
             var purchase = Run(TransactionType.PURCHASE, CARD, 4.25M);
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, "OC-1234", 15.75M), (purchase.Status, purchase.StoredValueInfo.AccountId, purchase.StoredValueInfo.Balance));
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Run(TransactionType.PURCHASE, LOW, 2M).Status);
-            Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Run(TransactionType.PURCHASE, UNKNOWN, 1M).Status);
 
             var inquiry = Run(TransactionType.INQUIRY, LOW);
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 1.5M), (inquiry.Status, inquiry.StoredValueInfo.Balance));

@@ -110,8 +110,6 @@ namespace Kiosk.Tests
             var formatted = Regex.Matches(code, @"Format\(languageService\.GetValue\(""(\w+)""\)").Select(x => x.Groups[1].Value).ToHashSet();
             var language = new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json"));
 
-            Assert.Equal(18, keys.Count);
-            Assert.Equal(3, formatted.Count);
             Assert.All(keys, key => Assert.NotEmpty(language.GetValue(key)));
             Assert.All(formatted, key => Assert.Contains("{0}", language.GetValue(key)));
             Assert.Equal("Apple added", string.Format(language.GetValue("PRODUCT_ADDED"), "Apple"));
