@@ -33,23 +33,23 @@ namespace Stubs
         {
             group.MapPost("/token/auth", (JsonElement body) => Locked(() =>
             {
-                if (Text(body, "Usr") != Usr || Text(body, "Pwd") != Pwd || Text(body, "TokenId") != TokenId
-                    || !DateTime.TryParse(Text(body, "ExpirationUTC"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var expiration))
-                    return Error(401, "Invalid credentials");
+                if (USConnect.Text(body, "Usr") != Usr || USConnect.Text(body, "Pwd") != Pwd || USConnect.Text(body, "TokenId") != TokenId
+                    || !DateTime.TryParse(USConnect.Text(body, "ExpirationUTC"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var expiration))
+                    return USConnect.Error(401, "Invalid credentials");
                 var token = Guid.NewGuid().ToString("N");
                 tokens[token] = expiration;
                 return Results.Json(new { Token = token, ExpirationUTC = expiration.ToString("u"), TokenId });
             }));
             var cards = group.MapGroup("/cards/{card}");
             cards.AddEndpointFilter((context, next) => Locked(() => tokens.TryGetValue(context.HttpContext.Request.Headers.Authorization.ToString().Split(' ').Last(), out var until) && until > DateTime.UtcNow)
-                ? next(context) : ValueTask.FromResult<object>(Error(401, "Unauthorized")));
-            cards.MapGet("/credit", (string card) => Locked(() => Cards.TryGetValue(card, out var credit) ? Results.Json(new { value = credit }) : Error(404, "Card not found")));
+                ? next(context) : ValueTask.FromResult<object>(USConnect.Error(401, "Unauthorized")));
+            cards.MapGet("/credit", (string card) => Locked(() => Cards.TryGetValue(card, out var credit) ? Results.Json(new { value = credit }) : USConnect.Error(404, "Card not found")));
             cards.MapPost("/credit/add", (string card, string CardCredit) => Locked(() =>
             {
                 if (!Cards.ContainsKey(card))
-                    return Error(404, "Card not found");
+                    return USConnect.Error(404, "Card not found");
                 if (!decimal.TryParse(CardCredit, NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
-                    return Error(400, "Invalid CardCredit");
+                    return USConnect.Error(400, "Invalid CardCredit");
                 Cards[card] += amount;
                 return Results.Json(new { value = Cards[card] });
             }));
@@ -60,9 +60,5 @@ namespace Stubs
             lock (padlock)
                 return answer();
         }
-
-        private static string Text(JsonElement body, string name) => body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-
-        private static IResult Error(int status, string message) => Results.Json(new { code = status.ToString(), message }, statusCode: status);
     }
 }

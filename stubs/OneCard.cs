@@ -42,7 +42,7 @@ namespace Stubs
             group.AddEndpointFilter((context, next) => context.HttpContext.Request.Headers["DevKey"] == DevKey ? next(context) : ValueTask.FromResult<object>(Results.StatusCode(401)));
             group.MapPost("/operator/login", (JsonElement body) => Locked(() =>
             {
-                if (Text(body, "OperatorID") != OperatorID || Text(body, "PIN") != PIN)
+                if (USConnect.Text(body, "OperatorID") != OperatorID || USConnect.Text(body, "PIN") != PIN)
                     return Results.StatusCode(401);
                 Logins++;
                 var sessionId = Guid.NewGuid().ToString("N");
@@ -63,10 +63,10 @@ namespace Stubs
 
         private IResult Process(JsonElement body, decimal amount) => Locked(() =>
         {
-            var id = Text(body, "OneCardTransID");
+            var id = USConnect.Text(body, "OneCardTransID");
             if (!InSession(body) || !transactionIds.Remove(id ?? ""))
                 return Results.StatusCode(401);
-            Accounts.TryGetValue((Text(body, "AccountID") ?? "").Trim(';').Split('=')[0], out var account);
+            Accounts.TryGetValue((USConnect.Text(body, "AccountID") ?? "").Trim(';').Split('=')[0], out var account);
             var pass = account != null && amount <= account.Balance;
             if (pass)
                 account.Balance -= amount;
@@ -74,14 +74,12 @@ namespace Stubs
             return Results.Json(new { OneCardTransID = id, account?.StandardAccountID, Result = new { TransactionPass = pass, BalancePlusCredit = balance, BalanceNoCredit = balance } }, AsNamed);
         });
 
-        private bool InSession(JsonElement body) => sessions.TryGetValue(Text(body, "SessionID") ?? "", out var until) && until > DateTime.Now;
+        private bool InSession(JsonElement body) => sessions.TryGetValue(USConnect.Text(body, "SessionID") ?? "", out var until) && until > DateTime.Now;
 
         private IResult Locked(Func<IResult> answer)
         {
             lock (padlock)
                 return answer();
         }
-
-        private static string Text(JsonElement body, string name) => body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     }
 }

@@ -48,8 +48,7 @@ namespace Stubs
             builder.Logging.ClearProviders();
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(certificate)));
             app = builder.Build();
-            // each stand-in is a property of this class holding its state, and answers under its own path:
-            // Heartland.Map(app.MapGroup("/portico"));
+            // each stand-in is a property of this class holding its state, and answers under its own path
             Portico.Map(app.MapGroup("/portico"));
             USConnect.Map(app.MapGroup("/usconnect"));
             VeCash.Map(app.MapGroup("/vecash"));

@@ -101,8 +101,8 @@ namespace Stubs
 
         private IResult Balance(Account account) => Results.Json(new { transaction_id = (++lastTransactionId).ToString(), account_id = account.account_Id, new_available_balance = account.available_balance, new_points_balance = account.points_balance });
 
-        private static string Text(JsonElement body, string name) => body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        internal static string Text(JsonElement body, string name) => body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
-        private static IResult Error(int status, string message) => Results.Json(new { code = status.ToString(), message }, statusCode: status);
+        internal static IResult Error(int status, string message) => Results.Json(new { code = status.ToString(), message }, statusCode: status);
     }
 }

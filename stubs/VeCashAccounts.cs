@@ -46,6 +46,8 @@ namespace Stubs
             public decimal totalAmount { get; set; }
         }
 
+        private readonly object padlock = new object();
+
         public HashSet<string> WebTokens { get; set; } = new HashSet<string>();
         public List<Holder> Holders { get; set; } = new List<Holder>();
 
@@ -59,7 +61,7 @@ namespace Stubs
             group.AddEndpointFilter(async (context, next) =>
             {
                 var authorization = context.HttpContext.Request.Headers.Authorization.ToString();
-                lock (this)
+                lock (padlock)
                 {
                     if (!authorization.StartsWith("Bearer ") || !WebTokens.Contains(authorization.Substring(7)))
                     {
@@ -80,7 +82,7 @@ namespace Stubs
 
         private IResult Locked(Func<IResult> answer)
         {
-            lock (this)
+            lock (padlock)
             {
                 return answer();
             }
@@ -113,23 +115,21 @@ namespace Stubs
 
         private static IResult Refused(string detail) => Results.Json(new { detail }, statusCode: 403);
 
-        private static IResult Declined(int status, string message) => Results.Json(new { code = status.ToString(), message }, statusCode: status);
-
         private IResult PostSale(Sale sale)
         {
             var holder = FindByToken(sale.accountToken);
             if (holder == null)
             {
-                return Declined(404, "Invalid account token");
+                return USConnect.Error(404, "Invalid account token");
             }
             if (sale.totalAmount < 0 || (sale.saleType != "SALE" && sale.saleType != "LOAD"))
             {
-                return Declined(400, "Invalid sale");
+                return USConnect.Error(400, "Invalid sale");
             }
             var account = holder.Accounts.First(x => x.Token == sale.accountToken);
             if (sale.saleType == "SALE" && sale.totalAmount > account.CurrentBalance)
             {
-                return Declined(422, "Insufficient funds");
+                return USConnect.Error(422, "Insufficient funds");
             }
             account.CurrentBalance += sale.saleType == "SALE" ? -sale.totalAmount : sale.totalAmount;
             var accountHolder = new { holder.Email, holder.PhoneNumber, holder.UseEmail, holder.UsePhone };

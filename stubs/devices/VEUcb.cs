@@ -1,5 +1,5 @@
 // Stand-in for the VE vending control board (UCB), which is hardware not present here.
-// It keeps the board's state (door, credit, display, keys pressed) that a run can change,
+// It keeps the board's state (firmware, machine id, door, credit, display, keys pressed) that a run can change,
 // and answers every command from that state.
 using System;
 using System.Collections.Generic;
@@ -15,6 +15,8 @@ namespace Service.Device
         private string display = string.Empty;
 
         public List<string> KeysPressed { get; } = new List<string>();
+        public string FirmwareRelease { get; set; } = "VEUCB-STANDIN";
+        public string MachineId { get; set; } = Environment.MachineName;
 
         public void OpenDoor() { lock (sync) doorOpen = true; }
         public void CloseDoor() { lock (sync) doorOpen = false; }
@@ -28,7 +30,7 @@ namespace Service.Device
                 switch (command)
                 {
                     case Revision _:
-                        return new RevisionResult { FirmwareRelease = "VEUCB-STANDIN", MachineId = Environment.MachineName };
+                        return new RevisionResult { FirmwareRelease = FirmwareRelease, MachineId = MachineId };
                     case Status _:
                         return new StatusResult { DoorOpen = doorOpen, Credit = credit };
                     case Key key:

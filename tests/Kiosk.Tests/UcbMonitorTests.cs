@@ -21,10 +21,12 @@ namespace Kiosk.Tests
             monitor.CreditChanged += (s, credit) => events.Enqueue($"credit {credit}");
             monitor.DisplayChanged += (s, text) => events.Enqueue($"display {text}");
             monitor.SetPollingInterval(10);
+            board.FirmwareRelease = "4.2";
+            board.MachineId = "M7";
             monitor.Start();
             try
             {
-                Assert.True(TestKiosk.Eventually(() => monitor.Revision.StartsWith("VEUCB-STANDIN (")));
+                Assert.True(TestKiosk.Eventually(() => monitor.Revision == "4.2 (M7)"));
                 board.OpenDoor();
                 Assert.True(TestKiosk.Eventually(() => events.Contains("opened") && monitor.DoorOpen));
                 board.CloseDoor();
