@@ -19,10 +19,10 @@ namespace Service.CreditHandler
             }
 
             var card = transaction.CardSwipes?.FirstOrDefault(x => x.CardType == CardType.StoredValue);
-            var track = card?.Track2Masked ?? card?.Track2;
+            var track = card?.Track2Masked;
             if (!string.IsNullOrEmpty(track))
             {
-                return track.TrimStart(';').Split('=', '?')[0];
+                return track.TrimStart(';').Split('=')[0];
             }
 
             return transaction.Token ?? string.Empty;
@@ -52,7 +52,7 @@ namespace Service.CreditHandler
         /// </summary>
         public static long GenerateTimestamp(this TransactionData transaction)
         {
-            return new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds();
+            return DateTimeOffset.Now.ToUnixTimeSeconds();
         }
     }
 }

@@ -162,19 +162,7 @@ namespace DataModel.Repositories
 
         public void UpsertBalance(Balance balance)
         {
-            using (var db = Open())
-            {
-                var existing = db.Balances.Find(balance.Hash);
-                if (existing == null)
-                {
-                    db.Balances.Add(balance);
-                }
-                else
-                {
-                    db.Entry(existing).CurrentValues.SetValues(balance);
-                }
-                db.SaveChanges();
-            }
+            AddOrReplace(balance, balance.Hash);
         }
 
         public Balance GetBalanceByHash(string hash)
@@ -259,6 +247,26 @@ namespace DataModel.Repositories
             }
         }
 
+        /// <summary>
+        /// Adds the entity, or replaces the values of the one stored under its key
+        /// </summary>
+        private void AddOrReplace<T>(T entity, object key) where T : class
+        {
+            using (var db = Open())
+            {
+                var existing = db.Set<T>().Find(key);
+                if (existing == null)
+                {
+                    db.Add(entity);
+                }
+                else
+                {
+                    db.Entry(existing).CurrentValues.SetValues(entity);
+                }
+                db.SaveChanges();
+            }
+        }
+
         private List<Transaction> GetOfflineTransactions(Func<Transaction, bool> match)
         {
             using (var db = Open())
@@ -299,19 +307,7 @@ namespace DataModel.Repositories
 
         public void UpsertDataFile(DataFile dataFile)
         {
-            using (var db = Open())
-            {
-                var existing = db.DataFiles.Find(dataFile.Id);
-                if (existing == null)
-                {
-                    db.DataFiles.Add(dataFile);
-                }
-                else
-                {
-                    existing.Data = dataFile.Data;
-                }
-                db.SaveChanges();
-            }
+            AddOrReplace(dataFile, dataFile.Id);
         }
 
         public DataFile GetDataFile(string id)
@@ -484,19 +480,7 @@ namespace DataModel.Repositories
 
         public void UpsertAdvertisement(Advertisement advertisement)
         {
-            using (var db = Open())
-            {
-                var existing = db.Advertisements.Find(advertisement.Id);
-                if (existing == null)
-                {
-                    db.Advertisements.Add(advertisement);
-                }
-                else
-                {
-                    db.Entry(existing).CurrentValues.SetValues(advertisement);
-                }
-                db.SaveChanges();
-            }
+            AddOrReplace(advertisement, advertisement.Id);
         }
 
         public List<Promotion> GetPromos()
@@ -536,22 +520,7 @@ namespace DataModel.Repositories
 
         public void UpsertNetworkUsage(List<Stats> stats)
         {
-            using (var db = Open())
-            {
-                foreach (var stat in stats)
-                {
-                    var existing = db.Stats.Find(stat.Key);
-                    if (existing == null)
-                    {
-                        db.Stats.Add(stat);
-                    }
-                    else
-                    {
-                        existing.Value = stat.Value;
-                    }
-                }
-                db.SaveChanges();
-            }
+            stats.ForEach(x => AddOrReplace(x, x.Key));
         }
         #endregion
     }
