@@ -16,7 +16,6 @@ using Service.ShoppingCart;
 using Service.Middleware;
 using Service.TemperatureMonitor;
 using Service.UCBMonitor;
-using Service.UcbMonitor;
 using Ui.Common;
 
 namespace Ui.Kiosk
@@ -46,11 +45,8 @@ namespace Ui.Kiosk
             services.AddSingleton<IConfigurationService>(x => new ConfigurationService(Path.Combine(AppContext.BaseDirectory, "settings.json"), x.GetRequiredService<IEquipmentRepository>()));
             services.AddSingleton<IDeviceService, DeviceService>();
             services.AddSingleton<UcbMonitorService>();
-            services.AddSingleton<IUcbMonitorService>(x => x.GetRequiredService<UcbMonitorService>());
-            services.AddSingleton<TemperatureMonitorService>();
-            services.AddSingleton<ITemperatureMonitorService>(x => x.GetRequiredService<TemperatureMonitorService>());
-            services.AddSingleton<CreditHandlerService>();
-            services.AddSingleton<ICreditHandlerService>(x => x.GetRequiredService<CreditHandlerService>());
+            services.AddSingleton<ITemperatureMonitorService, TemperatureMonitorService>();
+            services.AddSingleton<ICreditHandlerService, CreditHandlerService>();
             services.AddSingleton<IShoppingCartService, ShoppingCartService>();
             services.AddSingleton<ISessionService, SessionService>();
             services.AddTransient<IShoppingActivity, ShoppingActivity>();
