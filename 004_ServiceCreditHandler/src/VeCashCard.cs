@@ -70,6 +70,7 @@ namespace Service.CreditHandler
 
             offlineCC = configurationService.GetValue(SettingNames.CREDITHANDLER_OFFLINECREDITCARDSALES, false);
             webToken = configurationService.GetValue(SettingNames.STOREDVALUECARD_WEBTOKEN);
+            veCardPrefix = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_PREFIX).Replace(',', '|');
         }
 
 

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Windows.Controls;
 
 namespace Ui.Kiosk
@@ -7,6 +8,7 @@ namespace Ui.Kiosk
         public StoredValueExistingAccountControl()
         {
             InitializeComponent();
+            DataContext = App.Current.Services.GetService<StoredValueExistingAccountViewModel>();
         }
     }
 }

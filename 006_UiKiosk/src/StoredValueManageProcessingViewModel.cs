@@ -90,6 +90,10 @@ namespace Ui.Kiosk
                         ProcessingMsg = languageService.GetValue("PROCESSING");
                         LogginingAccount(transaction.StoredValueInfo, false);
                         break;
+                    case StoredValueTransactionType.Invalid:
+                        ProcessingMsg = languageService.GetValue("PROCESSING");
+                        storedValueActivity.AddNewCard(transaction);
+                        break;
                     default:
                         ProcessingMsg = string.Format(languageService.GetValue("STORED_VALUE_ACCOUNT_PROCESSING"), creditHandlerService.GetStoredValueName());
                         break;

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Windows.Controls;
 
 namespace Ui.Kiosk
@@ -7,6 +8,9 @@ namespace Ui.Kiosk
         public UserAccountControl()
         {
             InitializeComponent();
+            var viewModel = App.Current.Services.GetService<UserAccountViewModel>();
+            DataContext = viewModel;
+            Loaded += (s, e) => viewModel.ViewLoadedCommand.Execute(null);
         }
     }
 }

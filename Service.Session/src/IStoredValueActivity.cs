@@ -14,6 +14,7 @@ namespace Service.Session
 
         void Register(AccountInfo accountInfo, bool logIn);
         void AccountSearch(AccountInfo accountInfo, bool isLoginingToAccount);
+        void AddNewCard(TransactionData transaction);
         void UpdateInfo(TransactionData transaction);
         void RecoverPin(AccountInfo accountInfo);
         void GetInfo(bool refresh);

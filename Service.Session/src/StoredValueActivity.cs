@@ -55,6 +55,15 @@ namespace Service.Session
             Run(For(accountInfo), (client, x) => client.StoredValueSearchAccount(x), GetInfoSuccess, RegistrationFailure);
         }
 
+        /// <summary>
+        /// Adds the card in transaction.Barcode to the holder a registration was refused for, found by its e-mail or phone
+        /// and the PIN; the outcome comes back as a log in's
+        /// </summary>
+        public void AddNewCard(TransactionData transaction)
+        {
+            Run(transaction, (client, x) => { client.isAddingNewCard = true; client.StoredValueSearchAccount(x); }, GetInfoSuccess, RegistrationFailure);
+        }
+
         public void UpdateInfo(TransactionData transaction)
         {
             Run(transaction, (client, x) => client.StoredValueVECardUpdateInfo(x), GetInfoSuccess, GetInfoFailure);

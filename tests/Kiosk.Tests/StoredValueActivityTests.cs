@@ -42,6 +42,8 @@ namespace Kiosk.Tests
             collection.AddSingleton<IShoppingCartService, ShoppingCartService>();
             collection.AddSingleton<ISessionService, SessionService>();
             collection.AddTransient<IStoredValueActivity, StoredValueActivity>();
+            collection.AddTransient<IShoppingActivity, ShoppingActivity>();
+            collection.AddTransient<ICheckoutActivity, CheckoutActivity>();
             services = collection.BuildServiceProvider();
             activity = services.GetRequiredService<ISessionService>().GetActivity<IStoredValueActivity>(true);
             activity.GetInfoSuccess += (s, e) => raised.Add((nameof(activity.GetInfoSuccess), e));
@@ -74,12 +76,9 @@ namespace Kiosk.Tests
             new AccountInfo { SearchEntry = entry, PinNumber = pin, StoredValueTransactionType = type };
 
         [Fact]
-        public void Register_OpensTheScannedCardsAccount_AndAnExistingHolderIsRefusedAsInvalid()
+        public void Register_OpensTheCardsAccount_AnExistingHolderIsRefusedAsInvalid_AndItsPinAddsTheNewCard()
         {
-            var scan = new TransactionData { TransactionType = DataModel.TransactionType.BALANCEINQUIRY, Barcode = "VE1001" };
-            service.SubmitTransaction(scan);   // the kiosk asks for a scanned card first: unknown, so the screens offer registration
-            Assert.True(TestKiosk.Eventually(() => scan.Status == CreditHandlerTransactionStatus.FAILURE, 10));
-
+            // a freshly started kiosk: no transaction has gone through the client before
             var (name, e) = Raised(() => activity.Register(new AccountInfo { Barcode = "VE1001", FirstName = "Ann", LastName = "Lee", Email = "ann@example.com", PhoneNumber = "5550101", PinNumber = "4321", StoredValueTransactionType = StoredValueTransactionType.Register }, true));
             var holder = stubs.VeCash.Holders.Single(x => x.Email == "ann@example.com");
             Assert.Equal(("RegistrationSuccess", StoredValueTransactionType.Register, holder.Id, "4321"), (name, e.StoredValueInfo.StoredValueTransactionType, e.StoredValueInfo.AccountHolderId, holder.Password));
@@ -89,6 +88,15 @@ namespace Kiosk.Tests
             Assert.Equal(("RegistrationFailure", StoredValueTransactionType.Invalid, "VE1002"), (name, e.StoredValueInfo.StoredValueTransactionType, e.Barcode));
             Assert.False(client.is400Error);
             Assert.Single(stubs.VeCash.Holders, x => x.Email == "ann@example.com");
+
+            // the existing-account screen: the holder's PIN adds the new card to that account, a wrong one comes back as a log in's
+            foreach (var (pin, outcome, result) in new[] { ("1111", "RegistrationFailure", "403"), ("4321", "GetInfoSuccess", "") })
+            {
+                e.StoredValueInfo.PinNumber = pin;
+                var addCard = new TransactionData { StoredValueInfo = e.StoredValueInfo, Barcode = e.Barcode };
+                Assert.Equal((outcome, result), (Raised(() => activity.AddNewCard(addCard)).name, client.ResultMessage));
+            }
+            Assert.Equal(new[] { "VE1001", "VE1002" }, holder.Accounts.Select(x => x.Token).OrderBy(x => x));
         }
 
         [Fact]
@@ -103,6 +111,22 @@ namespace Kiosk.Tests
             {
                 var (name, e) = Raised(() => activity.AccountSearch(Login(entry, pin), true));
                 Assert.Equal(("RegistrationFailure", StoredValueTransactionType.Login, result), (name, e.StoredValueInfo.StoredValueTransactionType, client.ResultMessage));
+            }
+        }
+
+        [Fact]
+        public void LogInToPay_ChargesTheAccountForTheCart_AndOverTheBalanceIsInsufficientFunds()
+        {
+            var session = services.GetRequiredService<ISessionService>();
+            var (_, login) = Raised(() => activity.AccountSearch(Login("pat@example.com", "1234", StoredValueTransactionType.LoginWithCheckout), true));
+            var account = stubs.VeCash.Holders[0].Accounts[0];
+            foreach (var (price, status, balance) in new[] { (2.50M, CreditHandlerTransactionStatus.SUCCESS, 15M), (20M, CreditHandlerTransactionStatus.FAILURE, 15M) })
+            {
+                session.ResetActivities();
+                session.GetActivity<IShoppingActivity>(true).AddItem(new DataModel.Product { Code = "A", Name = "Apple", Price = price }, 2);
+                var purchase = session.GetActivity<ICheckoutActivity>(true).Checkout(login);
+                Assert.True(TestKiosk.Eventually(() => purchase.Status == status, 10));
+                Assert.Equal((balance, status == CreditHandlerTransactionStatus.FAILURE), (account.CurrentBalance, purchase.InsufficientFunds));
             }
         }
 
