@@ -8,6 +8,8 @@ namespace Service.Middleware
         event EventHandler Reboot;
         event EventHandler SoftReboot;
 
+        string ActivationCode { get; }
+
         void Start();
     }
 }

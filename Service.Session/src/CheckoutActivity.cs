@@ -1,8 +1,6 @@
 using DataModel;
 using Service.CreditHandler;
 using Service.ShoppingCart;
-using System;
-using System.Linq;
 
 namespace Service.Session
 {
@@ -22,20 +20,15 @@ namespace Service.Session
         /// </summary>
         public TransactionData Checkout(TransactionData storedValueLogin)
         {
-            var items = shoppingCartService.GetShoppingCart().ToSaleItems();
+            var sale = shoppingCartService.GetShoppingCart().ToSale();
+            sale.PaymentTypeId = PaymentTypes.StoredValue;
             var transaction = new TransactionData
             {
                 TransactionType = TransactionType.StoredValuePurchase,
                 TransactionMethod = TransactionMethod.StoredValue,
                 Barcode = storedValueLogin.Barcode,
                 StoredValueInfo = storedValueLogin.StoredValueInfo,
-                Sale = new Sale
-                {
-                    TransactionDate = DateTime.Now,
-                    PaymentTypeId = PaymentTypes.StoredValue,
-                    SaleItems = items,
-                    GrandTotal = items.Sum(x => (x.Price - x.Discount + x.Fee + x.Deposit + x.Tax1 + x.Tax2 + x.Tax3 + x.Tax4) * x.Quantity)
-                }
+                Sale = sale
             };
             creditHandlerService.SubmitTransaction(transaction);
             return transaction;

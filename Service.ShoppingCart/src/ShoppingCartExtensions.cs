@@ -15,6 +15,28 @@ namespace Service.ShoppingCart
             return cart.GroupBy(x => x.Code).Select(x => ToSaleItem(x.First(), x.Count())).ToList();
         }
 
+        /// <summary>
+        /// The cart as a sale: its items and the grand total a checkout charges for them
+        /// </summary>
+        public static Sale ToSale(this IEnumerable<Product> cart)
+        {
+            var items = cart.ToSaleItems();
+            return new Sale
+            {
+                TransactionDate = DateTime.Now,
+                SaleItems = items,
+                GrandTotal = items.Sum(x => (x.Price - x.Discount + x.Fee + x.Deposit + x.Tax1 + x.Tax2 + x.Tax3 + x.Tax4) * x.Quantity)
+            };
+        }
+
+        /// <summary>
+        /// The taxes the sale's grand total holds
+        /// </summary>
+        public static decimal GetTax(this Sale sale)
+        {
+            return sale.SaleItems.Sum(x => (x.Tax1 + x.Tax2 + x.Tax3 + x.Tax4) * x.Quantity);
+        }
+
         private static SaleItem ToSaleItem(Product product, int quantity)
         {
             var taxable = product.Price - product.Discount + product.Fee;

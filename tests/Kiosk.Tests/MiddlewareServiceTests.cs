@@ -63,7 +63,7 @@ namespace Kiosk.Tests
             var softReboots = 0;
             service.SoftReboot += (s, e) => softReboots++;
             service.Start();
-            Until(() => service.ActivationCode != null);
+            Until(() => ((IMiddlewareService)service).ActivationCode != null);
             Assert.Equal((0, ""), (softReboots, kiosk.Configuration.GetValue(SettingNames.MIDDLEWARE_MIDDLEWAREAPIKEY)));
 
             BackOffice.Activate(service.ActivationCode, "KIOSK-7");

@@ -4,11 +4,15 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DataModel;
+using DataModel.Repositories;
 using Microsoft.Extensions.DependencyInjection;
+using Service.Configuration.Enums;
 using Service.CreditHandler;
+using Service.Device;
 using Service.Language;
 using Service.Session;
 using Service.ShoppingCart;
+using Service.TemperatureMonitor;
 using Xunit;
 
 namespace Kiosk.Tests
@@ -18,7 +22,7 @@ namespace Kiosk.Tests
     /// </summary>
     public sealed class SessionTests : IDisposable
     {
-        private readonly TestKiosk kiosk = new TestKiosk();
+        private readonly TestKiosk kiosk = new TestKiosk((SettingNames.DEVICES_ATTACHED, "SensorBoard"), (SettingNames.TEMPMONITOR_1_AREAS, "Cooler"), (SettingNames.TEMPMONITOR_1_MAX, "41"));
         private readonly CreditHandlerService creditHandler;
         private readonly ServiceProvider services;
 
@@ -30,6 +34,7 @@ namespace Kiosk.Tests
             creditHandler = new CreditHandlerService(kiosk.Devices, kiosk.Configuration, kiosk.Repository);
             var collection = new ServiceCollection();
             collection.AddSingleton<ICreditHandlerService>(creditHandler);
+            collection.AddSingleton<IEquipmentRepository>(kiosk.Repository);
             collection.AddSingleton<IShoppingCartService, ShoppingCartService>();
             collection.AddSingleton<ISessionService, SessionService>();
             collection.AddTransient<IShoppingActivity, ShoppingActivity>();
@@ -68,6 +73,26 @@ namespace Kiosk.Tests
         }
 
         [Fact]
+        public void AProductTheTemperatureMonitorLockedSinceTheSearchLoadedIt_IsNotAdded()
+        {
+            kiosk.AddProducts(new Product { Code = "M", Name = "Milk", Area = "Cooler" }, new Product { Code = "C", Name = "Chips", Area = "Shelf" });
+            var products = kiosk.Repository.GetProducts();
+            kiosk.Devices.GetDevice<SensorBoard>().SetTemperature(1, 45M);
+            var monitor = new TemperatureMonitorService(kiosk.Devices, kiosk.Configuration, kiosk.Repository);
+            monitor.Start();
+            try
+            {
+                Assert.True(TestKiosk.Eventually(() => kiosk.Repository.GetProduct("M").TempLocked));
+                products.ForEach(x => Session.GetActivity<IShoppingActivity>(true).AddItem(x, null));
+                Assert.Equal(new[] { "Chips" }, Cart.ShoppingCart.Select(x => x.Name));
+            }
+            finally
+            {
+                monitor.Stop();
+            }
+        }
+
+        [Fact]
         public void Checkout_SubmitsTheCartToTheCreditHandler_AsAPurchaseOnTheLoggedInAccount()
         {
             var shopping = Session.GetActivity<IShoppingActivity>(true);
@@ -79,6 +104,8 @@ namespace Kiosk.Tests
 
             Assert.Equal((TransactionType.PURCHASE, TransactionMethod.StoredValue, "VE-1", "a@b.c"), (purchase.TransactionType, purchase.TransactionMethod, purchase.Barcode, purchase.StoredValueInfo.Email));
             Assert.Equal(2 * (1.45M + 0.05M + 0.10M + 0.01M) + 2M, purchase.Sale.GrandTotal);
+            var cart = Cart.GetShoppingCart().ToSale();   // the totals the cart screen shows: the subtotal and tax make up the amount charged
+            Assert.Equal((5M, 0.22M, purchase.Sale.GrandTotal), (cart.GrandTotal - cart.GetTax(), cart.GetTax(), cart.GrandTotal));
             Assert.Equal(new[] { 2, 1 }, purchase.Sale.SaleItems.Select(x => x.Quantity));
             var row = kiosk.Repository.GetReloadTransaction(purchase.Id);
             Assert.Equal("SUBMITTED", row.Status);
