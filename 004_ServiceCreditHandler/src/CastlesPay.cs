@@ -6,6 +6,7 @@ using Service.Device;
 using Service.Device.Helpers;
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Service.CreditHandler
 {
@@ -17,6 +18,7 @@ namespace Service.CreditHandler
 
         ICastlesTerminal castlesTerminal;
         ICreditHandlerService creditHandlerService;
+        Heartland heartland;
         #endregion
 
         #region Public Properties
@@ -30,6 +32,7 @@ namespace Service.CreditHandler
             StoredValueName = "CastlesPay";
             this.castlesTerminal = castlesTerminal;
             this.creditHandlerService = creditHandlerService;
+            this.heartland = heartland;
             Init();
         }
 
@@ -38,6 +41,11 @@ namespace Service.CreditHandler
             var command = new ResetCommand();
             command.CommandComplete += ResetCommand_CommandComplete;
             castlesTerminal.SubmitCommand(command);
+        }
+
+        public void GetCardDataType(CardData cardData)
+        {
+            heartland.GetCardDataType(cardData);
         }
 
         public void ProcessTransaction(TransactionData transaction)
@@ -64,6 +72,16 @@ namespace Service.CreditHandler
 
         private void Init()
         {
+            // -- Only called once to retrieve the Serial Number the terminal's heartbeat is posted under.
+            Task.Factory.StartNew(() =>
+            {
+                var getSettingsCommand = new GetSettingsCommand(GctSetting.SERIALNUMBER);
+                castlesTerminal.SubmitCommand(getSettingsCommand);
+                getSettingsCommand.GetResponse();
+                castlesTerminal.SerialNumber = getSettingsCommand.SerialNumber.TrimStart('0');
+                logger.Info("GetSettingsCommand retrieved serial number: " + getSettingsCommand.SerialNumber + " from the UPT1000 device");
+            });
+
             // -- The terminal's heartbeat carries its offline flag, pending transaction count and IP address.
             var runnerCommand = new SessionBeginCommand();
             runnerCommand.CommandComplete += SessionBeginCommand_CommandComplete;
@@ -135,11 +153,6 @@ namespace Service.CreditHandler
         public bool HasBarcodePayment()
         {
             return false;
-        }
-
-        public void GetCardDataType(CardData cardData)
-        {
-            return;
         }
 
         public bool HasPromotionCodes()

@@ -660,10 +660,11 @@ namespace Service.CreditHandler
                                 Offline = transaction.Offline
                             };
 
+                            transaction.ReloadTransaction.TransactionId = new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString();
+                            transaction.ReloadTransaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                             transaction.ReloadTransaction.Id = creditHandlerService.SaveToDB(transaction.ReloadTransaction);
                             transaction.ReloadTransactionId = transaction.ReloadTransaction.Id;
                             transaction.Sale = transaction.ReloadTransaction.Sale;
-                            transaction.ReloadTransaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                         }
                     }
 

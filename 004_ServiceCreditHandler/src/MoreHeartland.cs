@@ -573,6 +573,7 @@ namespace Service.CreditHandler
                                 //Call Heartland for the CreditSale
                                heartland.isUSAT = true;
                                 heartland.CreditSale(transaction);
+                                heartland.isUSAT = false;
 
                                 if (transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                                 {

@@ -56,6 +56,14 @@ namespace Kiosk.Tests
             Until(() => terminal.Reboots == 2);
         }
 
+        [Fact]
+        public void ACardSwipe_IsTypedThroughHeartland()
+        {
+            var card = new CardData { Track2Masked = ";627722******0001=2512?" };
+            service.GetCardDataType(card);
+            Assert.Equal(CardType.LoyaltyCard, card.CardType);
+        }
+
         [Theory]
         [InlineData(UPT1000.SaleOutcome.Approved, "SUCCESS", "SUCCESS {0} TRANSACTION ID:000001")]
         [InlineData(UPT1000.SaleOutcome.Declined, "FAILURE", "FAILURE DECLINED {0}")]

@@ -93,6 +93,16 @@ namespace Kiosk.Tests
         }
 
         [Fact]
+        public void TheCastlesPayTerminalsHeartbeat_IsPostedUnderTheSerialNumberTheTerminalReported()
+        {
+            Create(Key, (SettingNames.DEVICES_ATTACHED, "UPT1000"), (SettingNames.CREDITHANDLER_CLIENT, "CastlesPay"), (SettingNames.MIDDLEWARE_MIDDLEWARESENDHEARTBEAT, "1"));
+            ((UPT1000)kiosk.Devices.GetDevice<ICastlesTerminal>()).SerialNumber = "000123456";
+            Assert.IsType<CastlesPay>(CreditHandlerClient.Factory(kiosk.Devices, new CreditHandlerService(kiosk.Devices, kiosk.Configuration, kiosk.Repository), kiosk.Configuration));
+            service.Start();
+            Until(() => BackOffice.Posted("123456", "heartbeats").Any());
+        }
+
+        [Fact]
         public void Products_SyncWithPlanogramsDisplayogramsAndImages_AndRaiseProductUpdate()
         {
             Create(Key);

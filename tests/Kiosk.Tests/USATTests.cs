@@ -157,18 +157,22 @@ namespace Kiosk.Tests
         [Theory]
         [InlineData("USAT")]
         [InlineData("MoreHeartland")]
-        public void Reload_ByCreditCard_AndByCashRecoveringTheAccountFromTheSwipe(string name)
+        public void Reload_ByCreditCard_ADeclinedCardLeavesTheNextSaleChargedOnce_AndByCashRecoveringTheAccountFromTheSwipe(string name)
         {
             Create(name);
-            var byCard = new TransactionData
+            TransactionData ByCard(decimal amount) => new TransactionData
             {
-                TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CardSwipe, ReloadAmount = 10M, CardSwipes = { Swipe(VISA), Swipe(MORE) },
+                TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CardSwipe, ReloadAmount = amount, CardSwipes = { Swipe(VISA), Swipe(MORE) },
                 StoredValueInfo = new AccountInfo { AccountId = "1001", Attributes = new Dictionary<string, string> { ["consumerId"] = "5001" } }
             };
-            Run(byCard);
+            Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Run(ByCard(500M)).Status);
+            var credit = Run(Sale(2.25M, Swipe(VISA)));
+            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 1), (credit.Status, credit.NumberOfAttempts));
+
+            var byCard = Run(ByCard(10M));
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 35M), (byCard.Status, byCard.StoredValueInfo.Balance));
             Assert.Contains("<replenishBalanceAmount>3500</replenishBalanceAmount>", byCard.TransactionResult);
-            Assert.Equal(name == "USAT" ? (9000L, 100M) : (10000L, 90M), (stubs.EPortConnect.Cards[VISA].Balance, stubs.Portico.Cards[VISA].Limit));
+            Assert.Equal(name == "USAT" ? (8775L, 100M) : (10000L, 87.75M), (stubs.EPortConnect.Cards[VISA].Balance, stubs.Portico.Cards[VISA].Limit));
 
             var byCash = Run(new TransactionData
             {

@@ -189,7 +189,12 @@ namespace Kiosk.Tests
             Assert.Equal((SUCCESS, account.Id, 10M), (veDetails.Status, veDetails.StoredValueInfo.AccountId, veDetails.StoredValueInfo.Balance));
             Assert.Equal((SUCCESS, 6M), (Run(Purchase("VE3001", 4M)).Status, account.CurrentBalance));
             Assert.Equal((SUCCESS, 11M), (Run(Reload("VE3001", TransactionMethod.MERCHCASH, 5M)).Status, account.CurrentBalance));
-            Assert.Equal((SUCCESS, 13M), (Run(Reload("VE3001", TransactionMethod.SWIPE, 2M, true)).Status, account.CurrentBalance));
+            var byCard = Run(Reload("VE3001", TransactionMethod.SWIPE, 2M, true));
+            Assert.Equal((SUCCESS, 13M), (byCard.Status, account.CurrentBalance));
+            var leg = kiosk.Repository.GetReloadTransaction(byCard.ReloadTransactionId);   // the card leg's row, named by the Reload row
+            Assert.True(TestKiosk.Eventually(() => kiosk.Repository.GetPendingReloads().Any(x => x.TransactionId == byCard.TransactionId)));
+            Assert.Equal(("SUCCESS", leg.TransactionId), (leg.Status, kiosk.Repository.GetPendingReloads().Single(x => x.TransactionId == byCard.TransactionId).PaymentTransactionId));
+            Assert.NotEmpty(leg.TransactionId);
         }
     }
 }
