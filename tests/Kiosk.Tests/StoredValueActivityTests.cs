@@ -39,6 +39,7 @@ namespace Kiosk.Tests
 
             var collection = new ServiceCollection();
             collection.AddSingleton<ICreditHandlerService>(service);
+            collection.AddSingleton<DataModel.Repositories.IEquipmentRepository>(kiosk.Repository);
             collection.AddSingleton<IShoppingCartService, ShoppingCartService>();
             collection.AddSingleton<ISessionService, SessionService>();
             collection.AddTransient<IStoredValueActivity, StoredValueActivity>();
