@@ -110,6 +110,12 @@ namespace Service.CreditHandler
             if (!isVECard)
             {
                 uri = configurationService.GetValue(SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTURI);
+
+                if (!uri.EndsWith("/"))
+                {
+                    uri += "/";
+                }
+
                 uriResponse = new Uri(uri + action);
             }
             else
@@ -159,11 +165,6 @@ namespace Service.CreditHandler
                     client = new HttpClient(httpClientHandler);
                 }
 
-                if (!uri.EndsWith("/"))
-                {
-                    uri += "/";
-                }
-
                 requestMessage = new HttpRequestMessage(method, uriResponse);
 
                 if (!isVECard)
@@ -196,7 +197,7 @@ namespace Service.CreditHandler
                     number = "quadbb~" + number.Substring(0, 15);
                 }
 
-                HttpRequestMessage request = GetClientRequest(HttpMethod.Get, "migrate/account/" + transaction.GetStoredValueCardNumber());
+                HttpRequestMessage request = GetClientRequest(HttpMethod.Get, "migrate/account/" + number);
                 Task<HttpResponseMessage> response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
                 response.Wait();
 
@@ -350,6 +351,11 @@ namespace Service.CreditHandler
                 request.Content = new StringContent(JsonConvert.SerializeObject(purchaseMessage), Encoding.UTF8, "application/json");
 
                 purchaseMessage.card_number = !String.IsNullOrEmpty(transaction.Barcode) && transaction.Barcode.Length > 0 ? "**** BARCODE ****" : "**** CARD_SWIPE ****";
+
+                if (!String.IsNullOrEmpty(purchaseMessage.account_info))
+                {
+                    purchaseMessage.account_info = "quadbb~" + purchaseMessage.card_number;
+                }
 
                 transaction.TransactionRequest = JsonConvert.SerializeObject(purchaseMessage);
 
@@ -538,7 +544,7 @@ namespace Service.CreditHandler
                     }
                     else
                     {
-                        if (transaction.ReloadTransaction?.Status != CreditHandlerTransactionStatus.FAILURE)
+                        if (transaction.ReloadTransaction != null && transaction.ReloadTransaction.Status != CreditHandlerTransactionStatus.FAILURE)
                         {
                             reloadMessage.load_type = "card";
 
@@ -556,7 +562,7 @@ namespace Service.CreditHandler
                         else
                         {
                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
-                            transaction.TransactionResult += $"Heartland Reload Failure: Dependent CreditSale transaction ID:({transaction.ReloadTransaction.Id}) failure";
+                            transaction.TransactionResult += $"Heartland Reload Failure: Dependent CreditSale transaction ID:({transaction.ReloadTransaction?.Id}) failure";
 
                             creditHandlerService.SaveToDB(transaction);
                         }
@@ -1114,6 +1120,7 @@ namespace Service.CreditHandler
                 {
                     logger.Error($"Heartland CreditReversal Error: Unable to parse GatewayTxnId from Sale TransactionId: {transaction.Sale?.TransactionId}");
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                    creditHandlerService.SaveToDB(transaction);
                     return;
                 }
 
@@ -1152,7 +1159,7 @@ namespace Service.CreditHandler
                 {
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
 
-                    finalStatus = $"Heartland CreditReversal: Transaction - Error: {transaction.TransactionId} {response.Ver10.Header.GatewayRspCode}-{response.Ver10.Header.GatewayRspMsg}";
+                    finalStatus = $"Heartland CreditReversal: Transaction - Error: {transaction.TransactionId} {response?.Ver10?.Header?.GatewayRspCode}-{response?.Ver10?.Header?.GatewayRspMsg}";
                     logger.Error(finalStatus);
                 }
 
@@ -1188,8 +1195,6 @@ namespace Service.CreditHandler
                     TransactionMethod = TransactionMethod.Software,
                     TransactionType = TransactionType.BatchClose
                 };
-
-                transactionData.TransactionResult += response.ToXml();
 
                 if (response.Ver10.Header.GatewayRspCode == 0)
                 {
@@ -1373,7 +1378,14 @@ namespace Service.CreditHandler
 
                 PosResponse response = SendMessage(portico);
 
-                message.Add("Pass", "Pass");
+                if (response?.Ver10?.Header?.GatewayRspCode == 0)
+                {
+                    message.Add("Pass", "Pass");
+                }
+                else
+                {
+                    message.Add("False", $"{response?.Ver10?.Header?.GatewayRspCode}-{response?.Ver10?.Header?.GatewayRspMsg}");
+                }
             }
             catch(Exception ex)
             {

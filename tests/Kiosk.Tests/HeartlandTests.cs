@@ -112,6 +112,21 @@ namespace Kiosk.Tests
         }
 
         [Fact]
+        public void UsConnect_QuadCard_DetailsAndPurchaseByItsAccountInfo_NumberNotStored()
+        {
+            const string QUAD = "5857100000000001";
+            stubs.USConnect.Accounts["quadbb~585710000000000"] = new Stubs.USConnect.Account { account_Id = "UC-QUAD", available_balance = 10M, active = true };
+
+            var details = Run(new TransactionData { TransactionType = TransactionType.StoredValueAccountDetails, Barcode = QUAD });
+            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, "UC-QUAD"), (details.Status, details.StoredValueInfo?.AccountId));
+
+            var purchase = Run(Purchase(4M, QUAD));
+            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 6M), (purchase.Status, purchase.StoredValueInfo.Balance));
+            using (var db = Db())
+                Assert.DoesNotContain("585710", db.Transactions.Single(x => x.Id == purchase.Id).TransactionData);
+        }
+
+        [Fact]
         public void UsConnect_LoadByCashAndByCard_CardSaleFirstThenLoad_ReloadSavedWithItsPayment()
         {
             var cash = Run(new TransactionData { TransactionType = TransactionType.StoredValueLoad, TransactionMethod = TransactionMethod.Cash, Barcode = UC, ReloadAmount = 5M });
