@@ -130,8 +130,6 @@ namespace Service.CreditHandler
 
         public void ProcessUpdates()
         {
-            cts.Token.WaitHandle.WaitOne(new TimeSpan(0, 0, 1));
-
             switch (msr.GetManufacturer())
             {
                 case "Ingenico":
@@ -147,6 +145,7 @@ namespace Service.CreditHandler
             }
 
             logger.Info("CreditHandlerClient USAT starting up Setting Up " + serialNumberPrefix + msr.GetSerialNumber());
+            cts.Token.WaitHandle.WaitOne(new TimeSpan(0, 0, 1));
 
             while (!cts.IsCancellationRequested)
             {
@@ -568,7 +567,7 @@ namespace Service.CreditHandler
                             // Get Card Data
                             var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.CREDIT).FirstOrDefault();
 
-                            if (cardData != null)
+                            if (cardData != null && transaction.StoredValueInfo.Attributes.ContainsKey("consumerId"))
                             {
                                 //Call Heartland for the CreditSale
                                heartland.isUSAT = true;
@@ -664,8 +663,11 @@ namespace Service.CreditHandler
                                 if (cardSwipe != null)
                                 {
                                     EC2CardInfo response1 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe?.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
-                                    transaction.StoredValueInfo.AccountId = response1.cardId.ToString();
-                                    transaction.StoredValueInfo.Attributes["consumerId"] = consumerId = response1.consumerId.ToString();
+                                    if (response1.returnCode == (int)USATReturnCodeType.SUCCESS)
+                                    {
+                                        transaction.StoredValueInfo.AccountId = response1.cardId.ToString();
+                                        transaction.StoredValueInfo.Attributes["consumerId"] = consumerId = response1.consumerId.ToString();
+                                    }
                                 }
                                 else
                                 {
@@ -947,7 +949,7 @@ namespace Service.CreditHandler
                     {
                         long usatTransactionId = transaction.GetUSATTransactionID();
 
-                        transaction.TransactionRequest = String.Format("EPortConnectService.EC2Response response = client?.untokenize(Username, Password, " + serialNumber + 
+                        transaction.TransactionRequest = String.Format("EPortConnectService.EC2Response response = client?.untokenize(Username, Password, " + terminalSerialNumber + 
                                                                     ", " + cardToken.CardId + ", Token, string.Empty)");
 
                         EC2Response response = client?.untokenize(mobileKey, clientId, terminalSerialNumber, Int32.Parse(cardToken.CardId), cardToken.Token, String.Empty);

@@ -603,7 +603,7 @@ namespace Service.CreditHandler
                                 };
 
                                 CardData cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.CreditCard).FirstOrDefault();
-                                if (cardData != null)
+                                if (cardData != null && transaction.StoredValueInfo.Attributes.ContainsKey("consumerId"))
                                 {
                                     var t_entryType = cardData.Contactless ? nameof(ENTRY_TYPE_CONTACTLESS) : nameof(ENTRY_TYPE_SWIPE);
 
@@ -699,8 +699,11 @@ namespace Service.CreditHandler
                                             keySerialNumber: cardData?.KeySerialNumber ?? string.Empty,  // Tag DFDF 3F
                                             entryType: ENTRY_TYPE_SWIPE,    // Tag 5C
                                             tranResult: string.Empty);      // Tag 7E
-                                        transaction.StoredValueInfo.AccountId = response.cardId.ToString();
-                                        transaction.StoredValueInfo.Attributes["consumerId"] = t_consumerId = response.consumerId.ToString();
+                                        if (response.returnCode == 1)
+                                        {
+                                            transaction.StoredValueInfo.AccountId = response.cardId.ToString();
+                                            transaction.StoredValueInfo.Attributes["consumerId"] = t_consumerId = response.consumerId.ToString();
+                                        }
                                     }
                                     else
                                         logger.Error("USAT Reload Cash - failed retreiving required AccountId/ConsumerId");
@@ -991,7 +994,7 @@ namespace Service.CreditHandler
                     {
                         var t_tranid = transaction.GetUSATTransactionID();
 
-                        transaction.TransactionRequest = string.Format("EPortConnectService.EC2Response response = client?.untokenize(Username, Password, " + serialNumber + ", " + token.CardId + ", Token, string.Empty)");
+                        transaction.TransactionRequest = string.Format("EPortConnectService.EC2Response response = client?.untokenize(Username, Password, " + t_ssn + ", " + token.CardId + ", Token, string.Empty)");
                         var response = client?.untokenize(
                             username: t_username,
                             password: t_password,

@@ -20,6 +20,8 @@ namespace Service.CreditHandler
                 if (!long.TryParse(transaction.TransactionId, out transactionId))
                 {
                     logger.Error($"GetUSATTransactionID: Failure to read populated transactionId:{transaction.TransactionId} - defaulting to current Timestamp");
+                    transactionId = transaction.GenerateTimestamp();
+                    transaction.TransactionId = transactionId.ToString();
                 }
             }
             else
@@ -150,7 +152,7 @@ namespace Service.CreditHandler
         }
 
         public static decimal ToCurrency(this long value) => value / 100M;
-        public static long ToIntegerCurrency(this decimal value) => (int)Math.Round(100 * value, MidpointRounding.AwayFromZero);
+        public static long ToIntegerCurrency(this decimal value) => (long)Math.Round(100 * value, MidpointRounding.AwayFromZero);
     }
 
 

@@ -196,6 +196,15 @@ namespace Kiosk.Tests
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, CreditHandlerTransactionStatus.FAILURE), (sale.Status, unknown.Status));
             client.BatchTransactions(new List<TransactionData> { sale });
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, sale.Status);
+
+            // a transaction id that is no number: charged and settled under the current timestamp, as the log says
+            var before = DateTimeOffset.Now.ToUnixTimeSeconds();
+            var named = Sale(1M, Swipe(MORE));
+            named.TransactionId = "SALE-1";
+            Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, Run(named).Status);
+            Assert.True(long.TryParse(named.TransactionId, out var tranId) && tranId >= before, named.TransactionId);
+            client.BatchTransactions(new List<TransactionData> { named });
+            Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, named.Status);
         }
 
         [Theory]
