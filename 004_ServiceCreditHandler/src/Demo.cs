@@ -222,6 +222,10 @@ namespace Service.CreditHandler
                                 isVECard = true;
                                 StoredValueVECardPurchase(transaction);
                             }
+                            else
+                            {
+                                StoredValuePurchase(transaction);
+                            }
                         }
                         else
                         {
@@ -428,6 +432,8 @@ namespace Service.CreditHandler
             catch (Exception e)
             {
                 logger.Error(e, "StoredValuePurchase Error - An unhandled exception has occurred while attempting a Loyalty Purchase");
+                transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                creditHandlerService.SaveToDB(transaction);
             }
         }
 
@@ -585,7 +591,7 @@ namespace Service.CreditHandler
                 db.Add(cardNumber, info);
             }
 
-            if (transaction.TransactionMethod != TransactionMethod.MERCHCASH)
+            if (transaction.TransactionMethod != TransactionMethod.MERCHCASH && transaction.CardSwipes.Where(x => x.CardType == CardType.CREDIT).Any())
             {
                 info.Balance += transaction.ReloadAmount;
             }
@@ -623,6 +629,11 @@ namespace Service.CreditHandler
                     transaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                     transaction.ReloadTransactionId = transaction.ReloadTransaction.Id;
                     creditHandlerService.SaveReloadToDB(transaction);
+                    creditHandlerService.SaveToDB(transaction);
+                }
+                else
+                {
+                    transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
                 }
             }
@@ -691,7 +702,7 @@ namespace Service.CreditHandler
 
                         doReload = true;
                     }
-                    else if (transaction.ReloadTransaction?.Status != CreditHandlerTransactionStatus.FAILURE)
+                    else if (transaction.ReloadTransaction != null && transaction.ReloadTransaction.Status != CreditHandlerTransactionStatus.FAILURE)
                     {
                         reloadCashCardDto.load_type = "card";
 
@@ -708,7 +719,7 @@ namespace Service.CreditHandler
                     else
                     {
                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
-                        transaction.TransactionResult += $"Heartland Reload Failure: Dependent CreditSale transaction ID:({transaction.ReloadTransaction.Id}) failure";
+                        transaction.TransactionResult += $"Heartland Reload Failure: Dependent CreditSale transaction ID:({transaction.ReloadTransaction?.Id}) failure";
                         creditHandlerService.SaveToDB(transaction);
                     }
 
@@ -727,6 +738,8 @@ namespace Service.CreditHandler
             catch (Exception e)
             {
                 logger.Error(e, "StoredValueLoad Error - An unhandled exception has occurred while trying to reload a stored value card");
+                transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                creditHandlerService.SaveToDB(transaction);
             }
         }
 
@@ -778,6 +791,8 @@ namespace Service.CreditHandler
             catch (Exception e)
             {
                 logger.Error(e, "An unhandled exception has occurred");
+                transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                creditHandlerService.SaveToDB(transaction);
             }
         }
 
@@ -800,6 +815,7 @@ namespace Service.CreditHandler
                 };
 
                 request.Content = new StringContent(JsonConvert.SerializeObject(bodyInfo), Encoding.UTF8, "application/json");
+                bodyInfo.Password = "****";
 
                 transactionData.TransactionRequest = JsonConvert.SerializeObject(bodyInfo);
 
@@ -902,6 +918,7 @@ namespace Service.CreditHandler
                 };
 
                 request.Content = new StringContent(JsonConvert.SerializeObject(bodyInfo), Encoding.UTF8, "application/json");
+                bodyInfo.Password = "****";
 
                 transactionData.TransactionRequest = JsonConvert.SerializeObject(bodyInfo);
 

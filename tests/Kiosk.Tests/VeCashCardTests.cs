@@ -92,6 +92,7 @@ namespace Kiosk.Tests
             client.StoredValueVECardCreateAccount(transaction);
             var holder = stubs.VeCash.Holders.Single(x => x.Email == "ann@example.com");
             Assert.Equal((SUCCESS, holder.Id, "VE1001", "1234"), (transaction.Status, transaction.StoredValueInfo.AccountHolderId, transaction.Token, holder.Password));
+            Assert.DoesNotContain("1234", kiosk.Repository.GetReloadTransaction(transaction.Id).TransactionData);   // the PIN goes to the server, not into the kiosk's records
 
             // a second card registered with the same email: the holder exists, so the card is added after a log in with the PIN
             var second = new TransactionData { Barcode = "VE1002", StoredValueInfo = new AccountInfo { Email = "ann@example.com", PhoneNumber = "5550199", PinNumber = "1234" } };
@@ -116,6 +117,7 @@ namespace Kiosk.Tests
             login.StoredValueInfo.LastName = "Smith";
             client.StoredValueVECardUpdateInfo(login);
             Assert.Equal((SUCCESS, "Smith"), (login.Status, holder.LastName));
+            Assert.DoesNotContain("1234", login.TransactionRequest);
             foreach (var (pin, status) in new[] { ("1234", SUCCESS), ("9999", FAILURE) })
             {
                 login.StoredValueInfo.PinNumber = pin;
@@ -175,10 +177,13 @@ namespace Kiosk.Tests
             var promotion = Run(new TransactionData { TransactionType = TransactionType.PROMOTIONCODE, Barcode = card, PromoCode = "vekiosk" });
             Assert.Equal((SUCCESS, 0.87M, "0.87"), (promotion.Status, promotion.StoredValueInfo.Balance, promotion.StoredValueInfo.Attributes["Redeemed_Credit"]));
             Assert.Equal(FAILURE, Run(new TransactionData { TransactionType = TransactionType.PROMOTIONCODE, Barcode = card, PromoCode = "OTHER" }).Status);
+            Assert.Equal(FAILURE, Run(Reload(card, TransactionMethod.SWIPE, 5M)).Status);   // no credit card to pay with: no reload
             Assert.Equal(SUCCESS, Run(Reload(card, TransactionMethod.SWIPE, 5M, true)).Status);
             var purchase = Purchase(null, 2M);
             purchase.Token = register.Token;
             Assert.Equal((SUCCESS, 3.87M), (Run(purchase).Status, purchase.StoredValueInfo.Balance));
+            var byBarcode = Run(Purchase(card, 1M));   // a demo card scanned while a VE prefix is set
+            Assert.Equal((SUCCESS, 2.87M), (byBarcode.Status, byBarcode.StoredValueInfo.Balance));
             var tooDear = Purchase(null, 10M);
             tooDear.Token = register.Token;
             Assert.True(Run(tooDear).Status == FAILURE && tooDear.InsufficientFunds);
@@ -195,6 +200,8 @@ namespace Kiosk.Tests
             Assert.True(TestKiosk.Eventually(() => kiosk.Repository.GetPendingReloads().Any(x => x.TransactionId == byCard.TransactionId)));
             Assert.Equal(("SUCCESS", leg.TransactionId), (leg.Status, kiosk.Repository.GetPendingReloads().Single(x => x.TransactionId == byCard.TransactionId).PaymentTransactionId));
             Assert.NotEmpty(leg.TransactionId);
+            var noCard = Run(Reload("VE3001", TransactionMethod.SWIPE, 2M));   // no credit card, so no card leg
+            Assert.Equal((FAILURE, 13M), (noCard.Status, account.CurrentBalance));
         }
     }
 }
