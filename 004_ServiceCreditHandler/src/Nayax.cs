@@ -143,7 +143,7 @@ namespace Service.CreditHandler
                 {
                     Usr = configurationService.GetValue(SettingNames.CREDITHANDLER_NAYAXLYNX_USERNAME),
                     Pwd = configurationService.GetValue(SettingNames.CREDITHANDLER_NAYAXLYNX_PASSWORD),
-                    ExpirationUTC = DateTime.Now.AddHours(12).ToString("u"),
+                    ExpirationUTC = DateTime.UtcNow.AddHours(12).ToString("u"),
                     TokenId = configurationService.GetValue(SettingNames.CREDITHANDLER_NAYAXLYNX_TOKENID)
                 };
 
@@ -167,9 +167,9 @@ namespace Service.CreditHandler
                     {
                         tokenExpiration = tokenExpiration.ToUniversalTime();
                     } 
-                } 
 
-                result = true;
+                    result = true;
+                } 
             }
             catch (Exception ex)
             {
@@ -383,7 +383,7 @@ namespace Service.CreditHandler
                     }
                     else
                     {
-                        var declineResult = Newtonsoft.Json.JsonConvert.DeserializeObject<DeclinedResponseDto>(content.Result.Substring(content.Result.IndexOf("{")));
+                        var declineResult = content.Result.Contains("{") ? Newtonsoft.Json.JsonConvert.DeserializeObject<DeclinedResponseDto>(content.Result.Substring(content.Result.IndexOf("{"))) : new DeclinedResponseDto();
                         logger.Error($"Heartland Reload Failure: ({(int)result.Result.StatusCode} {result.Result.ReasonPhrase})  {declineResult.code}: {declineResult.message}");
                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                         creditHandlerService.SaveToDB(transaction);
@@ -414,7 +414,14 @@ namespace Service.CreditHandler
 
             nayaxTerminal.SessionBegin += NayaxTerminal_SessionBegin;
             nayaxTerminal.SaleTransactionCompleted += NayaxTerminal_SaleTransactionCompleted;
-            nayaxTerminal.SaleSession(transaction.GetGrandTotal());
+            try
+            {
+                nayaxTerminal.SaleSession(transaction.GetGrandTotal());
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "An unhandled exception has occurred while attempting to start a Nayax sale session on Transaction: " + transaction.Id);
+            }
 
             var sessionTimeout = configurationService.GetValue(SettingNames.DEVICES_NAYAXTERMINALSESSIONTIMEOUT, 30);
             sessionTimeout = sessionTimeout > 30 ? sessionTimeout : 30;
@@ -452,8 +459,8 @@ namespace Service.CreditHandler
         /// <param name="e">Event Args</param>
         private void NayaxTerminal_SessionBegin(object sender, EventArgs e)
         {
-            session.Set();
             sessionTimedOut = false;
+            session.Set();
         }
 
         /// <summary>
@@ -464,8 +471,8 @@ namespace Service.CreditHandler
         private void NayaxTerminal_SaleTransactionCompleted(object sender, bool transactionResult)
         {
             this.transactionResult = transactionResult;
-            terminal.Set();
             timedOut = false;
+            terminal.Set();
         }
 
         #endregion

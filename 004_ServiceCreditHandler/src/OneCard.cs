@@ -371,6 +371,10 @@ namespace Service.CreditHandler
             catch (Exception ex)
             {
                 logger.Error(ex, "StoredValuePurchase Error - An unhandled exception has occurred while attempting a Loyalty Purchase");
+
+                transaction.TransactionResult += "Error - An unhandled exception has occurred while attempting a Loyalty Purchase";
+                transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                creditHandlerService.SaveToDB(transaction);
             }
         }
 
@@ -523,6 +527,10 @@ namespace Service.CreditHandler
             catch (Exception ex)
             {
                 logger.Error(ex, "StoredValuePurchase Error - An unhandled exception has occurred while attempting a Loyalty Purchase");
+
+                transaction.TransactionResult += "Error - An unhandled exception has occurred while attempting a Loyalty Inquiry";
+                transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                creditHandlerService.SaveToDB(transaction);
             }
         }
 

@@ -83,6 +83,24 @@ namespace Kiosk.Tests
         }
 
         [Fact]
+        public void TerminalSale_BegunOnTheTerminalsThread_WaitsForTheCard()
+        {
+            var nayax = new Nayax(terminal, service, kiosk.Configuration);
+            for (int i = 0; i < 100; i++)
+            {
+                var sale = new TransactionData { TransactionType = TransactionType.GET, Sale = new Sale { GrandTotal = 1M, SaleItems = { new SaleItem { ProductCode = "P1", Quantity = 1, Price = 1M } } } };
+                var purchase = new Thread(() => nayax.ProcessTransaction(sale));
+                purchase.Start();
+                Assert.True(TestKiosk.Eventually(() => terminal.SessionAmount == 1M), "no session");
+                terminal.Begin();
+                Thread.Sleep(5);
+                terminal.Approve();
+                purchase.Join();
+                Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, sale.Status);
+            }
+        }
+
+        [Fact]
         public void Lynx_InquiryGivesTheCredit_CashAddRaisesIt_UnknownCardFails()
         {
             var inquiry = Submit(new TransactionData { TransactionType = TransactionType.INQUIRY, Barcode = "7000001" });
@@ -97,6 +115,12 @@ namespace Kiosk.Tests
             {
                 Assert.Equal((5M, PaymentTypes.CASH), (db.Reloads.Single().ReloadAmount, db.Reloads.Single().PaymentTypeId));
             }
+
+            // a server that answers the reload with an error and no JSON body (a path it does not serve): the reload fails
+            kiosk.Configuration.SaveToDB(SettingNames.CREDITHANDLER_NAYAXLYNX_URL, stubs.BaseUrl + "/lynx");
+            var refused = Submit(new TransactionData { TransactionType = TransactionType.CASHADD, TransactionMethod = TransactionMethod.CASH, Barcode = "7000002", ReloadAmount = 5M });
+            Final(refused);
+            Assert.Equal(CreditHandlerTransactionStatus.FAILURE, refused.Status);
         }
     }
 }

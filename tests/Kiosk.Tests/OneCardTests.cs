@@ -70,6 +70,10 @@ namespace Kiosk.Tests
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Run(TransactionType.REFUND, CARD, 4.25M).Status);
             Assert.Equal((15.75M, 1.5M), (stubs.OneCard.Accounts[CARD].Balance, stubs.OneCard.Accounts[LOW].Balance));
             Assert.Equal(1, stubs.OneCard.Logins);
+
+            // logged in, then the server cannot be reached: the purchase fails
+            kiosk.Configuration.SaveToDB(SettingNames.CREDITHANDLER_ONECARD_URL, "http://127.0.0.1:1/onecard");
+            Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Run(TransactionType.PURCHASE, CARD, 1M).Status);
         }
 
         [Fact]
