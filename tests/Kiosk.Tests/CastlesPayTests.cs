@@ -4,6 +4,7 @@ using System.Threading;
 using DataModel;
 using Service.Configuration.Enums;
 using Service.CreditHandler;
+using Service.CreditHandler.Commands.GlobalConnectCastles;
 using Service.Device;
 using Xunit;
 
@@ -62,6 +63,19 @@ namespace Kiosk.Tests
             var card = new CardData { Track2Masked = ";627722******0001=2512?" };
             service.GetCardDataType(card);
             Assert.Equal(CardType.LoyaltyCard, card.CardType);
+        }
+
+        [Fact]
+        public void ASettingSetToZero_ReachesTheTerminal()
+        {
+            var set = new SetSettingsCommand(GctSetting.OFFLINECC, 0);
+            terminal.SubmitCommand(set);
+            set.GetResponse();
+            var get = new GetSettingsCommand(GctSetting.OFFLINECC);
+            terminal.SubmitCommand(get);
+            get.GetResponse();
+            Assert.Equal(GCCastlesTransactionResult.SUCCESS, get.Result);
+            Assert.False(get.OfflineCC);
         }
 
         [Theory]

@@ -55,8 +55,10 @@ namespace Kiosk.Tests
                 && kiosk.Configuration.GetValue(SettingNames.SHOPPINGCART_MAXQUANTITY, 0) == 12);
 
             terminal.AciConnected = false;
+            terminal.MaxAmount = 0;
             terminal.RunnerCommands["ACIStatus"].LastRun = DateTime.MinValue;
             Until(() => failures.Contains("Castles UPT1000 - The terminal is not connected with the ACI"));
+            Assert.Equal(0M, kiosk.Configuration.GetValue(SettingNames.SHOPPINGCART_MAXAMOUNT, 1M));
             Assert.Equal(2, failures.Count);
 
             swipe.RebootTerminal();
@@ -86,6 +88,41 @@ namespace Kiosk.Tests
             {
                 Assert.Equal(status == "SUCCESS" ? 1 : 0, db.Sales.Count());
             }
+        }
+
+        [Fact]
+        public void Purchase_OfAHundredDollarsOrItemsOrMore_ReachesTheTerminalWhole_WhichDeclinesItOverItsLimits()
+        {
+            service.Start();
+            foreach (var (total, quantity) in new[] { (123.45M, 2), (1.00M, 100) })
+            {
+                var purchase = new TransactionData
+                {
+                    TransactionType = TransactionType.PURCHASE,
+                    Sale = new Sale { GrandTotal = total, SaleItems = { new SaleItem { ProductCode = "P1", Quantity = quantity, Price = total / quantity } } }
+                };
+                service.SubmitTransaction(purchase);
+                Until(() => kiosk.Repository.GetReloadTransaction(purchase.Id).Status is "SUCCESS" or "FAILURE");
+                Assert.StartsWith("FAILURE DECLINED " + total.ToString("c"), kiosk.Repository.GetReloadTransaction(purchase.Id).TransactionResult);
+            }
+        }
+
+        [Fact]
+        public void SaleReply_ArrivingInChunks_CompletesOnceWhole()
+        {
+            terminal.CardBrand = "MASTERCARD";
+            var sale = new Service.CreditHandler.Commands.Swipe.SaleTransactionCommand(12.34M, 2);
+            terminal.SubmitCommand(sale);
+            var reply = sale.GetResponse();
+
+            sale = new Service.CreditHandler.Commands.Swipe.SaleTransactionCommand(12.34M, 2);
+            var cardNumbers = new ConcurrentBag<string>();
+            sale.CommandComplete += (s, e) => cardNumbers.Add(((Service.CreditHandler.Commands.Swipe.SaleTransactionCommand)s).Result.CardNumber);
+            sale.SetResponse(new byte[] { 0x06 });
+            sale.SetResponse(reply.Take(39).ToArray());
+            sale.SetResponse(reply.Skip(39).ToArray());
+            Assert.Equal(new[] { "1111" }, cardNumbers);
+            Assert.Equal("MASTERCARD", sale.Result.CardBrand);
         }
     }
 }

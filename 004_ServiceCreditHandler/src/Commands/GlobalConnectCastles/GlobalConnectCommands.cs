@@ -287,7 +287,7 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
             command = command.Concat(new[] { (byte)setting }).ToArray();
             var lenL = value.ToByteDigits(1);
 
-            if (value > 0) {
+            if (value >= 0) {
                 command = command.Concat(lenL.Length.ToByteDigits(2)).ToArray();
                 command = command.Concat(lenL).ToArray();
             }

@@ -72,7 +72,7 @@ namespace Service.CreditHandler.Commands.Swipe
                     MaxVends = int.Parse(BitConverter.ToString(new[] {this.response[19]}));
 
                     var max = BitConverter.ToString(this.response.Skip(23).Take(6).ToArray());
-                    max = max.Replace("-", string.Empty).TrimStart(new[] {'0'});
+                    max = max.Replace("-", string.Empty).TrimStart(new[] {'0'}).PadLeft(1, '0');
                     MaxAmount = decimal.Parse(max) / 100;
 
                     Complete(true);
@@ -218,29 +218,29 @@ namespace Service.CreditHandler.Commands.Swipe
             Result = new SwipeSale();
 
             var amt = new byte[] {0x00, 0x00};
-            var qty = int.Parse(quantity.ToString(), System.Globalization.NumberStyles.HexNumber);
-            var xqty = new[] {(byte) qty};
+            var qty = quantity.ToString();
+            var xqty = Convert.FromHexString(qty.PadLeft(qty.Length + qty.Length % 2, '0'));
 
             if (amount > 0.00m)
             {
                 var split = amount.ToString("F2").Split('.');
-                var dec = int.Parse(split[0], System.Globalization.NumberStyles.HexNumber);
+                var dec = Convert.FromHexString(split[0].PadLeft(10, '0'));
                 var pen = int.Parse(split[1], System.Globalization.NumberStyles.HexNumber);
-                amt = new[] {(byte) dec, (byte) pen};
+                amt = dec.Concat(new[] {(byte) pen}).ToArray();
 
-                var year = new[] {(byte) (DateTime.Now.Year % 100)};
-                var month = new[] {(byte) DateTime.Now.Month};
-                var day = new[] {(byte) DateTime.Now.Day};
+                var year = Convert.FromHexString((DateTime.Now.Year % 100).ToString("D2"));
+                var month = Convert.FromHexString(DateTime.Now.Month.ToString("D2"));
+                var day = Convert.FromHexString(DateTime.Now.Day.ToString("D2"));
 
-                var hour = new[] {(byte) DateTime.Now.Hour};
-                var minutes = new[] {(byte) DateTime.Now.Minute};
-                var sec = new[] {(byte) DateTime.Now.Second};
+                var hour = Convert.FromHexString(DateTime.Now.Hour.ToString("D2"));
+                var minutes = Convert.FromHexString(DateTime.Now.Minute.ToString("D2"));
+                var sec = Convert.FromHexString(DateTime.Now.Second.ToString("D2"));
 
-                var cmd = new byte[] {0x02, 0x02, 0x03, 0x00, 0x00, 0x1E, 0x01, 0xD2, 0x00, 0x00, 0x00, 0x18, 0x9F, 0x02, 0x06, 0x00, 0x00, 0x00, 0x00};
+                var cmd = new byte[] {0x02, 0x02, 0x03, 0x00, 0x00, (byte) (0x1D + xqty.Length), 0x01, 0xD2, 0x00, 0x00, 0x00, (byte) (0x17 + xqty.Length), 0x9F, 0x02, 0x06};
                 cmd = cmd.Concat(amt).ToArray();
                 cmd = cmd.Concat(new byte[] {0x9A, 0x03}).Concat(year).Concat(month).Concat(day).ToArray();
                 cmd = cmd.Concat(new byte[] {0x9F, 0x21, 0x03}).Concat(hour).Concat(minutes).Concat(sec).ToArray();
-                cmd = cmd.Concat(new byte[] {0xDF, 0x48, 0x01}).Concat(xqty).ToArray();
+                cmd = cmd.Concat(new byte[] {0xDF, 0x48, (byte) xqty.Length}).Concat(xqty).ToArray();
                 cmd = cmd.Concat(new byte[] {0x03}).ToArray();
 
                 var lrc = new[] {CalculateLRC(cmd.Skip(1).Take(cmd.Length - 1).ToArray())};
@@ -276,7 +276,7 @@ namespace Service.CreditHandler.Commands.Swipe
                 if (this.response == null) this.response = response;
                 else this.response = this.response.Concat(response).ToArray();
 
-                if (this.response.Length >= 39)
+                if (this.response.Length > 27 && this.response.Length >= 37 + this.response[27])
                 {
                     if (this.response[15] == 0x05)
                     {
