@@ -108,8 +108,8 @@ namespace Service.TemperatureMonitor
 				{
 					AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_1_AREAS)),
 					Locked = IsTempSensorLocked(1),
-					Max = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_1_MAX, defaultValue: 0),
-					Offset = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_1_OFFSET, defaultValue: 0),
+					Max = configurationService.GetValue(SettingNames.TEMPMONITOR_1_MAX, defaultValue: decimal.Zero),
+					Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_1_OFFSET, defaultValue: decimal.Zero),
 					Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_1_SHUTDOWN, defaultValue: 0)
 				},
 				new TemperatureMonitor(id: 2)
@@ -117,8 +117,8 @@ namespace Service.TemperatureMonitor
 
 					AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_2_AREAS)),
 					Locked = IsTempSensorLocked(2),
-					Max = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_2_MAX, defaultValue: 0),
-					Offset = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_2_OFFSET, defaultValue: 0),
+					Max = configurationService.GetValue(SettingNames.TEMPMONITOR_2_MAX, defaultValue: decimal.Zero),
+					Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_2_OFFSET, defaultValue: decimal.Zero),
 					Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_2_SHUTDOWN, defaultValue: 0)
 				},
 				new TemperatureMonitor(id: 3)
@@ -126,8 +126,8 @@ namespace Service.TemperatureMonitor
 
 					AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_3_AREAS)),
 					Locked = IsTempSensorLocked(3),
-					Max = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_3_MAX, defaultValue: 0),
-					Offset = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_3_OFFSET, defaultValue: 0),
+					Max = configurationService.GetValue(SettingNames.TEMPMONITOR_3_MAX, defaultValue: decimal.Zero),
+					Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_3_OFFSET, defaultValue: decimal.Zero),
 					Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_3_SHUTDOWN, defaultValue: 0)
 				},
 				new TemperatureMonitor(id: 4)
@@ -135,8 +135,8 @@ namespace Service.TemperatureMonitor
 
 					AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_4_AREAS)),
 					Locked = IsTempSensorLocked(4),
-					Max = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_4_MAX, defaultValue: 0),
-					Offset = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_4_OFFSET, defaultValue: 0),
+					Max = configurationService.GetValue(SettingNames.TEMPMONITOR_4_MAX, defaultValue: decimal.Zero),
+					Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_4_OFFSET, defaultValue: decimal.Zero),
 					Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_4_SHUTDOWN, defaultValue: 0)
 				},
 				new TemperatureMonitor(id: 5)
@@ -144,11 +144,12 @@ namespace Service.TemperatureMonitor
 
 					AreaNames = parseAreas(configurationService.GetValue(SettingNames.TEMPMONITOR_5_AREAS)),
 					Locked = IsTempSensorLocked(5),
-					Max = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_5_MAX, defaultValue: 0),
-					Offset = (decimal)configurationService.GetValue(SettingNames.TEMPMONITOR_5_OFFSET, defaultValue: 0),
+					Max = configurationService.GetValue(SettingNames.TEMPMONITOR_5_MAX, defaultValue: decimal.Zero),
+					Offset = configurationService.GetValue(SettingNames.TEMPMONITOR_5_OFFSET, defaultValue: decimal.Zero),
 					Shutdown = configurationService.GetValue(SettingNames.TEMPMONITOR_5_SHUTDOWN, defaultValue: 0)
 				}
 			};
+			this.TemperatureMonitors.ForEach(x => x.Locked = IsTempSensorLocked(x.Id));
             Task.Factory.StartNew(() => {RunMonitor(); }, cts.Token, TaskCreationOptions.LongRunning, this.scheduler);
 
 			ServiceStarted?.Invoke(this, EventArgs.Empty);
@@ -160,6 +161,7 @@ namespace Service.TemperatureMonitor
 		public void Stop()
 		{
 			cts.Cancel();
+            tForUiUpdate.Stop();
             tForUiUpdate.Elapsed -= new ElapsedEventHandler(UpdateUI);
         }
 
@@ -183,40 +185,47 @@ namespace Service.TemperatureMonitor
 		{
 			while (!cts.IsCancellationRequested)
 			{
-				Dictionary<int, decimal?> temps = GetTemperatures();
-				foreach (var temp in temps)
+				try
 				{
-					TemperatureMonitor temperatureMonitor = TemperatureMonitors.Where(x => x.Id == temp.Key).FirstOrDefault();
-					// 0 is disabled
-					// if the temp is above our threshold and has been for the shutdown interval then shut down areas
-					if (temperatureMonitor != null && !temperatureMonitor.Locked && temperatureMonitor.Max != 0 && temp.Value != null && temperatureMonitor.Max <= temp.Value)
+					Dictionary<int, decimal?> temps = GetTemperatures();
+					foreach (var temp in temps)
 					{
-						logger.Warn($"{SERVICE_NAME} - Temperature Probe #{temperatureMonitor.Id} Max Temperature Value Exceeded - Max: {temperatureMonitor.Max}° Current: {temp.Value}°");
-						//Notify we hit our max temp
-						TemperatureThresholdExceeded?.Invoke(this, $"Temperature Probe #{temperatureMonitor.Id} Max Temperature Value Exceeded - Max: {temperatureMonitor.Max}° Current: {temp.Value}°");
-						// If shutdown is zero we shut down right away, otherwise we wait till the shutdown period has been exceeded and we are still over our max temp
-						if (temperatureMonitor.Shutdown <= 0 || temperatureMonitor.TempThreshold.AddMinutes(temperatureMonitor.Shutdown) < DateTime.Now)
+						TemperatureMonitor temperatureMonitor = TemperatureMonitors.Where(x => x.Id == temp.Key).FirstOrDefault();
+						// 0 is disabled
+						// if the temp is above our threshold and has been for the shutdown interval then shut down areas
+						if (temperatureMonitor != null && !temperatureMonitor.Locked && temperatureMonitor.Max != 0 && temp.Value != null && temperatureMonitor.Max <= temp.Value)
 						{
-							logger.Error($"{SERVICE_NAME} - Max Temperature ({temperatureMonitor.Max})° Exceeded shutdown time limit for {String.Join(", ", temperatureMonitor.AreaNames)}");
-							// Set Locks on areas
-                            repository.SetTempLockByAreas(temperatureMonitor.AreaNames, true);
-							temperatureMonitor.Locked = true;
-							TemperatureLockoutTriggered?.Invoke(this, $"Max Temperature ({temperatureMonitor.Max})° Exceeded shutdown time limit for {String.Join(", ", temperatureMonitor.AreaNames)}");
+							logger.Warn($"{SERVICE_NAME} - Temperature Probe #{temperatureMonitor.Id} Max Temperature Value Exceeded - Max: {temperatureMonitor.Max}° Current: {temp.Value}°");
+							//Notify we hit our max temp
+							TemperatureThresholdExceeded?.Invoke(this, $"Temperature Probe #{temperatureMonitor.Id} Max Temperature Value Exceeded - Max: {temperatureMonitor.Max}° Current: {temp.Value}°");
+							// If shutdown is zero we shut down right away, otherwise we wait till the shutdown period has been exceeded and we are still over our max temp
+							if (temperatureMonitor.Shutdown <= 0 || temperatureMonitor.TempThreshold.AddMinutes(temperatureMonitor.Shutdown) < DateTime.Now)
+							{
+								logger.Error($"{SERVICE_NAME} - Max Temperature ({temperatureMonitor.Max})° Exceeded shutdown time limit for {String.Join(", ", temperatureMonitor.AreaNames)}");
+								// Set Locks on areas
+                                repository.SetTempLockByAreas(temperatureMonitor.AreaNames, true);
+								temperatureMonitor.Locked = true;
+								TemperatureLockoutTriggered?.Invoke(this, $"Max Temperature ({temperatureMonitor.Max})° Exceeded shutdown time limit for {String.Join(", ", temperatureMonitor.AreaNames)}");
+							}
+						}
+						else
+						// If we are not over our threshold reset the DateTime of the last threshold encountered
+						{
+							temperatureMonitor.TempThreshold = DateTime.Now;
 						}
 					}
-					else
-					// If we are not over our threshold reset the DateTime of the last threshold encountered
+					// Every TempLogInterval minutes write our out put to the templog
+					if (TempLogInterval > 0)
 					{
-						temperatureMonitor.TempThreshold = DateTime.Now;
+						if (((DateTime.Now.Hour * 60) + DateTime.Now.Minute) % TempLogInterval == 0)
+						{
+							temperatureLogger.Info($"{TempLogOutput(temps)}");
+						}
 					}
 				}
-				// Every TempLogInterval minutes write our out put to the templog
-				if (TempLogInterval > 0)
+				catch (Exception ex)
 				{
-					if (((DateTime.Now.Hour * 60) + DateTime.Now.Minute) % TempLogInterval == 0)
-					{
-						temperatureLogger.Info($"{TempLogOutput(temps)}");
-					}
+					logger.Error(ex, $"{SERVICE_NAME} - RunMonitor - An unhandled exception has occurred");
 				}
 
 				cts.Token.WaitHandle.WaitOne(new TimeSpan(0, 1, 0));

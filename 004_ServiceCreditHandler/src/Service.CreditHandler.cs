@@ -325,7 +325,7 @@ namespace Service.CreditHandler
             {
                 try
                 {
-                    authorizedTransactions = transactions.Where(x => x != null && x.Status == CreditHandlerTransactionStatus.OPENAUTH)
+                    lock (transactions) authorizedTransactions = transactions.Where(x => x != null && x.Status == CreditHandlerTransactionStatus.OPENAUTH)
                     .ToList();
 
                     if (authorizedTransactions.Any())
@@ -338,13 +338,13 @@ namespace Service.CreditHandler
                     {
                         PendingOfflineTransactions?.Invoke(this, $"There are {pendingProcessingCount} offline transactions pending");
                     }
-                    
-                    cts.Token.WaitHandle.WaitOne(TimeSpan.FromMinutes(10));
                 }
                 catch (Exception e)
                 {
                     logger.Error(e, "Close Batches - An unhandled exception has occurred");
                 }
+
+                cts.Token.WaitHandle.WaitOne(TimeSpan.FromMinutes(10));
             }
         }
 
@@ -358,10 +358,13 @@ namespace Service.CreditHandler
             while (!cts.IsCancellationRequested)
             {
                 #region Sales Inbound Processing
-                if (inboundTransactions.Count() > 0)
+                lock (inboundTransactions)
                 {
-                    var temp = inboundTransactions.Pop();
-                    transactions.Add(temp);
+                    if (inboundTransactions.Count() > 0)
+                    {
+                        var temp = inboundTransactions.Pop();
+                        lock (transactions) transactions.Add(temp);
+                    }
                 }
                 #endregion
 
@@ -385,7 +388,7 @@ namespace Service.CreditHandler
                         discard.Where(x => x.Status == CreditHandlerTransactionStatus.FAILURE).ToList()
                             .ForEach(x => TransactionFailure?.Invoke(this, $"Transaction ID: {x.Id} {x.TransactionType.ToString()} Failed, Attempts: {x.NumberOfAttempts}, Offline: {(x.Offline ? "Yes": "No")}, PaymentType: {x.TransactionMethod.ToString()}, AccountId: {x.StoredValueInfo?.AccountId}, Insufficient Funds: {(x.InsufficientFunds ? "Yes" : "No")}, Detail: {x.TransactionResult}"));
 
-                        discard.ForEach(x => transactions.Remove(x));
+                        lock (transactions) discard.ForEach(x => transactions.Remove(x));
                     }
                     #endregion
 
@@ -413,7 +416,7 @@ namespace Service.CreditHandler
         {
             transaction.Status = CreditHandlerTransactionStatus.SUBMITTED;
             transaction.Id = SaveToDB(transaction);
-            inboundTransactions.Push(transaction);
+            lock (inboundTransactions) inboundTransactions.Push(transaction);
         }
         public bool IsBarcodePayment(string barcode)
         {
@@ -456,6 +459,7 @@ namespace Service.CreditHandler
             var maxLifetime = configurationService.GetValue(SettingNames.CREDITHANDLER_MAXLIFETIME, 30);
             var retryIntervalSeconds = configurationService.GetValue(SettingNames.CREDITHANDLER_RETRYINTERVALSECONDS, 300);
 
+            lock (transactions)
             foreach (var transaction in transactions.Where(x => x.Status == CreditHandlerTransactionStatus.SUBMITTED)
                 .OrderBy(x => x.TransactionDate))
             {
@@ -605,7 +609,7 @@ namespace Service.CreditHandler
 
         public int SaveToDB(TransactionData transaction)
         {
-            var response = 0;
+            var response = transaction.Id;
             try
             {
                 #region Serialize Objects to XML

@@ -30,6 +30,7 @@ namespace Kiosk.Tests
         {
             public readonly ConcurrentBag<TransactionData> Processed = new ConcurrentBag<TransactionData>();
             public readonly ConcurrentBag<TransactionData> Batched = new ConcurrentBag<TransactionData>();
+            public bool BatchFails;
 
             public RecordingClient(ICreditHandlerService service) : base(null, service) { }
 
@@ -39,7 +40,11 @@ namespace Kiosk.Tests
                 base.ProcessTransaction(transaction);
             }
 
-            public new void BatchTransactions(List<TransactionData> transactions) => transactions.ForEach(Batched.Add);
+            public new void BatchTransactions(List<TransactionData> transactions)
+            {
+                transactions.ForEach(Batched.Add);
+                if (BatchFails) throw new TimeoutException("the gateway did not answer");
+            }
         }
 
         private RecordingClient Create(bool recording, params (SettingNames, string)[] settings)
@@ -252,11 +257,14 @@ namespace Kiosk.Tests
             Until(() => failed.All(x => failures.Any(f => f.StartsWith($"Transaction ID: {x.Id} "))));
         }
 
-        [Fact]
-        public void BatchProcessor_HandsOpenAuthorizationsToTheClient()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BatchProcessor_HandsOpenAuthorizationsToTheClient_AndWaitsForTheNextBatchEvenAfterAFailure(bool batchFails)
         {
             var client = Create(true);
             client.SetTransactionOutputStatus(CreditHandlerTransactionStatus.OPENAUTH);
+            client.BatchFails = batchFails;
             service.Start();
             var purchase = Purchase("B1");
             service.SubmitTransaction(purchase);
@@ -267,6 +275,9 @@ namespace Kiosk.Tests
             Thread.Sleep(300);
             service.Start();
             Until(() => client.Batched.Any(x => x.Id == purchase.Id));
+            var batched = client.Batched.Count;
+            Thread.Sleep(500);
+            Assert.Equal(batched, client.Batched.Count);
         }
 
         [Fact]

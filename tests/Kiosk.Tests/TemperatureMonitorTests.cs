@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using DataModel;
 using NLog;
 using NLog.Targets;
@@ -21,6 +23,21 @@ namespace Kiosk.Tests
                 new Product { Code = "2", Name = "Ice", Price = 2M, Area = "Freezer" },
                 new Product { Code = "3", Name = "Chips", Price = 1M, Area = "Shelf" });
             return kiosk;
+        }
+
+        /// <summary>
+        /// The board, and the devices that hold it, failing its first reading
+        /// </summary>
+        private class BoardFailingOnce : SensorBoard, ISensorBoard, IDeviceService
+        {
+            private int readings;
+
+            public new Dictionary<int, decimal?> GetTemperatures(Dictionary<int, decimal?> offsets) =>
+                Interlocked.Increment(ref readings) == 1 ? throw new TimeoutException("the board did not answer") : base.GetTemperatures(offsets);
+
+            public T GetDevice<T>() => (T)(object)this;
+
+            public long GetTeamViewerId() => 0;
         }
 
         private static List<string> Locked(TestKiosk kiosk) => kiosk.Repository.GetProducts().Where(x => x.TempLocked).Select(x => x.Name).OrderBy(x => x).ToList();
@@ -113,6 +130,25 @@ namespace Kiosk.Tests
                 Assert.StartsWith("Temperature Probe #1 Max Temperature Value Exceeded", events.Single());
                 Assert.Empty(Locked(kiosk));
                 Assert.False(service.IsTempSensorLocked(1));
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        [Fact]
+        public void AFailedReadingLeavesTheMonitorRunning_ItsNextReadingLocks()
+        {
+            using var kiosk = Kiosk((SettingNames.TEMPMONITOR_1_AREAS, "Cooler"), (SettingNames.TEMPMONITOR_1_MAX, "41"));
+            var board = new BoardFailingOnce();
+            board.SetTemperature(1, 45M);
+            var service = new TemperatureMonitorService(board, kiosk.Configuration, kiosk.Repository);
+            service.Start();
+            try
+            {
+                // the monitor reads the board once a minute
+                Assert.True(TestKiosk.Eventually(() => Locked(kiosk).SequenceEqual(new[] { "Milk" }), 70));
             }
             finally
             {

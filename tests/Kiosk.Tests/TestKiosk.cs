@@ -53,7 +53,7 @@ namespace Kiosk.Tests
             var until = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < until)
             {
-                try { if (condition()) return true; } catch (InvalidOperationException) { }   // the services' lists are not locked
+                if (condition()) return true;
                 System.Threading.Thread.Sleep(20);
             }
             return condition();
