@@ -226,22 +226,22 @@ namespace Service.CreditHandler
                 if (queryString != null)
                 {
                     defaultQueryString = defaultQueryString.Concat(queryString).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
-
-                    var first = true;
-                    foreach (KeyValuePair<string, string> pair in defaultQueryString)
-                    {
-                        if (!first)
-                            queryStringBuilder.Append("&");
-                        else
-                            queryStringBuilder.Append("?");
-
-                        queryStringBuilder.AppendFormat("{0}={1}", Uri.EscapeDataString(pair.Key), Uri.EscapeDataString(pair.Value));
-
-                        first = false;
-                    }
-                    queryStringBuilder.ToString();
-
                 }
+
+                var first = !action.Contains("?");
+                foreach (KeyValuePair<string, string> pair in defaultQueryString)
+                {
+                    if (!first)
+                        queryStringBuilder.Append("&");
+                    else
+                        queryStringBuilder.Append("?");
+
+                    queryStringBuilder.AppendFormat("{0}={1}", Uri.EscapeDataString(pair.Key), Uri.EscapeDataString(pair.Value));
+
+                    first = false;
+                }
+                queryStringBuilder.ToString();
+
                 requestUri = new Uri(uri + action + queryStringBuilder.ToString());
             }
             
@@ -367,7 +367,7 @@ namespace Service.CreditHandler
                         reloadCashCardDto.load_type = "cash";
                         reloadSuccess = true;
                     }
-                    else if (transaction.ReloadTransaction?.Status != CreditHandlerTransactionStatus.FAILURE)
+                    else if (transaction.ReloadTransaction != null && transaction.ReloadTransaction.Status != CreditHandlerTransactionStatus.FAILURE)
                     {
                         reloadCashCardDto.load_type = "card";
 
@@ -384,7 +384,7 @@ namespace Service.CreditHandler
                     else
                     {
                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
-                        transaction.TransactionResult += string.Format("Heartland Reload Failure: Dependent CreditSale transaction ID:({0}) failure", transaction.ReloadTransaction.Id);
+                        transaction.TransactionResult += string.Format("Heartland Reload Failure: Dependent CreditSale transaction ID:({0}) failure", transaction.ReloadTransaction?.Id);
                         creditHandlerService.SaveToDB(transaction);
                     }
 
@@ -403,6 +403,8 @@ namespace Service.CreditHandler
             catch (Exception ex)
             {
                 logger.Error(ex, "StoredValueLoad Error - An unhandled exception has occurred while trying to reload a stored value card");
+                transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                creditHandlerService.SaveToDB(transaction);
             }
         }
 
@@ -630,12 +632,13 @@ namespace Service.CreditHandler
                     if (response.Accounts.Length > 1)
                     {
                         transactionData.StoredValueInfo.AccountId = response.Accounts.Where(x => x.Token == transactionData.Barcode).First().Id;
+                        transactionData.StoredValueInfo.Barcode = transactionData.Barcode;
                     }
                     else
                     {
                         transactionData.StoredValueInfo.AccountId = response.Accounts[0].Id.ToString();
                     }
-                    transactionData.Token = response.Accounts[0].Token;
+                    transactionData.Token = transactionData.StoredValueInfo.Barcode;
                     transactionData.TransactionMethod = TransactionMethod.StoredValue;
                     transactionData.StoredValueInfo.StoredValueTransactionType = StoredValueTransactionType.REGISTER;
 
@@ -876,9 +879,16 @@ namespace Service.CreditHandler
                     var response = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(readtask.Result);
                     transactionData.StoredValueInfo = new AccountInfo
                     {
-                        AccountId = response.Id.ToString(),
+                        AccountHolderId = response.Id.ToString(),
+                        AccountId = response.Accounts[0].Id,
                         Barcode = response.Accounts[0].Token,
-                        Balance = (decimal)response.CurrentBalance
+                        Balance = (decimal)response.CurrentBalance,
+                        FirstName = response.FirstName,
+                        LastName = response.LastName,
+                        Email = response.Email,
+                        PhoneNumber = response.PhoneNumber,
+                        isSMSChecked = response.UsePhone,
+                        isEmailChecked = response.UseEmail
                     };
 
                     transactionData.Token = response.Accounts[0].Token;
@@ -1046,6 +1056,8 @@ namespace Service.CreditHandler
             catch (Exception ex)
             {
                 logger.Error(ex, "StoredValuePurchase Error - An unhandled exception has occurred while attempting a Loyalty Purchase");
+                transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                creditHandlerService.SaveToDB(transaction);
             }
         }
 

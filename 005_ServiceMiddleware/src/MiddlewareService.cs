@@ -1087,7 +1087,7 @@ namespace Service.Middleware
                                 Title = loyaltyPromo.Title,
                                 PromotionTypeId = (int)loyaltyPromo.PromotionTypeId,
                                 Id = loyaltyPromo.PromotionCode,
-                                Products = new PromotionProductDTO[] { },
+                                Products = loyaltyPromo.PromotionProducts.Select(x => new PromotionProductDTO { ProductCode = x.ProductCode, Adjust = x.Adjust }).ToArray(),
                                 LastUpdated = DateTime.Now
                             });
                         }

@@ -250,7 +250,7 @@ namespace Ui.Kiosk
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
             ReturnWelcome = new RelayCommand(Exit);
             ClearSearchEntry = new RelayCommand(ClearEntry);
-            propertyInfos = typeof(ProductSearchViewModel).GetProperties(BindingFlags.Static | BindingFlags.Public);
+            propertyInfos = typeof(ProductSearchViewModel).GetProperties(BindingFlags.Instance | BindingFlags.Public);
             isAgeRestrictionOn = configuration.GetValue(SettingNames.AGERESTRICTION_PIN_OVERRIDE, true);
             InitProducts();
 
@@ -518,7 +518,7 @@ namespace Ui.Kiosk
             foreach (PropertyInfo propInfo in propertyInfos)
             {
 
-                if (SelectedTextBox.ToUpper() == propInfo.Name)
+                if (SelectedTextBox.ToUpper() == propInfo.Name.ToUpper())
                 {
 
                     SelectedTextBox = propInfo.Name;

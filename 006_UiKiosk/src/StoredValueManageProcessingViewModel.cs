@@ -312,6 +312,14 @@ namespace Ui.Kiosk
                         {
                             TransactionResult(e, "404");
                         }
+                        else
+                        {
+                            WeakReferenceMessenger.Default.Send(new DialogWindowMessage()
+                            {
+                                UserControlType = typeof(UserAccountFailControl),
+                                Notification = "StoredValueManageFailControl",
+                            });
+                        }
                     }
                     else if (creditHandlerService.Client is Demo checkDemoError)
                     {
@@ -322,6 +330,14 @@ namespace Ui.Kiosk
                         else if (checkDemoError.ResultMessage == "404")
                         {
                             TransactionResult(e, "404");
+                        }
+                        else
+                        {
+                            WeakReferenceMessenger.Default.Send(new DialogWindowMessage()
+                            {
+                                UserControlType = typeof(UserAccountFailControl),
+                                Notification = "StoredValueManageFailControl",
+                            });
                         }
                     }
                     else
