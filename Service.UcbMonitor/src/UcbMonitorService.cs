@@ -61,7 +61,7 @@ namespace Service.UCBMonitor
 
             if (revRes != null)
             {
-                Revision = $"{revRes?.FirmwareRelease} ({revRes?.MachineId})";                
+                Revision = $"{revRes.FirmwareRelease} ({revRes.MachineId})";                
             }
 
             logger.Info($"UCB Connected {Revision} - Starting Poll status");
@@ -94,7 +94,7 @@ namespace Service.UCBMonitor
                         }                        
                     }
 
-                    UcbResponse dispRes = (UcbResponse)ucb.SubmitCommand(new Key(String.Empty));
+                    UcbResponse dispRes = ucb.SubmitCommand(new Key(String.Empty));
                     if (dispRes != null)
                     {
                         if (Display != dispRes.Response)
@@ -107,7 +107,7 @@ namespace Service.UCBMonitor
                 }
                 catch (Exception ex)
                 {
-                    logger.Error(ex, $"UCB Monitoring Service - Error when attempting to poll UCB - exiting poller");
+                    logger.Error(ex, $"{SERVICE_NAME} - Error when attempting to poll UCB - exiting poller");
                     break;
                 }
             }
@@ -177,7 +177,7 @@ namespace Service.UCBMonitor
 
         public void Escrow()
         {
-            UcbResponse response = (UcbResponse)ucb.SubmitCommand(new Escrow());
+            ucb.SubmitCommand(new Escrow());
         }        
     }
 }
