@@ -132,7 +132,7 @@ namespace Kiosk.Tests
         {
             var root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Kiosk.sln"))) root = Path.GetDirectoryName(root);
-            var code = string.Concat(Directory.GetFiles(Path.Combine(root, "006_UiKiosk", "src"), "*.cs").Select(File.ReadAllText));
+            var code = string.Concat(Directory.GetFiles(Path.Combine(root, "Ui.Kiosk", "src"), "*.cs").Select(File.ReadAllText));
             var keys = Regex.Matches(code, @"languageService\.GetValue\(""(\w+)""\)").Select(x => x.Groups[1].Value).Distinct().ToList();
             var formatted = Regex.Matches(code, @"Format\(languageService\.GetValue\(""(\w+)""\)").Select(x => x.Groups[1].Value).ToHashSet();
             var language = new LanguageService(Path.Combine(AppContext.BaseDirectory, "strings.json"));
