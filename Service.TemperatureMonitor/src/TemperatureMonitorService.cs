@@ -67,9 +67,7 @@ namespace Service.TemperatureMonitor
 			{
 				if (!String.IsNullOrEmpty(areas))
 				{
-					var strArray = areas.Split(',');
-					retval = strArray.ToList();
-					retval = retval.Select(y => y.Trim()).ToList();
+					retval = areas.Split(',').Select(y => y.Trim()).ToList();
 				}
 			}
 			catch (Exception ex)
@@ -150,7 +148,7 @@ namespace Service.TemperatureMonitor
 				}
 			};
 			this.TemperatureMonitors.ForEach(x => x.Locked = IsTempSensorLocked(x.Id));
-            Task.Factory.StartNew(() => {RunMonitor(); }, cts.Token, TaskCreationOptions.LongRunning, this.scheduler);
+            Task.Factory.StartNew(RunMonitor, cts.Token, TaskCreationOptions.LongRunning, this.scheduler);
 
 			ServiceStarted?.Invoke(this, EventArgs.Empty);
         }
@@ -219,7 +217,7 @@ namespace Service.TemperatureMonitor
 					{
 						if (((DateTime.Now.Hour * 60) + DateTime.Now.Minute) % TempLogInterval == 0)
 						{
-							temperatureLogger.Info($"{TempLogOutput(temps)}");
+							temperatureLogger.Info(TempLogOutput(temps));
 						}
 					}
 				}
@@ -244,7 +242,7 @@ namespace Service.TemperatureMonitor
 			foreach (var sensor in temps)
 			{
 				// Check if null, if value is null then we are offline
-				formattedNext = sensor.Value != null ? $"{sensor.Value.ToString()}°F" : "OFF";
+				formattedNext = sensor.Value != null ? $"{sensor.Value}°F" : "OFF";
 				output += $"T{sensor.Key}: {formattedNext} ";
 			}
 
