@@ -45,7 +45,7 @@ namespace Service.TemperatureMonitor
 
         public TemperatureMonitorService(IDeviceService deviceService, IConfigurationService configurationService, IEquipmentRepository repository)
 		{
-			logger.Info($"Temperature Monitor Service - Creating new instance and initializing Settings");
+			logger.Info($"{SERVICE_NAME} - Creating new instance and initializing Settings");
 			this.deviceService = deviceService;
 			this.configurationService = configurationService;
 			this.repository = repository;
@@ -284,7 +284,7 @@ namespace Service.TemperatureMonitor
 				{
 					repository.SetTempLockByAreas(monitor.AreaNames, false);
 					monitor.Locked = false;
-					logger.Info($"Temperature Monitor Service - ResetTempSensorLock - Resetting locks on {String.Join(", ", monitor.AreaNames)}");
+					logger.Info($"{SERVICE_NAME} - ResetTempSensorLock - Resetting locks on {String.Join(", ", monitor.AreaNames)}");
 				}
 				else
 				{
@@ -293,7 +293,7 @@ namespace Service.TemperatureMonitor
 			}
 			catch (Exception ex)
 			{
-				logger.Error(ex, "Temperature Monitor Service - ResetTempSensorLock - An unhandled Exception has occurred");
+				logger.Error(ex, $"{SERVICE_NAME} - ResetTempSensorLock - An unhandled Exception has occurred");
 			}
 		}
 
@@ -305,11 +305,11 @@ namespace Service.TemperatureMonitor
 			try
 			{
 				this.repository.ResetTempLocks();
-				logger.Info("Temperature Monitor Service - ResetAllTempLocks - Resetting all Temperature locks on Products");
+				logger.Info($"{SERVICE_NAME} - ResetAllTempLocks - Resetting all Temperature locks on Products");
 			}
 			catch (Exception ex)
 			{
-				logger.Error(ex, $"Temperature Monitor Service - ResetAllTempLocks - An unhandled exception has occurred");
+				logger.Error(ex, $"{SERVICE_NAME} - ResetAllTempLocks - An unhandled exception has occurred");
 			}
 		}
     }
