@@ -159,7 +159,7 @@ namespace Service.Middleware
                 StartMiddlewareWorker("Post Sales", salesWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_MIDDLEWARESENDSALES, 120), RunSales);
                 StartMiddlewareWorker("Post Collections", collectionsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_MIDDLEWARESENDCOLLECTIONS, 120), RunPostCollections);
                 StartMiddlewareWorker("Post Messages", alertsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_MIDDLEWARESENDMESSAGES, 120), RunPostMessages);
-                StartMiddlewareWorker("Update Advertisements", updateAdvertisementWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_MIDDLEWAREUPDATEADVERTISEMENTS, 3600), RunUpdateUpdateAdvertisements);
+                StartMiddlewareWorker("Update Advertisements", updateAdvertisementWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_MIDDLEWAREUPDATEADVERTISEMENTS, 3600), RunUpdateAdvertisements);
                 StartMiddlewareWorker("Post Reloads", reloadsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_MIDDLEWARESENDRELOADS, 120), RunReloads);
                 StartMiddlewareWorker("Update Promotions", updatePromotionsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_MIDDLEWAREUPDATEPROMOTIONS, 1800), RunUpdatePromotions);
                 StartMiddlewareWorker("Update Metadata", updateMetadataWorker, 600, RunUpdateMetadata);
@@ -1036,7 +1036,7 @@ namespace Service.Middleware
             }
         }
         
-        public void RunUpdateUpdateAdvertisements(TimeSpan interval)
+        public void RunUpdateAdvertisements(TimeSpan interval)
         {
             while(!cts.IsCancellationRequested)
             {
