@@ -276,8 +276,7 @@ namespace Service.Middleware
             {
                 CP.RebootTerminal();
             }
-            var sc = deviceService.GetDevice<IMagneticStripeReader>();
-            if(sc is IngenicoUC285 I)
+            if(deviceService.GetDevice<IMagneticStripeReader>() is IngenicoUC285 I)
             {
                 I.RebootTerminal();
             }
