@@ -208,7 +208,7 @@ namespace Ui.Kiosk
                         Notification = "CardReadError",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)3000
+                            Timeout = 3000
                         }
                     });
                 }
@@ -220,7 +220,7 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageAccount",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)15000
+                            Timeout = 15000
                         }
                     });
                 }
@@ -246,7 +246,7 @@ namespace Ui.Kiosk
                         Notification = "CardReadError",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)3000
+                            Timeout = 3000
                         }
                     });
                 }
@@ -261,7 +261,7 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageAccount",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)15000
+                            Timeout = 15000
                         }
                     });
                 }
@@ -359,7 +359,7 @@ namespace Ui.Kiosk
                         Notification = "CardReadError",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)3000
+                            Timeout = 3000
                         }
                     });
                 }
@@ -443,7 +443,7 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageAccount",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)10000
+                            Timeout = 10000
                         }
                     });
                 }               
