@@ -477,7 +477,6 @@ namespace Ui.Kiosk
 
         private void KeyboardMessage(KeyboardWindowMessage m)
         {
-            string InputScope = m.InputScope;
             SelectedTextBox = m.TextBoxName;
 
             TextBoxNameUpdate();
