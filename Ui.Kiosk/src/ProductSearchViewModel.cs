@@ -280,11 +280,11 @@ namespace Ui.Kiosk
                     UpdateText(m);
                 }
             );
-            var x = App.Current.Services.GetService<KeyboardViewModel>();
-            x.KeyboardWindowMessageForOpeningKeyboard = new KeyboardWindowMessage();
-            x.KeyboardWindowMessageForOpeningKeyboard.InputScope = "Default";
-            x.KeyboardWindowMessageForOpeningKeyboard.TextBoxName = "ProductSearchTextEntry";
-            x.KeyboardWindowMessageForOpeningKeyboard.MakeInitialCapital = true;
+            var keyboardViewModel = App.Current.Services.GetService<KeyboardViewModel>();
+            keyboardViewModel.KeyboardWindowMessageForOpeningKeyboard = new KeyboardWindowMessage();
+            keyboardViewModel.KeyboardWindowMessageForOpeningKeyboard.InputScope = "Default";
+            keyboardViewModel.KeyboardWindowMessageForOpeningKeyboard.TextBoxName = "ProductSearchTextEntry";
+            keyboardViewModel.KeyboardWindowMessageForOpeningKeyboard.MakeInitialCapital = true;
 
             middlewareService.ProductUpdate += MiddlewareService_ProductUpdate;
             shoppingCartService.ShoppingCart.CollectionChanged += ShoppingCart_CollectionChanged;
@@ -312,10 +312,10 @@ namespace Ui.Kiosk
             Application.Current.Dispatcher.Invoke(() =>
             {
                 //upon change of shopping cart display a grid to show what product was added with a count
-                var OCFilteredByProduct = shoppingCartService.GetShoppingCart().ToSaleItems();
+                var saleItems = shoppingCartService.GetShoppingCart().ToSaleItems();
 
                 var productQuantity = 0;
-                foreach (SaleItem product in OCFilteredByProduct)
+                foreach (SaleItem product in saleItems)
                 {
                     productQuantity += product.Quantity;
                 }
