@@ -149,7 +149,7 @@ namespace Ui.Kiosk
                         Notification = "UserAccountConfigurationFailControl"
                     });
                 }
-                else if (creditHandlerService.Client is VeCashCard veCashCard && e.StoredValueInfo?.StoredValueTransactionType == StoredValueTransactionType.Register)
+                else if (creditHandlerService.Client is VeCashCard && e.StoredValueInfo?.StoredValueTransactionType == StoredValueTransactionType.Register)
                 {
                     WeakReferenceMessenger.Default.Send(new DialogWindowMessage()
                     {
@@ -187,7 +187,7 @@ namespace Ui.Kiosk
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                if (creditHandlerService.Client is VeCashCard veCashCard && e.StoredValueInfo.StoredValueTransactionType == StoredValueTransactionType.LoginWithCheckout)
+                if (creditHandlerService.Client is VeCashCard && e.StoredValueInfo.StoredValueTransactionType == StoredValueTransactionType.LoginWithCheckout)
                 {
                     var checkoutProcessingStoredValueViewModel = App.Current.Services.GetService<CheckoutProcessingStoredValueViewModel>();
                     checkoutProcessingStoredValueViewModel.isCheckOutWithStoredValueLogin = true;
