@@ -168,7 +168,6 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageFailControl"
                     });
                     StoredValueExistingAccountViewModel storedValueExistingAccountViewModel = App.Current.Services.GetService<StoredValueExistingAccountViewModel>();
-                    e.StoredValueInfo = e.StoredValueInfo;
                     e.StoredValueInfo.Barcode = e.Barcode;
                     storedValueExistingAccountViewModel.Transaction = e;
                 }
@@ -289,7 +288,6 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageFailControl",
                     });
                     StoredValueExistingAccountViewModel storedValueExistingAccountViewModel = App.Current.Services.GetService<StoredValueExistingAccountViewModel>();
-                    e.StoredValueInfo = e.StoredValueInfo;
                     e.StoredValueInfo.Barcode = e.Barcode;
                     storedValueExistingAccountViewModel.Transaction = e;
                 }
