@@ -149,7 +149,7 @@ namespace Ui.Kiosk
                         Notification = "UserAccountConfigurationFailControl"
                     });
                 }
-                else if (creditHandlerService.Client is VeCashCard veCashCard && e.StoredValueInfo?.StoredValueTransactionType == StoredValueTransactionType.Register)
+                else if (creditHandlerService.Client is VeCashCard && e.StoredValueInfo?.StoredValueTransactionType == StoredValueTransactionType.Register)
                 {
                     WeakReferenceMessenger.Default.Send(new DialogWindowMessage()
                     {
@@ -168,7 +168,6 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageFailControl"
                     });
                     StoredValueExistingAccountViewModel storedValueExistingAccountViewModel = App.Current.Services.GetService<StoredValueExistingAccountViewModel>();
-                    e.StoredValueInfo = e.StoredValueInfo;
                     e.StoredValueInfo.Barcode = e.Barcode;
                     storedValueExistingAccountViewModel.Transaction = e;
                 }
@@ -187,7 +186,7 @@ namespace Ui.Kiosk
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                if (creditHandlerService.Client is VeCashCard veCashCard && e.StoredValueInfo.StoredValueTransactionType == StoredValueTransactionType.LoginWithCheckout)
+                if (creditHandlerService.Client is VeCashCard && e.StoredValueInfo.StoredValueTransactionType == StoredValueTransactionType.LoginWithCheckout)
                 {
                     var checkoutProcessingStoredValueViewModel = App.Current.Services.GetService<CheckoutProcessingStoredValueViewModel>();
                     checkoutProcessingStoredValueViewModel.isCheckOutWithStoredValueLogin = true;
@@ -208,7 +207,7 @@ namespace Ui.Kiosk
                         Notification = "CardReadError",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)3000
+                            Timeout = 3000
                         }
                     });
                 }
@@ -220,7 +219,7 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageAccount",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)15000
+                            Timeout = 15000
                         }
                     });
                 }
@@ -246,7 +245,7 @@ namespace Ui.Kiosk
                         Notification = "CardReadError",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)3000
+                            Timeout = 3000
                         }
                     });
                 }
@@ -261,7 +260,7 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageAccount",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)15000
+                            Timeout = 15000
                         }
                     });
                 }
@@ -289,7 +288,6 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageFailControl",
                     });
                     StoredValueExistingAccountViewModel storedValueExistingAccountViewModel = App.Current.Services.GetService<StoredValueExistingAccountViewModel>();
-                    e.StoredValueInfo = e.StoredValueInfo;
                     e.StoredValueInfo.Barcode = e.Barcode;
                     storedValueExistingAccountViewModel.Transaction = e;
                 }
@@ -359,7 +357,7 @@ namespace Ui.Kiosk
                         Notification = "CardReadError",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)3000
+                            Timeout = 3000
                         }
                     });
                 }
@@ -443,7 +441,7 @@ namespace Ui.Kiosk
                         Notification = "StoredValueManageAccount",
                         DialogTimeout = new DialogTimeoutMessage()
                         {
-                            Timeout = (int)10000
+                            Timeout = 10000
                         }
                     });
                 }               
