@@ -185,7 +185,7 @@ namespace Service.CreditHandler
                         OriginID = configurationService.GetValue(SettingNames.CREDITHANDLER_ONECARD_ORIGINID, 0),
                         PIN = configurationService.GetValue(SettingNames.CREDITHANDLER_ONECARD_PIN),
                         TerminalID = configurationService.GetValue(SettingNames.CREDITHANDLER_ONECARD_TERMINALID),
-                        TerminalType = 51,  // -- Android Kiosk
+                        TerminalType = (int)TerminalType.THIRD_PARTY,  // -- Android Kiosk
                         ExpiredInMinutes = sessionIdTimeoutMinutes
                     };
 
@@ -263,8 +263,8 @@ namespace Service.CreditHandler
                                     vendMoney.SessionID = sessionId;
                                     vendMoney.CustomerNumber = 0;
                                     vendMoney.AccountID = accountId;
-                                    vendMoney.AccountType = 10;
-                                    vendMoney.TranType = ((int)4).ToString();   // -- Sale / Purchase
+                                    vendMoney.AccountType = (int)AccountType.RAW;
+                                    vendMoney.TranType = ((int)TranType.VEND_MONEY).ToString();   // -- Sale / Purchase
                                     vendMoney.ProcessingType = "OneCardOnly";
                                     vendMoney.OneCardTransID = oneCardTransId;
                                     vendMoney.BillType = 0;
@@ -273,7 +273,7 @@ namespace Service.CreditHandler
                                     vendMoney.UnitMode = false;
                                     vendMoney.TranDateTime = DateTime.Now;
                                     vendMoney.IsAsync = false;
-                                    vendMoney.CardEntry = 2;    // -- FSwipe
+                                    vendMoney.CardEntry = (int)CardEntryType.SWIPE;    // -- FSwipe
 
                                     json = JsonConvert.SerializeObject(vendMoney, jsonSerializerSettings);
                                     transaction.TransactionRequest = json;
@@ -421,8 +421,8 @@ namespace Service.CreditHandler
                                     inquiry.SessionID = sessionId;
                                     inquiry.CustomerNumber = 0;
                                     inquiry.AccountID = accountId;
-                                    inquiry.AccountType = 10;
-                                    inquiry.TranType = ((int)12).ToString();   // -- Inquiry
+                                    inquiry.AccountType = (int)AccountType.RAW;
+                                    inquiry.TranType = ((int)TranType.INQUIRY).ToString();   // -- Inquiry
                                     inquiry.BillType = 0;
                                     inquiry.Amount = 0.0M;
                                     inquiry.TranDateTime = DateTime.Now;
@@ -430,7 +430,7 @@ namespace Service.CreditHandler
                                     inquiry.IsAsync = false;
                                     inquiry.OneCardTransID = oneCardTransId;
                                     inquiry.ReturnPicture = false;
-                                    inquiry.CardEntry = 2;    // -- Fswipe
+                                    inquiry.CardEntry = (int)CardEntryType.SWIPE;    // -- Fswipe
 
                                     json = JsonConvert.SerializeObject(inquiry, jsonSerializerSettings);
                                     transaction.TransactionRequest = json;
