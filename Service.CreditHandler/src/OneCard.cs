@@ -280,22 +280,22 @@ namespace Service.CreditHandler
                                     
                                     purchaseRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                                    var task2 = client.SendAsync(purchaseRequest, HttpCompletionOption.ResponseContentRead);
-                                    task2.Wait();
+                                    var purchaseTask = client.SendAsync(purchaseRequest, HttpCompletionOption.ResponseContentRead);
+                                    purchaseTask.Wait();
 
-                                    var response2 = task2.Result;
+                                    var purchaseHttpResponse = purchaseTask.Result;
 
-                                    transaction.TransactionResult += String.Format("({0} {1})  {2} ", task2.Result.StatusCode, task2.Result.ReasonPhrase, task2.Result.ToString());
+                                    transaction.TransactionResult += String.Format("({0} {1})  {2} ", purchaseTask.Result.StatusCode, purchaseTask.Result.ReasonPhrase, purchaseTask.Result.ToString());
 
-                                    if (response2.IsSuccessStatusCode)
+                                    if (purchaseHttpResponse.IsSuccessStatusCode)
                                     {
-                                        var readContentTask2 = response2.Content.ReadAsStringAsync();
-                                        readContentTask2.Wait();
+                                        var readPurchaseTask = purchaseHttpResponse.Content.ReadAsStringAsync();
+                                        readPurchaseTask.Wait();
 
-                                        var purchaseResponse = JsonConvert.DeserializeObject<ResponseDTO>(readContentTask2.Result);
+                                        var purchaseResponse = JsonConvert.DeserializeObject<ResponseDTO>(readPurchaseTask.Result);
                                         if (purchaseResponse?.Result != null)
                                         {
-                                            transaction.TransactionResult += readContentTask2.Result;
+                                            transaction.TransactionResult += readPurchaseTask.Result;
                                             if (purchaseResponse.Result.TransactionPass)
                                             {
                                                 transaction.TransactionId = purchaseResponse.OneCardTransID;
@@ -437,22 +437,22 @@ namespace Service.CreditHandler
 
                                     inquiryRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                                    var task2 = client.SendAsync(inquiryRequest, HttpCompletionOption.ResponseContentRead);
-                                    task2.Wait();
+                                    var inquiryTask = client.SendAsync(inquiryRequest, HttpCompletionOption.ResponseContentRead);
+                                    inquiryTask.Wait();
 
-                                    var response2 = task2.Result;
+                                    var inquiryHttpResponse = inquiryTask.Result;
 
-                                    transaction.TransactionResult += String.Format("({0} {1}) {2} ", task2.Result.StatusCode, task2.Result.ReasonPhrase, task2.Result.ToString());
+                                    transaction.TransactionResult += String.Format("({0} {1}) {2} ", inquiryTask.Result.StatusCode, inquiryTask.Result.ReasonPhrase, inquiryTask.Result.ToString());
 
-                                    if (response2.IsSuccessStatusCode)
+                                    if (inquiryHttpResponse.IsSuccessStatusCode)
                                     {
-                                        var readContentTask2 = response2.Content.ReadAsStringAsync();
-                                        readContentTask2.Wait();
+                                        var readInquiryTask = inquiryHttpResponse.Content.ReadAsStringAsync();
+                                        readInquiryTask.Wait();
 
-                                        var inquiryResponse = JsonConvert.DeserializeObject<ResponseDTO>(readContentTask2.Result);
+                                        var inquiryResponse = JsonConvert.DeserializeObject<ResponseDTO>(readInquiryTask.Result);
                                         if (inquiryResponse?.Result != null)
                                         {
-                                            transaction.TransactionResult += readContentTask2.Result;
+                                            transaction.TransactionResult += readInquiryTask.Result;
                                             if (inquiryResponse.Result.TransactionPass)
                                             {
                                                 transaction.TransactionId = inquiryResponse.OneCardTransID;
