@@ -103,7 +103,7 @@ namespace Service.CreditHandler
 
                 case TransactionType.REFUND:
 
-                    // -- design.txt:250 - This will handle return/refund only for CreditCard Types
+                    // -- This will handle return/refund only for CreditCard Types
                     transaction.CardSwipes.ForEach(x => GetCardDataType(x));
                     if (transaction.IsStoredValue())
                     {
