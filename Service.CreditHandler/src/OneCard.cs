@@ -248,7 +248,7 @@ namespace Service.CreditHandler
                             var task = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
                             task.Wait();
 
-                            var response = task.Result;;
+                            var response = task.Result;
                             string oneCardTransId = null;
                             if (response.IsSuccessStatusCode)
                             {
