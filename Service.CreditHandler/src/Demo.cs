@@ -706,7 +706,7 @@ namespace Service.CreditHandler
                     {
                         reloadCashCardDto.load_type = "card";
 
-                        if (transaction.ReloadTransaction?.Status == CreditHandlerTransactionStatus.SUCCESS)
+                        if (transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                         {
                             doReload = true;
                             logger.Info($"Heartland Reload: ID:{transaction.Id} Dependent Credit Card Transaction has been approved ID:{transaction.ReloadTransactionId} Amount:{transaction.ReloadTransaction.ReloadAmount:c}");

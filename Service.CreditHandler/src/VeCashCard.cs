@@ -371,7 +371,7 @@ namespace Service.CreditHandler
                     {
                         reloadCashCardDto.load_type = "card";
 
-                        if (transaction.ReloadTransaction?.Status == CreditHandlerTransactionStatus.SUCCESS)
+                        if (transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                         {
                             reloadSuccess = true;
                             logger.Info(string.Format("Heartland Reload: ID:{0} Dependent Credit Card Transaction has been approved ID:{1} Amount:{2:c}", transaction.Id, transaction.ReloadTransactionId, transaction.ReloadTransaction.ReloadAmount));
