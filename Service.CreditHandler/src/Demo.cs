@@ -186,7 +186,7 @@ namespace Service.CreditHandler
                 }
                 else
                 {
-                    logger.Error($"Heartland Attempt to get Card Type failed for Card Swipe - No valid payment information entered");
+                    logger.Error("Heartland Attempt to get Card Type failed for Card Swipe - No valid payment information entered");
                 }
             }
             catch (Exception e)
