@@ -11,8 +11,8 @@ namespace Service.CreditHandler
         public static ICreditHandlerClient Factory(IDeviceService deviceService, ICreditHandlerService creditHandlerService, IConfigurationService configurationService)
         {
             ICreditHandlerClient client = null;
-            string template = configurationService.GetValue(SettingNames.CREDITHANDLER_CLIENT);
-            logger.Info($"CreditHandler client loading config, selecting client {template}");
+            string clientName = configurationService.GetValue(SettingNames.CREDITHANDLER_CLIENT);
+            logger.Info($"CreditHandler client loading config, selecting client {clientName}");
             switch (configurationService.GetValue<creditHandlerClientTypes>(SettingNames.CREDITHANDLER_CLIENT))
             {
                 case (creditHandlerClientTypes.Castles):
@@ -45,7 +45,7 @@ namespace Service.CreditHandler
                 default:
                     // default to mock
                     client = new MockCreditHandlerClient(deviceService.GetDevice<IMagneticStripeReader>(), creditHandlerService);
-                    logger.Error(creditHandlerService.OnClientFailure("CreditHandler ConfigFailure - Configuration unrecognized " + template));
+                    logger.Error(creditHandlerService.OnClientFailure("CreditHandler ConfigFailure - Configuration unrecognized " + clientName));
                     break;
             }
 
