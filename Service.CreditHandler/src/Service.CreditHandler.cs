@@ -245,12 +245,12 @@ namespace Service.CreditHandler
             if (pending.Any())
             {
                 pending.ForEach(x => x.Offline = true);
-                var temp = pending.LoadFromData();
+                var loaded = pending.LoadFromData();
 
-                var reloadTransactionTransactions = temp.Where(x => x.TransactionType == TransactionType.RELOAD && x.ReloadTransactionId != 0).ToList();
-                foreach (var reload in reloadTransactionTransactions)
+                var dependentReloads = loaded.Where(x => x.TransactionType == TransactionType.RELOAD && x.ReloadTransactionId != 0).ToList();
+                foreach (var reload in dependentReloads)
                 {
-                    var reloadTransaction = temp.Where(x => x.Id == reload.ReloadTransactionId).FirstOrDefault();
+                    var reloadTransaction = loaded.Where(x => x.Id == reload.ReloadTransactionId).FirstOrDefault();
                     if (reloadTransaction == null)
                     {
                         var rtData = repository.GetReloadTransaction(reload.ReloadTransactionId);
@@ -263,7 +263,7 @@ namespace Service.CreditHandler
                             logger.Error($"InitTransactions - ID:{reload.Id} Credit Card reload missing dependent transaction - cannot continue");
                             reload.Status = CreditHandlerTransactionStatus.FAILURE;
                             SaveToDB(reload);
-                            temp.Remove(reload);
+                            loaded.Remove(reload);
                             continue;
                         }
                     }
@@ -273,7 +273,7 @@ namespace Service.CreditHandler
                     }
                 }
 
-                temp.ForEach(x =>
+                loaded.ForEach(x =>
                 {
                     SubmitTransaction(x);
                 });
