@@ -355,7 +355,7 @@ namespace Service.CreditHandler
             {
                 var request = GetClientRequest(HttpMethod.Post, "/sales");
 
-                var itemsToSave = transaction.Sale.SaleItems.Select(x => new ItemDto()
+                transaction.Sale.SaleItems.Select(x => new ItemDto()
                 {
                     barcode = x.ScannedBarcode,
                     price = x.Price - x.Discount + x.Fee,

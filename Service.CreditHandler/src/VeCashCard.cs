@@ -974,7 +974,7 @@ namespace Service.CreditHandler
             {
                 HttpRequestMessage clientRequest = GetClientRequest(HttpMethod.Post, "/sales");
 
-                var vecprods = transaction.Sale.SaleItems.Select(x => new ItemDto()
+                transaction.Sale.SaleItems.Select(x => new ItemDto()
                 {
                     barcode = x.ScannedBarcode,
                     price = x.Price - x.Discount + x.Fee,
