@@ -186,7 +186,7 @@ namespace Service.CreditHandler
                 }
                 else
                 {
-                    logger.Error($"Heartland Attempt to get Card Type failed for Card Swipe - No valid payment information entered");
+                    logger.Error("Heartland Attempt to get Card Type failed for Card Swipe - No valid payment information entered");
                 }
             }
             catch (Exception e)
@@ -355,7 +355,7 @@ namespace Service.CreditHandler
             {
                 var request = GetClientRequest(HttpMethod.Post, "/sales");
 
-                var itemsToSave = transaction.Sale.SaleItems.Select(x => new ItemDto()
+                transaction.Sale.SaleItems.Select(x => new ItemDto()
                 {
                     barcode = x.ScannedBarcode,
                     price = x.Price - x.Discount + x.Fee,
@@ -706,7 +706,7 @@ namespace Service.CreditHandler
                     {
                         reloadCashCardDto.load_type = "card";
 
-                        if (transaction.ReloadTransaction?.Status == CreditHandlerTransactionStatus.SUCCESS)
+                        if (transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                         {
                             doReload = true;
                             logger.Info($"Heartland Reload: ID:{transaction.Id} Dependent Credit Card Transaction has been approved ID:{transaction.ReloadTransactionId} Amount:{transaction.ReloadTransaction.ReloadAmount:c}");

@@ -103,7 +103,7 @@ namespace Service.CreditHandler
 
                 case TransactionType.REFUND:
 
-                    // -- design.txt:250 - This will handle return/refund only for CreditCard Types
+                    // -- This will handle return/refund only for CreditCard Types
                     transaction.CardSwipes.ForEach(x => GetCardDataType(x));
                     if (transaction.IsStoredValue())
                     {
@@ -185,7 +185,7 @@ namespace Service.CreditHandler
                         OriginID = configurationService.GetValue(SettingNames.CREDITHANDLER_ONECARD_ORIGINID, 0),
                         PIN = configurationService.GetValue(SettingNames.CREDITHANDLER_ONECARD_PIN),
                         TerminalID = configurationService.GetValue(SettingNames.CREDITHANDLER_ONECARD_TERMINALID),
-                        TerminalType = 51,  // -- Android Kiosk
+                        TerminalType = (int)TerminalType.THIRD_PARTY,  // -- Android Kiosk
                         ExpiredInMinutes = sessionIdTimeoutMinutes
                     };
 
@@ -248,7 +248,7 @@ namespace Service.CreditHandler
                             var task = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
                             task.Wait();
 
-                            var response = task.Result;;
+                            var response = task.Result;
                             string oneCardTransId = null;
                             if (response.IsSuccessStatusCode)
                             {
@@ -263,8 +263,8 @@ namespace Service.CreditHandler
                                     vendMoney.SessionID = sessionId;
                                     vendMoney.CustomerNumber = 0;
                                     vendMoney.AccountID = accountId;
-                                    vendMoney.AccountType = 10;
-                                    vendMoney.TranType = ((int)4).ToString();   // -- Sale / Purchase
+                                    vendMoney.AccountType = (int)AccountType.RAW;
+                                    vendMoney.TranType = ((int)TranType.VEND_MONEY).ToString();   // -- Sale / Purchase
                                     vendMoney.ProcessingType = "OneCardOnly";
                                     vendMoney.OneCardTransID = oneCardTransId;
                                     vendMoney.BillType = 0;
@@ -273,29 +273,29 @@ namespace Service.CreditHandler
                                     vendMoney.UnitMode = false;
                                     vendMoney.TranDateTime = DateTime.Now;
                                     vendMoney.IsAsync = false;
-                                    vendMoney.CardEntry = 2;    // -- FSwipe
+                                    vendMoney.CardEntry = (int)CardEntryType.SWIPE;    // -- FSwipe
 
                                     json = JsonConvert.SerializeObject(vendMoney, jsonSerializerSettings);
                                     transaction.TransactionRequest = json;
                                     
                                     purchaseRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                                    var task2 = client.SendAsync(purchaseRequest, HttpCompletionOption.ResponseContentRead);
-                                    task2.Wait();
+                                    var purchaseTask = client.SendAsync(purchaseRequest, HttpCompletionOption.ResponseContentRead);
+                                    purchaseTask.Wait();
 
-                                    var response2 = task2.Result;
+                                    var purchaseHttpResponse = purchaseTask.Result;
 
-                                    transaction.TransactionResult += String.Format("({0} {1})  {2} ", task2.Result.StatusCode, task2.Result.ReasonPhrase, task2.Result.ToString());
+                                    transaction.TransactionResult += String.Format("({0} {1})  {2} ", purchaseTask.Result.StatusCode, purchaseTask.Result.ReasonPhrase, purchaseTask.Result.ToString());
 
-                                    if (response2.IsSuccessStatusCode)
+                                    if (purchaseHttpResponse.IsSuccessStatusCode)
                                     {
-                                        var readContentTask2 = response2.Content.ReadAsStringAsync();
-                                        readContentTask2.Wait();
+                                        var readPurchaseTask = purchaseHttpResponse.Content.ReadAsStringAsync();
+                                        readPurchaseTask.Wait();
 
-                                        var purchaseResponse = JsonConvert.DeserializeObject<ResponseDTO>(readContentTask2.Result);
+                                        var purchaseResponse = JsonConvert.DeserializeObject<ResponseDTO>(readPurchaseTask.Result);
                                         if (purchaseResponse?.Result != null)
                                         {
-                                            transaction.TransactionResult += readContentTask2.Result;
+                                            transaction.TransactionResult += readPurchaseTask.Result;
                                             if (purchaseResponse.Result.TransactionPass)
                                             {
                                                 transaction.TransactionId = purchaseResponse.OneCardTransID;
@@ -421,8 +421,8 @@ namespace Service.CreditHandler
                                     inquiry.SessionID = sessionId;
                                     inquiry.CustomerNumber = 0;
                                     inquiry.AccountID = accountId;
-                                    inquiry.AccountType = 10;
-                                    inquiry.TranType = ((int)12).ToString();   // -- Inquiry
+                                    inquiry.AccountType = (int)AccountType.RAW;
+                                    inquiry.TranType = ((int)TranType.INQUIRY).ToString();   // -- Inquiry
                                     inquiry.BillType = 0;
                                     inquiry.Amount = 0.0M;
                                     inquiry.TranDateTime = DateTime.Now;
@@ -430,29 +430,29 @@ namespace Service.CreditHandler
                                     inquiry.IsAsync = false;
                                     inquiry.OneCardTransID = oneCardTransId;
                                     inquiry.ReturnPicture = false;
-                                    inquiry.CardEntry = 2;    // -- Fswipe
+                                    inquiry.CardEntry = (int)CardEntryType.SWIPE;    // -- Fswipe
 
                                     json = JsonConvert.SerializeObject(inquiry, jsonSerializerSettings);
                                     transaction.TransactionRequest = json;
 
                                     inquiryRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                                    var task2 = client.SendAsync(inquiryRequest, HttpCompletionOption.ResponseContentRead);
-                                    task2.Wait();
+                                    var inquiryTask = client.SendAsync(inquiryRequest, HttpCompletionOption.ResponseContentRead);
+                                    inquiryTask.Wait();
 
-                                    var response2 = task2.Result;
+                                    var inquiryHttpResponse = inquiryTask.Result;
 
-                                    transaction.TransactionResult += String.Format("({0} {1}) {2} ", task2.Result.StatusCode, task2.Result.ReasonPhrase, task2.Result.ToString());
+                                    transaction.TransactionResult += String.Format("({0} {1}) {2} ", inquiryTask.Result.StatusCode, inquiryTask.Result.ReasonPhrase, inquiryTask.Result.ToString());
 
-                                    if (response2.IsSuccessStatusCode)
+                                    if (inquiryHttpResponse.IsSuccessStatusCode)
                                     {
-                                        var readContentTask2 = response2.Content.ReadAsStringAsync();
-                                        readContentTask2.Wait();
+                                        var readInquiryTask = inquiryHttpResponse.Content.ReadAsStringAsync();
+                                        readInquiryTask.Wait();
 
-                                        var inquiryResponse = JsonConvert.DeserializeObject<ResponseDTO>(readContentTask2.Result);
+                                        var inquiryResponse = JsonConvert.DeserializeObject<ResponseDTO>(readInquiryTask.Result);
                                         if (inquiryResponse?.Result != null)
                                         {
-                                            transaction.TransactionResult += readContentTask2.Result;
+                                            transaction.TransactionResult += readInquiryTask.Result;
                                             if (inquiryResponse.Result.TransactionPass)
                                             {
                                                 transaction.TransactionId = inquiryResponse.OneCardTransID;
