@@ -893,7 +893,7 @@ namespace Service.CreditHandler
 
                     CardDataTypeTrackData track2 = new CardDataTypeTrackData();
                     track2.Value = cardData.Track2;
-                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.PROXMSD_2TRACK : CardDataTypeTrackDataMethod.ManualKeyed;
+                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.proximity : CardDataTypeTrackDataMethod.swipe;
                     track2.methodSpecified = true;
                     message.Block1.CardData.Item = track2;
 
@@ -979,7 +979,7 @@ namespace Service.CreditHandler
 
                     CardDataTypeTrackData track2 = new CardDataTypeTrackData();
                     track2.Value = cardData.Track2;
-                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.PROXMSD_2TRACK : CardDataTypeTrackDataMethod.ManualKeyed;
+                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.proximity : CardDataTypeTrackDataMethod.swipe;
                     track2.methodSpecified = true;
                     message.Block1.CardData.Item = track2;
 
@@ -1279,7 +1279,7 @@ namespace Service.CreditHandler
 
                     CardDataTypeTrackData track2 = new CardDataTypeTrackData();
                     track2.Value = cardData.Track2;
-                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.PROXMSD_2TRACK : CardDataTypeTrackDataMethod.ManualKeyed;
+                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.proximity : CardDataTypeTrackDataMethod.swipe;
                     track2.methodSpecified = true;
                     message.Block1.CardData.Item = track2;
 

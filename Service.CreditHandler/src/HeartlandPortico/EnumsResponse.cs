@@ -24,10 +24,6 @@ namespace Service.CreditHandler.HeartlandPortico
 
         /// <remarks/>
         proximity,
-
-        // the names Heartland.cs uses, for the same methods
-        ManualKeyed = swipe,
-        PROXMSD_2TRACK = proximity,
     }
 
     [System.SerializableAttribute()]
