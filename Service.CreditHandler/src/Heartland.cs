@@ -77,7 +77,7 @@ namespace Service.CreditHandler
 
                     var transport = new HttpsTransportBindingElement();
                     transport.MaxBufferSize = int.MaxValue;
-                    transport.MaxReceivedMessageSize = 2147483647;
+                    transport.MaxReceivedMessageSize = int.MaxValue;
 
                     var encoding = new TextMessageEncodingBindingElement();
                     encoding.MessageVersion = MessageVersion.Soap12;

@@ -89,7 +89,7 @@ namespace Service.CreditHandler
                 HttpsTransportBindingElement httpsTransportBindingElement = new HttpsTransportBindingElement();
 
                 httpsTransportBindingElement.MaxBufferSize = Int32.MaxValue;
-                httpsTransportBindingElement.MaxReceivedMessageSize = 2147483647L;
+                httpsTransportBindingElement.MaxReceivedMessageSize = Int32.MaxValue;
 
                 MtomMessageEncodingBindingElement mtomBindingElement = new MtomMessageEncodingBindingElement
                 {
