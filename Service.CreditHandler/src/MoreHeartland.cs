@@ -135,12 +135,12 @@ namespace Service.CreditHandler
                 case "Ingenico":
                     this.serialNumber = msr.GetMfgSerialNumber(); // Only applicable for Ingenico, else use GetSerialNumber
                     this.serialNumberPrefix = INGENICO_SERIAL_NUMBER_PREFIX;
-                    this.ReaderType = 17; // CardReaderTypeDesc: 17 = Ingenico
+                    this.ReaderType = (int)CardReaderType.CARD_READER_INGENICO_TELIUM;
                     break;
                 case "Magtek":
                     this.serialNumber = msr.GetSerialNumber();
                     this.serialNumberPrefix = MAGTEK_SERIAL_NUMBER_PREFIX;
-                    this.ReaderType = 1; // CardReaderTypeDesc: 1 = Magtek
+                    this.ReaderType = (int)CardReaderType.CARD_READER_MAGTEK_MAGNESAFE;
                     break;
             }
 
@@ -166,7 +166,7 @@ namespace Service.CreditHandler
                     {
                         EC2ProcessUpdatesResponse response = this.GetClient(USATTerminalType.CARDSWIPE_PROXIMITY)?.processUpdates(username, password, this.serialNumberPrefix + swipeKey, 0, 2, String.Empty, String.Empty, String.Empty);
 
-                        if (response.returnCode != 5)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_OK_NO_UPDATE)
                         {
                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Process Updates: Failure return code = {((USATReturnCodeType)response.returnCode).ToString()}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}"));
                         }
@@ -201,7 +201,7 @@ namespace Service.CreditHandler
                     {
                         EC2ProcessUpdatesResponse response = this.GetClient(USATTerminalType.ECOMMERCE)?.processUpdates(mobileKey, clientId, terminalSerialNumber, 0, 2, String.Empty, String.Empty, String.Empty);
 
-                        if (response.returnCode != 5)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_OK_NO_UPDATE)
                         {
                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Process Updates: Failure return code = {((USATReturnCodeType)response.returnCode).ToString()}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}"));
                         }
