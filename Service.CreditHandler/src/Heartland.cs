@@ -548,7 +548,7 @@ namespace Service.CreditHandler
                         {
                             reloadMessage.load_type = "card";
 
-                            if (transaction.ReloadTransaction?.Status == CreditHandlerTransactionStatus.SUCCESS)
+                            if (transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                             {
                                 processed = true;
 
@@ -1142,7 +1142,7 @@ namespace Service.CreditHandler
                     {
                         if (response.Ver10?.Transaction?.Item != null)
                         {
-                            var rspItem = (HeartlandPortico.AuthRspStatusType)response?.Ver10?.Transaction?.Item;
+                            var rspItem = (HeartlandPortico.AuthRspStatusType)response.Ver10.Transaction.Item;
                             if (rspItem.RspCode == "00")
                             {
                                 reversed = true;
@@ -1303,7 +1303,7 @@ namespace Service.CreditHandler
                         {
                             if (response.Ver10?.Transaction?.Item != null)
                             {
-                                var rspItem = (HeartlandPortico.AuthRspStatusType)response?.Ver10?.Transaction?.Item;
+                                var rspItem = (HeartlandPortico.AuthRspStatusType)response.Ver10.Transaction.Item;
                                 if (rspItem.RspCode == "00")
                                 {
                                     approved = true;

@@ -252,9 +252,9 @@ namespace Service.CreditHandler
                                 string terminalSerialNumber = serialNumberPrefix + storedValueSerialPrefix;
 
                                 transaction.TransactionRequest = String.Format("EPortConnectService.getCardInfoEncrypted(Username, Password, {0}, {1}, {2}, storedValueCard?.Track2, storedValueCard?.KeySerialNumber, TRAN_RESULT_SUCCESS, string.Empty);",
-                                                                                 terminalSerialNumber, ((CardReaderType)ReaderType).ToString(), cardSwipe?.Track2.Length ?? 0);
+                                                                                 terminalSerialNumber, ((CardReaderType)ReaderType).ToString(), cardSwipe.Track2.Length);
 
-                                EC2CardInfo response2 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe?.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
+                                EC2CardInfo response2 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
 
                                 transaction.TransactionResult += response2.ToXml();
                             
@@ -583,7 +583,7 @@ namespace Service.CreditHandler
                                                                                   usatTransactionId,
                                                                                   transaction.ReloadAmount.ToIntegerCurrency(),
                                                                                   ((CardReaderType)ReaderType).ToString(),
-                                                                                  cardData?.Track2.Length ?? 0,
+                                                                                  cardData.Track2.Length,
                                                                                   entryType,
                                                                                   transaction.StoredValueInfo.AccountId,
                                                                                   transaction.StoredValueInfo.Attributes["consumerId"]
@@ -662,7 +662,7 @@ namespace Service.CreditHandler
                                 var cardSwipe = transaction.CardSwipes.Where(cd => cd.CardType == CardType.STORED_VALUE).FirstOrDefault();
                                 if (cardSwipe != null)
                                 {
-                                    EC2CardInfo response1 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe?.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
+                                    EC2CardInfo response1 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
                                     if (response1.returnCode == (int)USATReturnCodeType.SUCCESS)
                                     {
                                         transaction.StoredValueInfo.AccountId = response1.cardId.ToString();
@@ -887,9 +887,9 @@ namespace Service.CreditHandler
                         long usatTransactionId = transaction.GetUSATTransactionID();
 
                         transaction.TransactionRequest = String.Format("EPortConnectService.tokenizeEncrypted(Username, Password, {0}, {1}, {2}, {3}, cardData?.Track2, cardData?.KeySerialNumber, {4}, string.Empty, string.Empty)",
-                            terminalSerialNumber, usatTransactionId, ((CardReaderType)ReaderType).ToString(), cardData?.Track2.Length ?? 0, transaction.StoredValueInfo.Attributes["billingPostalCode"]);
+                            terminalSerialNumber, usatTransactionId, ((CardReaderType)ReaderType).ToString(), cardData.Track2.Length, transaction.StoredValueInfo.Attributes["billingPostalCode"]);
 
-                        EC2TokenResponse response = client?.tokenizeEncrypted(mobileKey, clientId, terminalSerialNumber, usatTransactionId, ReaderType, cardData?.Track2.Length ?? 0, cardData?.Track2, cardData?.KeySerialNumber, transaction.StoredValueInfo.Attributes["billingPostalCode"], String.Empty, String.Empty);
+                        EC2TokenResponse response = client?.tokenizeEncrypted(mobileKey, clientId, terminalSerialNumber, usatTransactionId, ReaderType, cardData.Track2.Length, cardData.Track2, cardData.KeySerialNumber, transaction.StoredValueInfo.Attributes["billingPostalCode"], String.Empty, String.Empty);
 
                         transaction.TransactionResult += response.ToXml();
 
