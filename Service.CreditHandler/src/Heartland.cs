@@ -104,7 +104,7 @@ namespace Service.CreditHandler
         public HttpRequestMessage GetClientRequest(HttpMethod method, string action, Dictionary<string, string> queryString = null)
         {
             HttpRequestMessage requestMessage = null;
-            Uri uriResponse;
+            Uri requestUri;
             StringBuilder paramUri = new StringBuilder();
 
             if (!isVECard)
@@ -116,7 +116,7 @@ namespace Service.CreditHandler
                     uri += "/";
                 }
 
-                uriResponse = new Uri(uri + action);
+                requestUri = new Uri(uri + action);
             }
             else
             {
@@ -147,7 +147,7 @@ namespace Service.CreditHandler
                     }
                 }
 
-                uriResponse = new Uri(uri + action + paramUri.ToString());
+                requestUri = new Uri(uri + action + paramUri.ToString());
             }
 
             try
@@ -165,7 +165,7 @@ namespace Service.CreditHandler
                     client = new HttpClient(httpClientHandler);
                 }
 
-                requestMessage = new HttpRequestMessage(method, uriResponse);
+                requestMessage = new HttpRequestMessage(method, requestUri);
 
                 if (!isVECard)
                 {
@@ -177,7 +177,7 @@ namespace Service.CreditHandler
                     requestMessage.Headers.Add("Authorization", "Bearer " + webToken);
                 }
 
-                ServicePointManager.FindServicePoint(uriResponse).ConnectionLeaseTimeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
+                ServicePointManager.FindServicePoint(requestUri).ConnectionLeaseTimeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
             }
             catch (Exception ex)
             {
