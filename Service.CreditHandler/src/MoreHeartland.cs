@@ -981,7 +981,7 @@ namespace Service.CreditHandler
 
         public void GetCardDataType(CardData cardData)
         {
-            List<string> creditCardBIN = new List<string>
+            List<string> storedValueBIN = new List<string>
             {
                 "639621",
                 "639600",
@@ -992,7 +992,7 @@ namespace Service.CreditHandler
             {
                 if (!string.IsNullOrEmpty(cardData.Track2Masked))
                 {
-                    if (creditCardBIN.Contains(new string(cardData.Track2Masked.Substring(1).Take(6).ToArray())))
+                    if (storedValueBIN.Contains(new string(cardData.Track2Masked.Substring(1).Take(6).ToArray())))
                     {
                         cardData.CardType = CardType.STORED_VALUE;
                     }
