@@ -83,9 +83,9 @@ namespace Service.CreditHandler
             });
 
             // -- The terminal's heartbeat carries its offline flag, pending transaction count and IP address.
-            var runnerCommand = new SessionBeginCommand();
-            runnerCommand.CommandComplete += SessionBeginCommand_CommandComplete;
-            RunnerCommand command = new RunnerCommand() { SerialCommand = runnerCommand, Interval = new TimeSpan(0, 1, 0), LastRun = DateTime.Now };
+            var sessionBeginCommand = new SessionBeginCommand();
+            sessionBeginCommand.CommandComplete += SessionBeginCommand_CommandComplete;
+            RunnerCommand command = new RunnerCommand() { SerialCommand = sessionBeginCommand, Interval = new TimeSpan(0, 1, 0), LastRun = DateTime.Now };
             castlesTerminal.AddRunnerCommand("Heartbeat", command);
         }
 
