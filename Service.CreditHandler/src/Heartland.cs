@@ -77,7 +77,7 @@ namespace Service.CreditHandler
 
                     var transport = new HttpsTransportBindingElement();
                     transport.MaxBufferSize = int.MaxValue;
-                    transport.MaxReceivedMessageSize = 2147483647;
+                    transport.MaxReceivedMessageSize = int.MaxValue;
 
                     var encoding = new TextMessageEncodingBindingElement();
                     encoding.MessageVersion = MessageVersion.Soap12;
@@ -104,7 +104,7 @@ namespace Service.CreditHandler
         public HttpRequestMessage GetClientRequest(HttpMethod method, string action, Dictionary<string, string> queryString = null)
         {
             HttpRequestMessage requestMessage = null;
-            Uri uriResponse;
+            Uri requestUri;
             StringBuilder paramUri = new StringBuilder();
 
             if (!isVECard)
@@ -116,7 +116,7 @@ namespace Service.CreditHandler
                     uri += "/";
                 }
 
-                uriResponse = new Uri(uri + action);
+                requestUri = new Uri(uri + action);
             }
             else
             {
@@ -147,7 +147,7 @@ namespace Service.CreditHandler
                     }
                 }
 
-                uriResponse = new Uri(uri + action + paramUri.ToString());
+                requestUri = new Uri(uri + action + paramUri.ToString());
             }
 
             try
@@ -165,7 +165,7 @@ namespace Service.CreditHandler
                     client = new HttpClient(httpClientHandler);
                 }
 
-                requestMessage = new HttpRequestMessage(method, uriResponse);
+                requestMessage = new HttpRequestMessage(method, requestUri);
 
                 if (!isVECard)
                 {
@@ -177,7 +177,7 @@ namespace Service.CreditHandler
                     requestMessage.Headers.Add("Authorization", "Bearer " + webToken);
                 }
 
-                ServicePointManager.FindServicePoint(uriResponse).ConnectionLeaseTimeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
+                ServicePointManager.FindServicePoint(requestUri).ConnectionLeaseTimeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
             }
             catch (Exception ex)
             {
@@ -548,7 +548,7 @@ namespace Service.CreditHandler
                         {
                             reloadMessage.load_type = "card";
 
-                            if (transaction.ReloadTransaction?.Status == CreditHandlerTransactionStatus.SUCCESS)
+                            if (transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                             {
                                 processed = true;
 
@@ -893,7 +893,7 @@ namespace Service.CreditHandler
 
                     CardDataTypeTrackData track2 = new CardDataTypeTrackData();
                     track2.Value = cardData.Track2;
-                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.PROXMSD_2TRACK : CardDataTypeTrackDataMethod.ManualKeyed;
+                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.proximity : CardDataTypeTrackDataMethod.swipe;
                     track2.methodSpecified = true;
                     message.Block1.CardData.Item = track2;
 
@@ -979,7 +979,7 @@ namespace Service.CreditHandler
 
                     CardDataTypeTrackData track2 = new CardDataTypeTrackData();
                     track2.Value = cardData.Track2;
-                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.PROXMSD_2TRACK : CardDataTypeTrackDataMethod.ManualKeyed;
+                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.proximity : CardDataTypeTrackDataMethod.swipe;
                     track2.methodSpecified = true;
                     message.Block1.CardData.Item = track2;
 
@@ -1142,7 +1142,7 @@ namespace Service.CreditHandler
                     {
                         if (response.Ver10?.Transaction?.Item != null)
                         {
-                            var rspItem = (HeartlandPortico.AuthRspStatusType)response?.Ver10?.Transaction?.Item;
+                            var rspItem = (HeartlandPortico.AuthRspStatusType)response.Ver10.Transaction.Item;
                             if (rspItem.RspCode == "00")
                             {
                                 reversed = true;
@@ -1279,7 +1279,7 @@ namespace Service.CreditHandler
 
                     CardDataTypeTrackData track2 = new CardDataTypeTrackData();
                     track2.Value = cardData.Track2;
-                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.PROXMSD_2TRACK : CardDataTypeTrackDataMethod.ManualKeyed;
+                    track2.method = cardData.Contactless ? CardDataTypeTrackDataMethod.proximity : CardDataTypeTrackDataMethod.swipe;
                     track2.methodSpecified = true;
                     message.Block1.CardData.Item = track2;
 
@@ -1303,7 +1303,7 @@ namespace Service.CreditHandler
                         {
                             if (response.Ver10?.Transaction?.Item != null)
                             {
-                                var rspItem = (HeartlandPortico.AuthRspStatusType)response?.Ver10?.Transaction?.Item;
+                                var rspItem = (HeartlandPortico.AuthRspStatusType)response.Ver10.Transaction.Item;
                                 if (rspItem.RspCode == "00")
                                 {
                                     approved = true;

@@ -89,7 +89,7 @@ namespace Service.CreditHandler
                 HttpsTransportBindingElement httpsTransportBindingElement = new HttpsTransportBindingElement();
 
                 httpsTransportBindingElement.MaxBufferSize = Int32.MaxValue;
-                httpsTransportBindingElement.MaxReceivedMessageSize = 2147483647L;
+                httpsTransportBindingElement.MaxReceivedMessageSize = Int32.MaxValue;
 
                 MtomMessageEncodingBindingElement mtomBindingElement = new MtomMessageEncodingBindingElement
                 {
@@ -135,12 +135,12 @@ namespace Service.CreditHandler
                 case "Ingenico":
                     this.serialNumber = msr.GetMfgSerialNumber(); // Only applicable for Ingenico, else use GetSerialNumber
                     this.serialNumberPrefix = INGENICO_SERIAL_NUMBER_PREFIX;
-                    this.ReaderType = 17; // CardReaderTypeDesc: 17 = Ingenico
+                    this.ReaderType = (int)CardReaderType.CARD_READER_INGENICO_TELIUM;
                     break;
                 case "Magtek":
                     this.serialNumber = msr.GetSerialNumber();
                     this.serialNumberPrefix = MAGTEK_SERIAL_NUMBER_PREFIX;
-                    this.ReaderType = 1; // CardReaderTypeDesc: 1 = Magtek
+                    this.ReaderType = (int)CardReaderType.CARD_READER_MAGTEK_MAGNESAFE;
                     break;
             }
 
@@ -166,7 +166,7 @@ namespace Service.CreditHandler
                     {
                         EC2ProcessUpdatesResponse response = this.GetClient(USATTerminalType.CARDSWIPE_PROXIMITY)?.processUpdates(username, password, this.serialNumberPrefix + swipeKey, 0, 2, String.Empty, String.Empty, String.Empty);
 
-                        if (response.returnCode != 5)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_OK_NO_UPDATE)
                         {
                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Process Updates: Failure return code = {((USATReturnCodeType)response.returnCode).ToString()}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}"));
                         }
@@ -201,7 +201,7 @@ namespace Service.CreditHandler
                     {
                         EC2ProcessUpdatesResponse response = this.GetClient(USATTerminalType.ECOMMERCE)?.processUpdates(mobileKey, clientId, terminalSerialNumber, 0, 2, String.Empty, String.Empty, String.Empty);
 
-                        if (response.returnCode != 5)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_OK_NO_UPDATE)
                         {
                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Process Updates: Failure return code = {((USATReturnCodeType)response.returnCode).ToString()}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}"));
                         }
@@ -252,9 +252,9 @@ namespace Service.CreditHandler
                                 string terminalSerialNumber = serialNumberPrefix + storedValueSerialPrefix;
 
                                 transaction.TransactionRequest = String.Format("EPortConnectService.getCardInfoEncrypted(Username, Password, {0}, {1}, {2}, storedValueCard?.Track2, storedValueCard?.KeySerialNumber, TRAN_RESULT_SUCCESS, string.Empty);",
-                                                                                 terminalSerialNumber, ((CardReaderType)ReaderType).ToString(), cardSwipe?.Track2.Length ?? 0);
+                                                                                 terminalSerialNumber, ((CardReaderType)ReaderType).ToString(), cardSwipe.Track2.Length);
 
-                                EC2CardInfo response2 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe?.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
+                                EC2CardInfo response2 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
 
                                 transaction.TransactionResult += response2.ToXml();
                             
@@ -583,7 +583,7 @@ namespace Service.CreditHandler
                                                                                   usatTransactionId,
                                                                                   transaction.ReloadAmount.ToIntegerCurrency(),
                                                                                   ((CardReaderType)ReaderType).ToString(),
-                                                                                  cardData?.Track2.Length ?? 0,
+                                                                                  cardData.Track2.Length,
                                                                                   entryType,
                                                                                   transaction.StoredValueInfo.AccountId,
                                                                                   transaction.StoredValueInfo.Attributes["consumerId"]
@@ -662,7 +662,7 @@ namespace Service.CreditHandler
                                 var cardSwipe = transaction.CardSwipes.Where(cd => cd.CardType == CardType.STORED_VALUE).FirstOrDefault();
                                 if (cardSwipe != null)
                                 {
-                                    EC2CardInfo response1 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe?.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
+                                    EC2CardInfo response1 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
                                     if (response1.returnCode == (int)USATReturnCodeType.SUCCESS)
                                     {
                                         transaction.StoredValueInfo.AccountId = response1.cardId.ToString();
@@ -887,9 +887,9 @@ namespace Service.CreditHandler
                         long usatTransactionId = transaction.GetUSATTransactionID();
 
                         transaction.TransactionRequest = String.Format("EPortConnectService.tokenizeEncrypted(Username, Password, {0}, {1}, {2}, {3}, cardData?.Track2, cardData?.KeySerialNumber, {4}, string.Empty, string.Empty)",
-                            terminalSerialNumber, usatTransactionId, ((CardReaderType)ReaderType).ToString(), cardData?.Track2.Length ?? 0, transaction.StoredValueInfo.Attributes["billingPostalCode"]);
+                            terminalSerialNumber, usatTransactionId, ((CardReaderType)ReaderType).ToString(), cardData.Track2.Length, transaction.StoredValueInfo.Attributes["billingPostalCode"]);
 
-                        EC2TokenResponse response = client?.tokenizeEncrypted(mobileKey, clientId, terminalSerialNumber, usatTransactionId, ReaderType, cardData?.Track2.Length ?? 0, cardData?.Track2, cardData?.KeySerialNumber, transaction.StoredValueInfo.Attributes["billingPostalCode"], String.Empty, String.Empty);
+                        EC2TokenResponse response = client?.tokenizeEncrypted(mobileKey, clientId, terminalSerialNumber, usatTransactionId, ReaderType, cardData.Track2.Length, cardData.Track2, cardData.KeySerialNumber, transaction.StoredValueInfo.Attributes["billingPostalCode"], String.Empty, String.Empty);
 
                         transaction.TransactionResult += response.ToXml();
 
@@ -981,7 +981,7 @@ namespace Service.CreditHandler
 
         public void GetCardDataType(CardData cardData)
         {
-            List<string> creditCardBIN = new List<string>
+            List<string> storedValueBIN = new List<string>
             {
                 "639621",
                 "639600",
@@ -992,7 +992,7 @@ namespace Service.CreditHandler
             {
                 if (!string.IsNullOrEmpty(cardData.Track2Masked))
                 {
-                    if (creditCardBIN.Contains(new string(cardData.Track2Masked.Substring(1).Take(6).ToArray())))
+                    if (storedValueBIN.Contains(new string(cardData.Track2Masked.Substring(1).Take(6).ToArray())))
                     {
                         cardData.CardType = CardType.STORED_VALUE;
                     }
