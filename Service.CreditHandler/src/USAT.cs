@@ -87,7 +87,7 @@ namespace Service.CreditHandler
             {
                 var transport = new HttpsTransportBindingElement();
                 transport.MaxBufferSize = Int32.MaxValue;
-                transport.MaxReceivedMessageSize = 2147483647L;
+                transport.MaxReceivedMessageSize = Int32.MaxValue;
                 var messageElement = new MtomMessageEncodingBindingElement() { MessageVersion = MessageVersion.Soap12 };
                 var binding = new CustomBinding(messageElement, transport);
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -235,7 +235,7 @@ namespace Service.CreditHandler
                                     username: t_username,
                                     password: t_password,
                                     serialNumber: t_ssn,
-                                    readerType: (int)this.ReaderType,   // Tag DFDF 3C
+                                    readerType: this.ReaderType,         // Tag DFDF 3C
                                     trackLen: cardData?.Track2.Length ?? 0,  // Tag DFDF 3D
                                     trackData: cardData?.Track2,        // Tag DFDF 3E
                                     keySerialNumber: cardData?.KeySerialNumber,  // Tag DFDF 3F
@@ -384,7 +384,7 @@ namespace Service.CreditHandler
                                     serialNumber: t_ssn,
                                     tranId: t_tranid,                               // Tag 31
                                     price: t_total,                                 // Tag 51
-                                    readerType: (int)this.ReaderType,               // Tag DFDF 3C
+                                    readerType: this.ReaderType,                     // Tag DFDF 3C
                                     trackLen: cardData.Track2.Length,               // Tag DFDF 3D
                                     trackData: cardData.Track2,                  // Tag DFDF 3E
                                     keySerialNumber: cardData.KeySerialNumber,   // Tag DFDF 3F
@@ -615,7 +615,7 @@ namespace Service.CreditHandler
                                         serialNumber: t_ssn,
                                         tranId: t_tranid,                               // Tag 31
                                         replenishAmount: transaction.ReloadAmount.ToIntegerCurrency(),  // Tag 35 in cents
-                                        readerType: (int)this.ReaderType,               // Tag DFDF 3C
+                                        readerType: this.ReaderType,                     // Tag DFDF 3C
                                         trackLen: cardData?.Track2.Length ?? 0,         // Tag DFDF 3D
                                         trackData: cardData?.Track2,                 // Tag DFDF 3E
                                         keySerialNumber: cardData?.KeySerialNumber,  // Tag DFDF 3F
@@ -693,7 +693,7 @@ namespace Service.CreditHandler
                                             username: t_username,
                                             password: t_password,
                                             serialNumber: t_ssn,
-                                            readerType: (int)this.ReaderType,   // Tag DFDF 3C
+                                            readerType: this.ReaderType,         // Tag DFDF 3C
                                             trackLen: cardData?.Track2.Length ?? 0,  // Tag DFDF 3D
                                             trackData: cardData?.Track2,        // Tag DFDF 3E
                                             keySerialNumber: cardData?.KeySerialNumber ?? string.Empty,  // Tag DFDF 3F
@@ -936,7 +936,7 @@ namespace Service.CreditHandler
                             password: t_password,
                             serialNumber: t_ssn,
                             tranId: t_tranid,                                   // Tag 31
-                            readerType: (int)this.ReaderType,                   // Tag DFDF 3C
+                            readerType: this.ReaderType,                         // Tag DFDF 3C
                             trackLen: cardData?.Track2.Length ?? 0,             // Tag DFDF 3D
                             trackData: cardData?.Track2,                     // Tag DFDF 3E
                             keySerialNumber: cardData?.KeySerialNumber,      // Tag DFDF 3F
