@@ -65,7 +65,7 @@ namespace Service.CreditHandler
                     {
                         serialNumber = msr.GetMfgSerialNumber();
                         serialNumberPrefix = INGENICO_SERIAL_NUMBER_PREFIX;
-                        ReaderType = 17;
+                        ReaderType = (int)CardReaderType.CARD_READER_INGENICO_TELIUM;
                         break;
                     }
 
@@ -73,7 +73,7 @@ namespace Service.CreditHandler
                     {
                         serialNumber = msr.GetSerialNumber();
                         serialNumberPrefix = MAGTEK_SERIAL_NUMBER_PREFIX;
-                        ReaderType = 1;
+                        ReaderType = (int)CardReaderType.CARD_READER_MAGTEK_MAGNESAFE;
                         break;
                     }
                 default: break;
@@ -152,7 +152,7 @@ namespace Service.CreditHandler
                             cardData: string.Empty,                             // Tag B1
                             attributes: string.Empty,                           // Tag 7D
                             tranResult: string.Empty);                          // Tag 7E
-                        if (response.returnCode != 5)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_OK_NO_UPDATE)
                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Process Updates: Failure return code = {(USATReturnCodeType)response.returnCode}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}"));
                         else
                             logger.Info($"Process Updates: return code = {(USATReturnCodeType)response.returnCode}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}");
@@ -188,7 +188,7 @@ namespace Service.CreditHandler
                             cardData: string.Empty,                             // Tag B1
                             attributes: string.Empty,                           // Tag 7D
                             tranResult: string.Empty);                          // Tag 7E
-                        if (response.returnCode != 5)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_OK_NO_UPDATE)
                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Process Updates: Failure return code = {(USATReturnCodeType)response.returnCode}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}"));
                         else
                             logger.Info($"Process Updates: return code = {(USATReturnCodeType)response.returnCode}({response.returnCode}), message = {response.returnMessage}, terminal = {response.serialNumber}");
@@ -243,9 +243,9 @@ namespace Service.CreditHandler
                                     tranResult: string.Empty);                    // Tag 7E
 
                                 transaction.TransactionResult += response.ToXml();
-                                if (response.returnCode != 1)
+                                if (response.returnCode != (int)USATReturnCodeType.RES_OK)
                                 {
-                                    if (response.returnCode == 0 && response.returnMessage == "Authentication failure")
+                                    if (response.returnCode == (int)USATReturnCodeType.RES_FAILED && response.returnMessage == "Authentication failure")
                                     {
                                         logger.Error(creditHandlerService.OnAuthorizationFailure($"GetAccountInfo getCardInfoEncrypted: {(USATReturnCodeType)response.returnCode}({response.returnCode}) {response.returnMessage}, terminal = {response.serialNumber}"));
                                     }
@@ -302,9 +302,9 @@ namespace Service.CreditHandler
                                     entryType: ENTRY_TYPE_TOKEN,        // Tag 5C
                                     tranResult: string.Empty);          // Tag 7E
                                 transaction.TransactionResult += response.ToXml();
-                                if (response.returnCode != 1)
+                                if (response.returnCode != (int)USATReturnCodeType.RES_OK)
                                 {
-                                    if (response.returnCode == 0 && response.returnMessage == "Authentication failure")
+                                    if (response.returnCode == (int)USATReturnCodeType.RES_FAILED && response.returnMessage == "Authentication failure")
                                     {
                                         logger.Error(creditHandlerService.OnAuthorizationFailure($"GetAccountInfo getCardInfoPlain: {(USATReturnCodeType)response.returnCode}({response.returnCode}) {response.returnMessage}, terminal = {response.serialNumber}"));
                                     }
@@ -394,7 +394,7 @@ namespace Service.CreditHandler
                                     tranResult: transaction.Offline ? TRAN_ATTR_OFFLINE_TRUE : TRAN_ATTR_OFFLINE_FALSE); // Tag 7E
 
                                 transaction.TransactionResult += response.ToXml();
-                                if (response.returnCode != 2)
+                                if (response.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                 {
                                     if (response.actionCode == 1 && response.newTranId != 0)
                                     {
@@ -402,7 +402,7 @@ namespace Service.CreditHandler
                                         transaction.TransactionId = response.newTranId.ToString();
                                         CreditSale(transaction);
                                     }
-                                    else if (response.returnCode == 0 && response.returnMessage == "Authentication failure")
+                                    else if (response.returnCode == (int)USATReturnCodeType.RES_FAILED && response.returnMessage == "Authentication failure")
                                     {
                                         // Need to handle authentication failures so we can alert system admin even though transaction will be terminated
                                         // This could potentially lose money, so we need to stop all processing and notify someone that a transaction is being lost
@@ -487,7 +487,7 @@ namespace Service.CreditHandler
                                     attributes: string.Empty,                       // Tag 7D
                                     tranResult: t_offline);                     // Tag 7E
                                 transaction.TransactionResult += response.ToXml();
-                                if (response.returnCode != 2)
+                                if (response.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                 {
                                     if (response.actionCode == 1 && response.newTranId != 0)
                                     {
@@ -495,7 +495,7 @@ namespace Service.CreditHandler
                                         transaction.TransactionId = response.newTranId.ToString();
                                         CreditSale(transaction);
                                     }
-                                    else if (response.returnCode == 0 && response.returnMessage == "Authentication failure")
+                                    else if (response.returnCode == (int)USATReturnCodeType.RES_FAILED && response.returnMessage == "Authentication failure")
                                     {
                                         // Need to handle authentication failures so we can alert system admin even though transaction will be terminated
                                         // This could potentially lose money, so we need to stop all processing and notify someone that a transaction is being lost
@@ -624,7 +624,7 @@ namespace Service.CreditHandler
                                         consumerId: int.Parse(transaction.StoredValueInfo.Attributes["consumerId"]),    // Tag 37
                                         tranResult: string.Empty);                      // Tag 7E
                                     transaction.TransactionResult += response.ToXml();
-                                    if (response.returnCode != 2)
+                                    if (response.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                     {
                                         if (response.actionCode == 1 && response.newTranId != 0)
                                         {
@@ -632,7 +632,7 @@ namespace Service.CreditHandler
                                             transaction.TransactionId = response.newTranId.ToString();
                                             Reload(transaction);
                                         }
-                                        else if (response.returnCode == 0 && response.returnMessage == "Authentication failure")
+                                        else if (response.returnCode == (int)USATReturnCodeType.RES_FAILED && response.returnMessage == "Authentication failure")
                                         {
                                             // Need to handle authentication failures so we can alert system admin even though transaction will be terminated
                                             // This could potentially lose money, so we need to stop all processing and notify someone that a transaction is being lost
@@ -699,7 +699,7 @@ namespace Service.CreditHandler
                                             keySerialNumber: cardData?.KeySerialNumber ?? string.Empty,  // Tag DFDF 3F
                                             entryType: ENTRY_TYPE_SWIPE,    // Tag 5C
                                             tranResult: string.Empty);      // Tag 7E
-                                        if (response.returnCode == 1)
+                                        if (response.returnCode == (int)USATReturnCodeType.RES_OK)
                                         {
                                             transaction.StoredValueInfo.AccountId = response.cardId.ToString();
                                             transaction.StoredValueInfo.Attributes["consumerId"] = t_consumerId = response.consumerId.ToString();
@@ -722,7 +722,7 @@ namespace Service.CreditHandler
                                         consumerId: int.Parse(t_consumerId),             // Tag 37
                                         tranResult: string.Empty);                      // Tag 7E
                                     transaction.TransactionResult += response.ToXml();
-                                    if (response.returnCode != 2)
+                                    if (response.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                     {
                                         if (response.actionCode == 1 && response.newTranId != 0)
                                         {
@@ -730,7 +730,7 @@ namespace Service.CreditHandler
                                             transaction.TransactionId = response.newTranId.ToString();
                                             Reload(transaction);
                                         }
-                                        else if (response.returnCode == 0 && response.returnMessage == "Authentication failure")
+                                        else if (response.returnCode == (int)USATReturnCodeType.RES_FAILED && response.returnMessage == "Authentication failure")
                                         {
                                             // Need to handle authentication failures so we can alert system admin even though transaction will be terminated
                                             // This could potentially lose money, so we need to stop all processing and notify someone that a transaction is being lost
@@ -738,7 +738,7 @@ namespace Service.CreditHandler
                                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Reload replenishEncrypted: {(USATReturnCodeType)response.returnCode}({response.returnCode}) {response.returnMessage}, terminal = {response.serialNumber}"));
                                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                                         }
-                                        else if (response.returnCode == 0 && response.returnMessage == "Temporary processing issue Please try again")
+                                        else if (response.returnCode == (int)USATReturnCodeType.RES_FAILED && response.returnMessage == "Temporary processing issue Please try again")
                                         {
                                             // This transaction can't be retried due to the shortlived nature of USAT reload reversal token, so we'll just save the update and continue on
                                             logger.Warn($"USAT Temporary processing issue. Please try again - TransactionId:{transaction.Id} ReloadAmount:{transaction.ReloadAmount}");
@@ -816,7 +816,7 @@ namespace Service.CreditHandler
                         batchId: string.Empty,          // Tag 5F
                         cardData: string.Empty);        // Tag B1
 
-                    if (response.returnCode != 1)
+                    if (response.returnCode != (int)USATReturnCodeType.RES_OK)
                     {
                         logger.Error($"USAT Batch: RES_FAILED - AddToBatch Failed");
                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
@@ -944,10 +944,10 @@ namespace Service.CreditHandler
                             attributes: string.Empty,                                   // Tag 7D
                             tranResult: string.Empty);                                  // Tag 7E
                         transaction.TransactionResult += response.ToXml();
-                        if (response.returnCode != 2)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                         {
                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
-                            if (response.returnCode == 8)
+                            if (response.returnCode == (int)USATReturnCodeType.RES_RESTRICTED_PAYMENT_METHOD)
                             {
                                 logger.Error($"USAT Tokenize: {t_tranid} {response.returnCode} {response.returnMessage} Failed - Most likely your ECOMMERCE Terminal doesn't have the tokenize profile template added - Contact USAT for resolution");
                             }
@@ -1003,7 +1003,7 @@ namespace Service.CreditHandler
                             trackData: token.Token,
                             attributes: string.Empty);
                         transaction.TransactionResult += response.ToXml();
-                        if (!(new List<int>() { 2, 3 }).Contains(response.returnCode))
+                        if (!(new List<int>() { (int)USATReturnCodeType.RES_APPROVED, (int)USATReturnCodeType.RES_DECLINED }).Contains(response.returnCode))
                         {
                             logger.Error($"USAT Tokenize: {t_tranid} {response.returnCode} {response.returnMessage} Failed");
                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
