@@ -46,9 +46,9 @@ namespace Service.CreditHandler
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(USATCardToken));
-                using (var sw = new StringReader(tokenData))
+                using (var sr = new StringReader(tokenData))
                 {
-                    using (var xr = System.Xml.XmlReader.Create(sw))
+                    using (var xr = System.Xml.XmlReader.Create(sr))
                     {
                         cardToken = (USATCardToken)serializer.Deserialize(xr);                        
                     }
