@@ -59,9 +59,9 @@ namespace Service.CreditHandler
                 logger.Info("GetSerialNumberCommand retrieved serial number: " + getSerialNumberCommand.SerialNumber + " from the UPT1000 device");
             });
 
-            var runnerCommand = new GetStatusCommand();
-            runnerCommand.CommandComplete += GetStatusCommand_CommandComplete;
-            RunnerCommand command = new RunnerCommand() { SerialCommand = runnerCommand, Interval = new TimeSpan(0, 5, 0), LastRun = DateTime.Now };
+            var statusCommand = new GetStatusCommand();
+            statusCommand.CommandComplete += GetStatusCommand_CommandComplete;
+            RunnerCommand command = new RunnerCommand() { SerialCommand = statusCommand, Interval = new TimeSpan(0, 5, 0), LastRun = DateTime.Now };
             castlesTerminal.AddRunnerCommand("ACIStatus", command);
         }
 
