@@ -162,10 +162,9 @@ namespace Service.CreditHandler
             {
                 case TransactionType.PURCHASE:
 
-                    // -- design.txt:238 - Add amount to ICreditHandler.Sale and CreditCall.SaleRequest
-                    // -- design.txt:255 - Only call Sale if grandTotalAmount > 0
-                    // -- design.txt:257 - Complete shopping cart workflow when grandTotalAmount < 0.01
-                    // -- see line design.txt:249 , design.txt:253 and design.txt:256 for similar functionality
+                    // -- Add amount to ICreditHandler.Sale and CreditCall.SaleRequest
+                    // -- Only call Sale if grandTotalAmount > 0
+                    // -- Complete shopping cart workflow when grandTotalAmount < 0.01
                     if (transaction.GetGrandTotal() > 0)
                     {
                         Purchase(transaction);
