@@ -224,9 +224,9 @@ namespace Service.CreditHandler.Commands.Swipe
             if (amount > 0.00m)
             {
                 var split = amount.ToString("F2").Split('.');
-                var dec = Convert.FromHexString(split[0].PadLeft(10, '0'));
-                var pen = int.Parse(split[1], System.Globalization.NumberStyles.HexNumber);
-                amt = dec.Concat(new[] {(byte) pen}).ToArray();
+                var dollars = Convert.FromHexString(split[0].PadLeft(10, '0'));
+                var cents = int.Parse(split[1], System.Globalization.NumberStyles.HexNumber);
+                amt = dollars.Concat(new[] {(byte) cents}).ToArray();
 
                 var year = Convert.FromHexString((DateTime.Now.Year % 100).ToString("D2"));
                 var month = Convert.FromHexString(DateTime.Now.Month.ToString("D2"));
