@@ -102,54 +102,54 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
                 int dataLength = int.Parse(Encoding.ASCII.GetString(setting.Skip(settingTypeLength).Take(lengthOfLength).ToArray()));
                 byte[] data = setting.Skip(settingTypeLength + lengthOfLength).Take(dataLength).ToArray();
 
-                switch (setting[0])
+                switch ((GctSetting)setting[0])
                 {
-                    case 0x31:
+                    case GctSetting.SERIALNUMBER:
                         this.SerialNumber = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x32:
+                    case GctSetting.OFFLINECC:
                         this.OfflineCC = data.FirstOrDefault() == 0x30 ? false : true;
                         break;
-                    case 0x33:
+                    case GctSetting.RETRYINTERVAL:
                         this.RetryInterval = int.Parse(Encoding.ASCII.GetString(data));
                         break;
-                    case 0x34:
+                    case GctSetting.MAXRETRIES:
                         this.MaxRetries = int.Parse(Encoding.ASCII.GetString(data));
                         break;
-                    case 0x35:
+                    case GctSetting.PIGGYBACKRETRIES:
                         this.PiggybackRetries = int.Parse(Encoding.ASCII.GetString(data));
                         break;
-                    case 0x36:
+                    case GctSetting.ASSETID:
                         this.AssetID = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x37:
+                    case GctSetting.LICENSEID:
                         this.LicenseID = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x38:
+                    case GctSetting.SITEID:
                         this.SiteID = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x39:
+                    case GctSetting.DEVICEID:
                         this.DeviceID = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x40:
+                    case GctSetting.USERNAME:
                         this.Username = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x41:
+                    case GctSetting.PASSWORD:
                         this.Password = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x42:
+                    case GctSetting.MACADDRESS:
                         this.MacAddress = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x43:
+                    case GctSetting.ICCID:
                         this.IccID = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x44:
+                    case GctSetting.VERSION:
                         this.Version = Encoding.ASCII.GetString(data);
                         break;
-                    case 0x45:
+                    case GctSetting.ENDPOINT:
                         this.Endpoint = data.FirstOrDefault() == 0x30 ? false : true;
                         break;
-                    case 0x46:
+                    case GctSetting.OPERATORID:
                         this.OperatorID = Encoding.ASCII.GetString(data);
                         break;
                     default:

@@ -164,19 +164,19 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
                 var type = int.Parse(Encoding.ASCII.GetString(setting.Skip(typeStart).Take(typeLen).ToArray()));
                 var data = setting.Skip(typeStart + typeLen).Take(type).ToArray();
 
-                switch (setting[0]) {
-                    case (byte)'1':
+                switch ((GctHeartbeat)setting[0]) {
+                    case GctHeartbeat.OFFLINE:
                         Offline = data.FirstOrDefault() == (byte)'0';
                         break;
-                    case (byte)'2':
+                    case GctHeartbeat.PENDING:
                         //Pending Transactions (eg 0)
                         PendingTransactions = int.Parse(Encoding.ASCII.GetString(data));
                         break;
-                    case (byte)'3':
+                    case GctHeartbeat.RECEPTION:
                         //Cellular Reception (requested via Get Settings; blank otherwise)
                         CellularReception = data.Length > 0 ? int.Parse(Encoding.ASCII.GetString(data)) : 0;
                         break;
-                    case (byte)'4':
+                    case GctHeartbeat.IPADDRESS:
                         //IP Address (requested via Get Settings; blank otherwise)
                         IpAddress = Encoding.ASCII.GetString(data);
                         break;
