@@ -137,12 +137,12 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
                             }
                         } else if (Result == GCCastlesTransactionResult.HEARTBEAT) {
                             var ptr = 2; //skip first two indicator bytes
-                            var ordinalOrder = 1; //start
-                            var typeLen = 2; //content-length
-                            while (ptr + ordinalOrder + typeLen <= base.response.Length) {
-                                totalParsedLength = int.Parse(Encoding.ASCII.GetString(base.response.Skip(ptr + ordinalOrder).Take(typeLen).ToArray()));
-                                readSettingData(base.response.Skip(ptr).Take(ordinalOrder + typeLen + totalParsedLength).ToArray());
-                                ptr += ordinalOrder + typeLen + totalParsedLength;
+                            var settingTypeLength = 1; //start
+                            var lengthOfLength = 2; //content-length
+                            while (ptr + settingTypeLength + lengthOfLength <= base.response.Length) {
+                                totalParsedLength = int.Parse(Encoding.ASCII.GetString(base.response.Skip(ptr + settingTypeLength).Take(lengthOfLength).ToArray()));
+                                readSettingData(base.response.Skip(ptr).Take(settingTypeLength + lengthOfLength + totalParsedLength).ToArray());
+                                ptr += settingTypeLength + lengthOfLength + totalParsedLength;
                             }
                         }
                         Complete(true);
@@ -159,10 +159,10 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
 
         private void readSettingData(byte[] setting) {
             try {
-                var typeStart = 1;
-                var typeLen = 2;
-                var type = int.Parse(Encoding.ASCII.GetString(setting.Skip(typeStart).Take(typeLen).ToArray()));
-                var data = setting.Skip(typeStart + typeLen).Take(type).ToArray();
+                var settingTypeLength = 1;
+                var lengthOfLength = 2;
+                var dataLength = int.Parse(Encoding.ASCII.GetString(setting.Skip(settingTypeLength).Take(lengthOfLength).ToArray()));
+                var data = setting.Skip(settingTypeLength + lengthOfLength).Take(dataLength).ToArray();
 
                 switch ((GctHeartbeat)setting[0]) {
                     case GctHeartbeat.OFFLINE:
