@@ -218,11 +218,11 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
             this.amount = Math.Abs(amount);
 
             if (amount >= 0) {
-                var lenC = amount.ToIntegerCurrency().ToByteDigits(2);
+                var amountDigits = amount.ToIntegerCurrency().ToByteDigits(2);
                 command = new byte[] { 0x02, 0x34 };
                 if (amount > 0) {
-                    command = command.Concat(lenC.Length.ToByteDigits(2)).ToArray();
-                    command = command.Concat(lenC).ToArray();
+                    command = command.Concat(amountDigits.Length.ToByteDigits(2)).ToArray();
+                    command = command.Concat(amountDigits).ToArray();
                 } else {
                     command = command.Concat(new byte[] { 0x00, 0x00 }).ToArray();
                 }
@@ -285,11 +285,11 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
             timeout = 60000;
             command = new byte[] { 0x02, 0x35 };
             command = command.Concat(new[] { (byte)setting }).ToArray();
-            var lenL = value.ToByteDigits(1);
+            var valueBytes = value.ToByteDigits(1);
 
             if (value >= 0) {
-                command = command.Concat(lenL.Length.ToByteDigits(2)).ToArray();
-                command = command.Concat(lenL).ToArray();
+                command = command.Concat(valueBytes.Length.ToByteDigits(2)).ToArray();
+                command = command.Concat(valueBytes).ToArray();
             }
             command = command.Concat(new byte[] { 0x03 }).ToArray();
 
@@ -303,11 +303,11 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
             timeout = 60000;
             command = new byte[] { 0x02, 0x35 };
             command = command.Concat(new[] { (byte)setting }).ToArray();
-            var lenL = Encoding.ASCII.GetBytes(value);
+            var valueBytes = Encoding.ASCII.GetBytes(value);
 
             if (value.Length > 0) {
-                command = command.Concat(lenL.Length.ToByteDigits(2)).ToArray();
-                command = command.Concat(lenL).ToArray();
+                command = command.Concat(valueBytes.Length.ToByteDigits(2)).ToArray();
+                command = command.Concat(valueBytes).ToArray();
             }
             command = command.Concat(new byte[] { 0x03 }).ToArray();
 
