@@ -22,9 +22,7 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
              */
             if (response != null && response.Length >= 4)
             {
-                var x = Array.IndexOf(response, (byte)0x03);
-                var r = response.Length - 2;
-                return x == r;
+                return Array.IndexOf(response, (byte)0x03) == response.Length - 2;
             }
             else
                 return false;
