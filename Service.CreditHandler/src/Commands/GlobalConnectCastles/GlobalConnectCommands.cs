@@ -22,9 +22,7 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
              */
             if (response != null && response.Length >= 4)
             {
-                var x = Array.IndexOf(response, (byte)0x03);
-                var r = response.Length - 2;
-                return x == r;
+                return Array.IndexOf(response, (byte)0x03) == response.Length - 2;
             }
             else
                 return false;
@@ -137,12 +135,12 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
                             }
                         } else if (Result == GCCastlesTransactionResult.HEARTBEAT) {
                             var ptr = 2; //skip first two indicator bytes
-                            var ordinalOrder = 1; //start
-                            var typeLen = 2; //content-length
-                            while (ptr + ordinalOrder + typeLen <= base.response.Length) {
-                                totalParsedLength = int.Parse(Encoding.ASCII.GetString(base.response.Skip(ptr + ordinalOrder).Take(typeLen).ToArray()));
-                                readSettingData(base.response.Skip(ptr).Take(ordinalOrder + typeLen + totalParsedLength).ToArray());
-                                ptr += ordinalOrder + typeLen + totalParsedLength;
+                            var settingTypeLength = 1; //start
+                            var lengthOfLength = 2; //content-length
+                            while (ptr + settingTypeLength + lengthOfLength <= base.response.Length) {
+                                totalParsedLength = int.Parse(Encoding.ASCII.GetString(base.response.Skip(ptr + settingTypeLength).Take(lengthOfLength).ToArray()));
+                                readSettingData(base.response.Skip(ptr).Take(settingTypeLength + lengthOfLength + totalParsedLength).ToArray());
+                                ptr += settingTypeLength + lengthOfLength + totalParsedLength;
                             }
                         }
                         Complete(true);
@@ -159,24 +157,24 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
 
         private void readSettingData(byte[] setting) {
             try {
-                var typeStart = 1;
-                var typeLen = 2;
-                var type = int.Parse(Encoding.ASCII.GetString(setting.Skip(typeStart).Take(typeLen).ToArray()));
-                var data = setting.Skip(typeStart + typeLen).Take(type).ToArray();
+                var settingTypeLength = 1;
+                var lengthOfLength = 2;
+                var dataLength = int.Parse(Encoding.ASCII.GetString(setting.Skip(settingTypeLength).Take(lengthOfLength).ToArray()));
+                var data = setting.Skip(settingTypeLength + lengthOfLength).Take(dataLength).ToArray();
 
-                switch (setting[0]) {
-                    case (byte)'1':
+                switch ((GctHeartbeat)setting[0]) {
+                    case GctHeartbeat.OFFLINE:
                         Offline = data.FirstOrDefault() == (byte)'0';
                         break;
-                    case (byte)'2':
+                    case GctHeartbeat.PENDING:
                         //Pending Transactions (eg 0)
                         PendingTransactions = int.Parse(Encoding.ASCII.GetString(data));
                         break;
-                    case (byte)'3':
+                    case GctHeartbeat.RECEPTION:
                         //Cellular Reception (requested via Get Settings; blank otherwise)
                         CellularReception = data.Length > 0 ? int.Parse(Encoding.ASCII.GetString(data)) : 0;
                         break;
-                    case (byte)'4':
+                    case GctHeartbeat.IPADDRESS:
                         //IP Address (requested via Get Settings; blank otherwise)
                         IpAddress = Encoding.ASCII.GetString(data);
                         break;
@@ -218,11 +216,11 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
             this.amount = Math.Abs(amount);
 
             if (amount >= 0) {
-                var lenC = amount.ToIntegerCurrency().ToByteDigits(2);
+                var amountDigits = amount.ToIntegerCurrency().ToByteDigits(2);
                 command = new byte[] { 0x02, 0x34 };
                 if (amount > 0) {
-                    command = command.Concat(lenC.Length.ToByteDigits(2)).ToArray();
-                    command = command.Concat(lenC).ToArray();
+                    command = command.Concat(amountDigits.Length.ToByteDigits(2)).ToArray();
+                    command = command.Concat(amountDigits).ToArray();
                 } else {
                     command = command.Concat(new byte[] { 0x00, 0x00 }).ToArray();
                 }
@@ -285,11 +283,11 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
             timeout = 60000;
             command = new byte[] { 0x02, 0x35 };
             command = command.Concat(new[] { (byte)setting }).ToArray();
-            var lenL = value.ToByteDigits(1);
+            var valueBytes = value.ToByteDigits(1);
 
             if (value >= 0) {
-                command = command.Concat(lenL.Length.ToByteDigits(2)).ToArray();
-                command = command.Concat(lenL).ToArray();
+                command = command.Concat(valueBytes.Length.ToByteDigits(2)).ToArray();
+                command = command.Concat(valueBytes).ToArray();
             }
             command = command.Concat(new byte[] { 0x03 }).ToArray();
 
@@ -303,11 +301,11 @@ namespace Service.CreditHandler.Commands.GlobalConnectCastles
             timeout = 60000;
             command = new byte[] { 0x02, 0x35 };
             command = command.Concat(new[] { (byte)setting }).ToArray();
-            var lenL = Encoding.ASCII.GetBytes(value);
+            var valueBytes = Encoding.ASCII.GetBytes(value);
 
             if (value.Length > 0) {
-                command = command.Concat(lenL.Length.ToByteDigits(2)).ToArray();
-                command = command.Concat(lenL).ToArray();
+                command = command.Concat(valueBytes.Length.ToByteDigits(2)).ToArray();
+                command = command.Concat(valueBytes).ToArray();
             }
             command = command.Concat(new byte[] { 0x03 }).ToArray();
 
