@@ -259,9 +259,9 @@ namespace Service.CreditHandler
                                 transaction.TransactionResult += response2.ToXml();
                             
 
-                                if (response2.returnCode != (int)USATReturnCodeType.SUCCESS)
+                                if (response2.returnCode != (int)USATReturnCodeType.RES_OK)
                                 {
-                                    if(response2.returnCode == (int)USATReturnCodeType.FAILURE && response2.returnMessage == "Authentication failure")
+                                    if(response2.returnCode == (int)USATReturnCodeType.RES_FAILED && response2.returnMessage == "Authentication failure")
                                         logger.Error(creditHandlerService.OnAuthorizationFailure($"GetAccountInfo getCardInfoEncrypted: {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}) {response2.returnMessage}, terminal = {response2.serialNumber}"));
                                     else
                                         logger.Error($"GetAccountInfo getCardInfoEncrypted: ReturnCode Failure = {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}), message = {response2.returnMessage}, terminal = {response2.serialNumber}");
@@ -314,9 +314,9 @@ namespace Service.CreditHandler
                                 transaction.TransactionResult += response2.ToXml();
                                 
 
-                                if (response2.returnCode != (int)USATReturnCodeType.SUCCESS)
+                                if (response2.returnCode != (int)USATReturnCodeType.RES_OK)
                                 {
-                                    if (response2.returnCode == (int)USATReturnCodeType.FAILURE && response2.returnMessage == "Authentication failure")
+                                    if (response2.returnCode == (int)USATReturnCodeType.RES_FAILED && response2.returnMessage == "Authentication failure")
                                         logger.Error(creditHandlerService.OnAuthorizationFailure($"GetAccountInfo getCardInfoPlain: {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}) {response2.returnMessage}, terminal = {response2.serialNumber}"));
                                     else
                                         logger.Error($"GetAccountInfo getCardInfoPlain: ReturnCode Failure = {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}), message = {response2.returnMessage}, terminal = {response2.serialNumber}");
@@ -392,7 +392,7 @@ namespace Service.CreditHandler
 
                                 transaction.TransactionResult += response2.ToXml();
 
-                                if (response2.returnCode != (int)USATReturnCodeType.OPERATION_APPROVED)
+                                if (response2.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                 {
                                     if (response2.actionCode == 1 && response2.newTranId != 0)
                                     {
@@ -401,7 +401,7 @@ namespace Service.CreditHandler
                                         transaction.TransactionId = response2.newTranId.ToString();
                                         CreditSale(transaction);
                                     }
-                                    else if (response2.returnCode == (int)USATReturnCodeType.FAILURE && response2.returnMessage == "Authentication failure")
+                                    else if (response2.returnCode == (int)USATReturnCodeType.RES_FAILED && response2.returnMessage == "Authentication failure")
                                     {
                                         logger.Error(creditHandlerService.OnAuthorizationFailure($"CreditSale chargeEncrypted: {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}) {response2.returnMessage}, terminal = {response2.serialNumber}"));
                                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
@@ -465,7 +465,7 @@ namespace Service.CreditHandler
 
                                 transaction.TransactionResult += response2.ToXml();
 
-                                if (response2.returnCode != (int)USATReturnCodeType.OPERATION_APPROVED)
+                                if (response2.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                 {
                                     if (response2.actionCode == 1 && response2.newTranId != 0)
                                     {
@@ -474,7 +474,7 @@ namespace Service.CreditHandler
                                         transaction.TransactionId = response2.newTranId.ToString();
                                         CreditSale(transaction);
                                     }
-                                    else if (response2.returnCode == (int)USATReturnCodeType.FAILURE && response2.returnMessage == "Authentication failure")
+                                    else if (response2.returnCode == (int)USATReturnCodeType.RES_FAILED && response2.returnMessage == "Authentication failure")
                                     {
                                         logger.Error(creditHandlerService.OnAuthorizationFailure($"CreditSale chargeEncrypted: {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}) {response2.returnMessage}, terminal = {response2.serialNumber}"));
                                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
@@ -602,7 +602,7 @@ namespace Service.CreditHandler
                                     transaction.TransactionResult += response2.ToXml();
                                     
 
-                                    if (response2.returnCode != (int)USATReturnCodeType.REPLENISH_APPROVED)
+                                    if (response2.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                     {
                                         if (response2.actionCode == 1 && response2.newTranId != 0)
                                         {
@@ -611,7 +611,7 @@ namespace Service.CreditHandler
                                             transaction.TransactionId = response2.newTranId.ToString();
                                             Reload(transaction);
                                         }
-                                        else if (response2.returnCode == (int)USATReturnCodeType.FAILURE && response2.returnMessage == "Authentication failure")
+                                        else if (response2.returnCode == (int)USATReturnCodeType.RES_FAILED && response2.returnMessage == "Authentication failure")
                                         {
                                             logger.Error(creditHandlerService.OnAuthorizationFailure($"Reload replenishEncrypted: {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}) {response2.returnMessage}, terminal = {response2.serialNumber}"));
                                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
@@ -663,7 +663,7 @@ namespace Service.CreditHandler
                                 if (cardSwipe != null)
                                 {
                                     EC2CardInfo response1 = client?.getCardInfoPlain(username, password, terminalSerialNumber, cardSwipe.Track2, ENTRY_TYPE_SWIPE, TRAN_ATTR_OFFLINE_FALSE);
-                                    if (response1.returnCode == (int)USATReturnCodeType.SUCCESS)
+                                    if (response1.returnCode == (int)USATReturnCodeType.RES_OK)
                                     {
                                         transaction.StoredValueInfo.AccountId = response1.cardId.ToString();
                                         transaction.StoredValueInfo.Attributes["consumerId"] = consumerId = response1.consumerId.ToString();
@@ -692,7 +692,7 @@ namespace Service.CreditHandler
 
                                 transaction.TransactionResult += response2.ToXml();
 
-                                if (response2.returnCode != (int)USATReturnCodeType.REPLENISH_APPROVED)
+                                if (response2.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                                 {
                                     if (response2.actionCode == 1 && response2.newTranId != 0)
                                     {
@@ -701,12 +701,12 @@ namespace Service.CreditHandler
                                         transaction.TransactionId = response2.newTranId.ToString();
                                         Reload(transaction);
                                     }
-                                    else if (response2.returnCode == (int)USATReturnCodeType.FAILURE && response2.returnMessage == "Authentication failure")
+                                    else if (response2.returnCode == (int)USATReturnCodeType.RES_FAILED && response2.returnMessage == "Authentication failure")
                                     {
                                         logger.Error(creditHandlerService.OnAuthorizationFailure($"Reload replenishEncrypted: {((USATReturnCodeType)response2.returnCode).ToString()}({response2.returnCode}) {response2.returnMessage}, terminal = {response2.serialNumber}"));
                                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                                     }
-                                    else if (response2.returnCode == (int)USATReturnCodeType.FAILURE && response2.returnMessage == "Temporary processing issue Please try again")
+                                    else if (response2.returnCode == (int)USATReturnCodeType.RES_FAILED && response2.returnMessage == "Temporary processing issue Please try again")
                                     {
                                         logger.Warn($"USAT Temporary processing issue. Please try again - TransactionId:{transaction.Id} ReloadAmount:{transaction.ReloadAmount}");
                                     }
@@ -774,7 +774,7 @@ namespace Service.CreditHandler
                     logger.Info($"EPortConnectService.EC2Response response = client?.batch(Username, Password, {terminalSerialNumber}, {usatTransactionId}, {amount}, TRAN_RESULT_SUCCESS, string.Empty, string.Empty)");
                     EC2Response response = client?.batch(username, password, terminalSerialNumber, usatTransactionId, amount, TRAN_RESULT_SUCCESS, String.Empty, String.Empty);
 
-                    if (response.returnCode != (int)USATReturnCodeType.SUCCESS)
+                    if (response.returnCode != (int)USATReturnCodeType.RES_OK)
                     {
                         logger.Error($"USAT Batch: RES_FAILED - AddToBatch Failed");
                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
@@ -893,7 +893,7 @@ namespace Service.CreditHandler
 
                         transaction.TransactionResult += response.ToXml();
 
-                        if (response.returnCode != (int)USATReturnCodeType.TOKENIZATION_SUCCESSFUL)
+                        if (response.returnCode != (int)USATReturnCodeType.RES_APPROVED)
                         {
                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
 
@@ -956,7 +956,7 @@ namespace Service.CreditHandler
 
                         transaction.TransactionResult += response.ToXml();
 
-                        if (!(new List<int>() { (int)USATReturnCodeType.UNTOKENIZATION_SUCCESSFUL, (int)USATReturnCodeType.CARD_NOT_FOUND }.Contains(response.returnCode)))
+                        if (!(new List<int>() { (int)USATReturnCodeType.RES_APPROVED, (int)USATReturnCodeType.RES_DECLINED }.Contains(response.returnCode)))
                         {
                             logger.Error($"USAT Tokenize: {usatTransactionId} {response.returnCode} {response.returnMessage} Failed");
                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;

@@ -15,15 +15,6 @@ namespace Service.CreditHandler
         RES_RESTRICTED_PAYMENT_METHOD = 8,
         RES_CVV_MISMATCH = 9,
         RES_AVS_MISMATCH = 10,
-        RES_CVV_AND_AVS_MISMATCH = 11,
-
-        // MoreHeartland's names for the same codes
-        FAILURE = RES_FAILED,
-        SUCCESS = RES_OK,
-        OPERATION_APPROVED = RES_APPROVED,
-        REPLENISH_APPROVED = RES_APPROVED,
-        TOKENIZATION_SUCCESSFUL = RES_APPROVED,
-        UNTOKENIZATION_SUCCESSFUL = RES_APPROVED,
-        CARD_NOT_FOUND = RES_DECLINED
+        RES_CVV_AND_AVS_MISMATCH = 11
     }
 }
